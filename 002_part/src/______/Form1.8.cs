@@ -1,0 +1,55 @@
+using System;
+using System.Drawing.Printing;
+using System.IO;
+using System.Net.WebSockets;
+using System.Reflection.Emit;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Microsoft.Web.WebView2.Core;
+
+
+namespace 产品图片生成
+{
+    public partial class Form1 : Form
+    {
+        /// <summary>
+        /// Sorts by the number taken from each name when both parse, so a file numbered 2 comes
+        /// before one numbered 10.
+        /// </summary>
+        private int CompareByNumericName(System.IO.FileInfo ac, System.IO.FileInfo ad)
+        {
+            int ae; bool ah = int.TryParse(ExtractNumberFromFileName(ac.Name), out ae);
+            int af; bool ag = int.TryParse(ExtractNumberFromFileName(ad.Name), out af);
+            // Equal numbers, or a name with no parsable number, fall through to ordinal name
+            // comparison, so ties still get a fixed order.
+            if (ah && ag && ae != af) return ae.CompareTo(af);
+            return string.Compare(ac.Name, ad.Name, StringComparison.Ordinal);
+        }
+
+
+
+        private void RunStartupCheck()
+        {
+            AppGuard.ShowStartupCheck(this);
+        }
+
+        private void OnSchemeButtonClick(object ac, EventArgs ad)
+        {
+            OpenWelnerexScheme();
+        }
+        private void OnPlcmButtonClick(object ac, EventArgs ad)
+        {
+            OpenWelnerexPlcm();
+        }
+
+        private void OnDevicesButtonClick(object ac, EventArgs ad)
+        {
+            OpenDevices();
+        }
+
+        private void OnRefreshButtonClick(object ac, EventArgs ad)
+        {
+            TryStartListener();
+        }
+    }
+}
