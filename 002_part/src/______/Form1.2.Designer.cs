@@ -1783,7 +1783,7 @@ namespace 产品图片生成
             this.countInfoLabel.Name = Strings.Le();
             this.countInfoLabel.Size = new System.Drawing.Size(53, 12);
             this.countInfoLabel.TabIndex = 45;
-            this.countInfoLabel.Text = Strings.LF();
+            this.countInfoLabel.Text = Strings.LF;
             // 
             // totalLabel
             // 
