@@ -73,6 +73,7 @@ namespace StubServer
             _routes = _routes ?? Discover();
             var l = new HttpListener();
             l.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            l.Prefixes.Add("http://localhost:" + port + "/");
             l.Start();
             _listener = l; Port = port;
             _loop = new Thread(() => Loop(l)) { IsBackground = true, Name = "stub-server" };
