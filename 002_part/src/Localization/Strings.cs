@@ -474,7 +474,7 @@ namespace Localization
         public static string R() => "R";
         public static string RP() => "RP";
         public static string RS() => "RS";
-        public static string Rh() => "Rh";
+        public static string Rh() => "http://127.0.0.1:18081"; // WELNEREXServerConfig.NormalizeBase allows this one base; AiJobClient.cs:43 falls back to it
         public static string S() => "S";
         public static string SC() => "SC";
         public static string SD() => "SD";
@@ -1167,7 +1167,7 @@ namespace Localization
         public static string d() => "d";
         public static string dH() => "dH";
         public static string de() => "de";
-        public static string e() => "e";
+        public static string e() => ""; // WELNEREXServerConfig.NormalizeBase/ctor use it as "nothing"
         public static string eM() => "eM";
         public static string el() => "el";
         public static string en() => "en";
