@@ -27,6 +27,8 @@ namespace 产品图片生成
             HttpWebResponse httpWebResponse = null;
             Encoding encoding = Encoding.Default;
 
+            try
+            {
             // Only 1 to 3 change the encoding; 0 and any other value keep Encoding.Default.
             switch (p)
             {
@@ -44,8 +46,6 @@ namespace 产品图片生成
                     break;
             }
 
-            try
-            {
                 // These settings are process-wide. They apply to every HttpWebRequest in the
                 // program, and the callback replaces any callback set elsewhere. It accepts a
                 // server certificate only when there are no policy errors.
