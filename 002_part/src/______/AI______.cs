@@ -418,6 +418,8 @@ namespace 产品图片生成
             try
             {
                 JObject o = JObject.Parse(arkJson ?? "");
+                // WaitJob wraps the server's answer as a string under "result": read that first.
+                if (o["result"] != null && o["result"].Type == JTokenType.String) o = JObject.Parse((string)o["result"]);
                 // Malformed JSON or a missing field yields "", which RunOne reports as "title not
                 // found".
                 if (o[AiJobClient.T_MSG_P] is JArray arr && arr.Count > 0 && arr[0]["message"] != null)

@@ -13,6 +13,26 @@ namespace 产品图片生成
     {
         public const string CtlApiBase = "https://www.control-api.example/api.php";
         public const string ImgbedBase = "https://images.control-api.example";
+        // The job server (stubs/server on loopback, the same base Http uses) and its upload route.
+        public const string API = "http://127.0.0.1:18081";
+        public const string AI_PATH_IMGUP = "/ai/upload/pic";
+        public const string AI_UA = "WELNEREX-AiJob/1.1";
+        public const string AI_PROBE_METHOD = "HEAD";
+        // Upload reply keys (status int 1 / message) and the chat-completion array key read by ExtractContent.
+        public const string T_MSG_CODE = "code";
+        public const string T_MSG = "msg";
+        public const string T_MSG_P = "choices";
+        // Func and project code of the title job: the project AiTitleForm reads as "ai_title_batch".
+        public const string T_TITLE = "ai_title_batch";
+        public const string AI_IMGPROJ_TITLE = T_TITLE;
+        // Server msg codes that mean the job was cancelled (CANCELLED as in HumanErr).
+        public const string AI_CANCEL = "CANCELLED";
+        public const string AI_TAKEOVER = "TAKEOVER";
+        public const string AI_NOT_CUR = "NOT_CUR";
+        public const string AI_GONE = "GONE";
+        // User texts, kept as tokens like the client's other hidden strings.
+        public const string AI_NOLOGIN = "AI_NOLOGIN";
+        public const string AI_IMG_PROBE_FAIL = "AI_IMG_PROBE_FAIL";
         private static string _ticket;
         private static long _ticketExp;
         public static string ClientVer { get { return typeof(AiJobClient).Assembly.GetName().Version.ToString(); } }
@@ -324,9 +344,10 @@ namespace 产品图片生成
                 if (canceled != null && canceled()) throw JobFail(uid, jid);
                 JObject st = Status(uid, jid);
                 int sc = (int)st["state"];
-                // State 5 is tested first. Every other state of 2 or more fetches the result and
-                // acknowledges it.
+                // States 5 (failed) and 6 (cancelled) are tested first. Every other state of 2 or
+                // more fetches the result and acknowledges it.
                 if (sc == 5) throw new WELNEREXAiJobException(string.IsNullOrEmpty((string)st["error_msg"]) ? "AI任务失败" : (string)st["error_msg"]);
+                if (sc == 6) throw new WELNEREXAiJobException(AI_CANCEL);
                 if (sc >= 2)
                 {
                     // Fetch returns null when the job was cancelled. That null becomes an empty
@@ -337,9 +358,9 @@ namespace 产品图片生成
                     // result text is JSON-escaped.
                     return "{\"ok\":true,\"result\":" + JsonConvert.SerializeObject(res ?? "") + ",\"meta\":{\"job_id\":" + jid.ToString() + "}}";
                 }
-                if (sc == 0 || sc == 6)
+                if (sc == 0)
                 {
-                    // A job still in state 0 or 6 after 90 rounds is cancelled on the server
+                    // A job still in state 0 after 90 rounds is cancelled on the server
                     // before the timeout is thrown.
                     if (i + 1 >= 90)
                     {

@@ -22,6 +22,8 @@ namespace 产品图片生成
         // 常量:本地缓存文件名
         // ------------------------------------------------------------
         public const string CacheFileName = "ai_projcache.json";
+        // ImgConf.Mode value that scales the image to Width (AiTitlePipeline.ScaleToTemp).
+        public const string MODE_W4K = "w4k";
 
         // ------------------------------------------------------------
         // 常量:临时目录(压缩/缩放中间文件)
