@@ -74,7 +74,7 @@ namespace Localization
         public static string Df() => "Df";
         public static string Dir() => "Dir";
         public static string Do() => "Do";
-        public static string E() => "E";
+        public static string E() => "0.#"; // AiBgForm: numeric format of points
         public static string EW() => "EW";
         public static string EX() => "EX";
         public static string Eh() => "Eh";
@@ -613,7 +613,7 @@ namespace Localization
         public static string WN() => "WN";
         public static string Wl() => "Wl";
         public static string Wn() => "Wn";
-        public static string X() => "X";
+        public static string X() => "0.#"; // AiBgForm/__.cs: numeric format of points
         public static string XA() => "XA";
         public static string XK() => "XK";
         public static string XO() => "XO";
@@ -623,7 +623,7 @@ namespace Localization
         public static string YT() => "YT";
         public static string Yr() => "Yr";
         public static string Ys() => "Ys";
-        public static string Z() => "Z";
+        public static string Z() => @"^\d{8}$"; // AiBgForm.RefreshPatterns: brand (day) folder names, parsed back with aC()
         public static string a() => "a";
         public static string aA() => "aA";
         public static string aAE() => "aAE";
@@ -638,7 +638,7 @@ namespace Localization
         public static string aAk() => "aAk";
         public static string aAv() => "aAv";
         public static string aAw() => "aAw";
-        public static string aB() => "aB";
+        public static string aB() => @"^(\d+)"; // AiBgForm.ComparePageFiles/PageNumber: group 1 is the page number NumberedPath writes first
         public static string aBA() => "aBA";
         public static string aBB() => "aBB";
         public static string aBC() => "aBC";
@@ -876,7 +876,7 @@ namespace Localization
         public static string aN() => "aN";
         public static string aO() => "aO";
         public static string aP() => "aP";
-        public static string aQ() => "aQ";
+        public static string aQ() => aA(); // AiBgForm.SaveResult: the new page name must hold the page marker aA()
         public static string aR() => "aR";
         public static string aS() => "aS";
         public static string aT() => "aT";
@@ -905,6 +905,7 @@ namespace Localization
         public static string aaq() => "aaq";
         public static string aar() => "aar";
         public static string aas() => "aas";
+        public static string @as() => "N"; // AiBgForm.cs:708 / ______.cs:589 pass it to Guid.ToString as the format
         public static string aat() => "aat";
         public static string aau() => "aau";
         public static string aav() => "aav";
@@ -1104,10 +1105,10 @@ namespace Localization
         public static string am() => "am";
         public static string an() => "an";
         public static string ao() => "ao";
-        public static string ap() => "ap";
+        public static string ap() => "1" + aU(); // AiBgForm.SaveResult: the new first page is number 1 (aB() reads it)
         public static string aq() => "aq";
         public static string ar() => "ar";
-        public static string at() => "at";
+        public static string at() => @"^\d+(" + System.Text.RegularExpressions.Regex.Escape(aU()) + ")?"; // AiBgForm.BaseName/NumberedPath strip the page number and its aU() separator
         public static string au() => "au";
         public static string av() => "av";
         public static string ax() => "ax";
@@ -1116,8 +1117,8 @@ namespace Localization
         public static string bF() => "bF";
         public static string bG() => "bG";
         public static string bH() => "bH";
-        public static string bI() => "bI";
-        public static string bJ() => "bJ";
+        public static string bI() => "sig"; // AiProjects.TryRefresh: sig query field of the job dispatcher (others send plain "sig")
+        public static string bJ() => "/ai/project/list"; // AiProjects.TryRefresh: function path for the dispatcher f
         public static string bK() => "bK";
         public static string bL() => "bL";
         public static string bM() => "bM";
@@ -1135,11 +1136,11 @@ namespace Localization
         public static string bY() => "bY";
         public static string bZ() => "bZ";
         public static string bb() => "bb";
-        public static string bd() => "bd";
+        public static string bd() => "ai"; // __.cs FuncLabel compares it with AIName.FuncName's default
         public static string be() => "be";
         public static string bf() => "bf";
         public static string bg() => "bg";
-        public static string bh() => "bh";
+        public static string bh() => "uid"; // AiProjects.TryRefresh: uid query field of the job dispatcher (others send plain "uid")
         public static string bi() => "bi";
         public static string bj() => "bj";
         public static string bk() => "bk";
@@ -1522,7 +1523,7 @@ namespace Localization
         public static string qu() => "qu";
         public static string r() => "r";
         public static string rB() => "rB";
-        public static string rh() => "rh";
+        public static string rh() => @"https?://[^\s<>""'，。；]+"; // AiBgForm.RunWorker: the image URL in the AI answer (as AiJobClient.FirstImageUrl)
         public static string rj() => "rj";
         public static string s() => "s";
         public static string sD() => "sD";
@@ -1596,7 +1597,7 @@ namespace Localization
         public static string yG() => "yG";
         public static string yN() => "yN";
         public static string yf() => "yf";
-        public static string z() => "z";
+        public static string z() => "*"; // AiBgForm.RefreshPatterns GetDirectories pattern; Form1.5.cs: z()+ext is a search pattern
         public static string zH() => "zH";
         public static string zI() => "zI";
         public static string zN() => "zN";
