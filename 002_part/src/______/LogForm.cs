@@ -208,7 +208,7 @@ namespace 产品图片生成
                 if (!string.IsNullOrEmpty(result.UserName)) config.User = result.UserName;
                 config.Save(Application.StartupPath);
                 ApiSession.Configure(config);
-                SchemeCategorySync.StartBackground();
+                Form1.SchemeCategorySync.StartBackground();
             }
             catch (Exception ex)
             {
