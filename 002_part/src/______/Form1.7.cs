@@ -405,7 +405,7 @@ namespace 产品图片生成
                 try
                 {
                     userName = Properties.Settings.Default.RememberedUsername ?? Localization.Strings.e();
-                    password = Properties.Settings.Default.RememberedPassword ?? Localization.Strings.e();
+                    password = LogForm.UnprotectPassword(Properties.Settings.Default.RememberedPassword ?? Localization.Strings.e());
                 }
                 catch
                 {
@@ -1058,7 +1058,7 @@ namespace 产品图片生成
             try
             {
                 string userName = Properties.Settings.Default.RememberedUsername ?? Localization.Strings.e();
-                string password = Properties.Settings.Default.RememberedPassword ?? Localization.Strings.e();
+                string password = LogForm.UnprotectPassword(Properties.Settings.Default.RememberedPassword ?? Localization.Strings.e());
                 // Without remembered credentials nothing happens and no error is shown.
                 if (string.IsNullOrEmpty(userName) || string.IsNullOrEmpty(password)) return;
                 ApiSession.Configure(WELNEREXServerConfig.Load(Application.StartupPath));

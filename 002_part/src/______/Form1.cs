@@ -35,7 +35,7 @@ namespace 产品图片生成
 				try
 				{
 					var u = Settings.Default.RememberedUsername ?? Strings.e();
-					var p = Settings.Default.RememberedPassword ?? Strings.e();
+					var p = LogForm.UnprotectPassword(Settings.Default.RememberedPassword ?? Strings.e());
 					if (string.IsNullOrEmpty(u) || string.IsNullOrEmpty(p)) return false;
 					ApiSession.Configure(WELNEREXServerConfig.Load(Application.StartupPath));
 					WELNEREXLogin.Transport = ApiSession.Send;

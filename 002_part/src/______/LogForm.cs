@@ -115,7 +115,7 @@ namespace 产品图片生成
             return Convert.ToBase64String(data);
         }
 
-        private static string UnprotectPassword(string stored)
+        internal static string UnprotectPassword(string stored)
         {
             if (string.IsNullOrEmpty(stored)) return "";
             try
