@@ -11,9 +11,9 @@ namespace 产品图片生成
     /// </summary>
     public static class ApiSession
     {
-        public static string BaseUrl { get; private set; } = "";
-        public static string DeviceKey { get; private set; } = "";
-        public static long Uid { get; private set; }
+        public static string BaseUrl { get; internal set; } = "";
+        public static string DeviceKey { get; internal set; } = "";
+        public static long Uid { get; internal set; }
 
         public static void Configure(WELNEREXServerConfig config)
         {
