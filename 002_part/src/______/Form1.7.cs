@@ -341,7 +341,7 @@ namespace 产品图片生成
         /// <summary>
         /// Rebuilds the device rotation from the devices file. The list is replaced, not merged, so
         /// devices removed from the file drop out. Only lines with a '-' count, and each is split
-        /// on every '-': "a-b-c" gives three parts.
+        /// at the first '-' as WELNEREXDevices.Load does: "a-b-c" gives "a" and "b-c".
         /// </summary>
         private void ReloadDevices()
         {
@@ -361,7 +361,7 @@ namespace 产品图片生成
                         {
                             // Records are numbered from 1 in file order, counting only the lines
                             // that were kept.
-                            Rotation.Add(new ProductRecord(Rotation.Count + 1, line.Split('-')));
+                            Rotation.Add(new ProductRecord(Rotation.Count + 1, line.Split(new[] { '-' }, 2)));
                         }
                     }
                 }

@@ -513,7 +513,7 @@ namespace 产品图片生成
                         continue;
                     }
                     ProductGroup group = FindGroup(category, product);
-                    if (group == null || group.FolderPath.Length == 0 || !Directory.Exists(group.FolderPath))
+                    if (group == null || !Directory.Exists(ResolveGroupFolder(group)))
                     {
                         skipped++;
                         continue;
@@ -1597,10 +1597,21 @@ namespace 产品图片生成
                 }
             }
 
-            // Dirty flags are cleared when no server is configured, or when the save succeeded
-            // with a loaded list and no failures. Any failure keeps every scheme dirty so the next
-            // upload retries.
-            if (!canSync || (_serverLoaded && all.Count > 0 && failures == 0))
+            else
+            {
+                // Without a server the edits are kept in the dirty schemes' config files.
+                foreach (KeyValuePair<ProductGroup, SchemeItem> pair in dirty)
+                {
+                    string configPath = GetSchemeConfigPath(pair.Key, pair.Value.Name);
+                    try { if (configPath != null) { WriteSchemeConfig(configPath, pair.Value.Templates); written++; } else { failures++; messages.Add(pair.Key.ProductCode + Localization.Strings.CT() + pair.Value.Name + Localization.Strings.acC()); } }
+                    catch (Exception ex) { failures++; messages.Add(pair.Key.ProductCode + Localization.Strings.CT() + pair.Value.Name + Localization.Strings.acc() + ex.Message + Localization.Strings.acD()); }
+                }
+            }
+
+            // Dirty flags are cleared when the files were written without a server, or when the
+            // save succeeded with a loaded list and no failures. Any failure keeps every scheme
+            // dirty so the next upload retries.
+            if ((!canSync && failures == 0) || (_serverLoaded && all.Count > 0 && failures == 0))
             {
                 foreach (ProductGroup group in _groups)
                 {
