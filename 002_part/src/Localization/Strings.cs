@@ -65,13 +65,13 @@ namespace Localization
         public static string Cx() => "Cx";
         public static string D() => "D";
         public static string DA() => "DA";
-        public static string DF() => "DF";
+        public static string DF() => "POST"; // TemuHttp.DoPostTM/DoPostM write a body (GetRequestStream); WELNEREXStore transport verb
         public static string DL() => "DL";
         public static string DO() => "DO";
         public static string Dash() => "Dash";
         public static string DefaultAddr() => "DefaultAddr";
         public static string DefaultName() => "DefaultName";
-        public static string Df() => "Df";
+        public static string Df() => "multipart/form-data; boundary="; // TemuHttp.DoPostM appends form.Boundary
         public static string Dir() => "Dir";
         public static string Do() => "Do";
         public static string E() => "0.#"; // AiBgForm: numeric format of points
@@ -430,7 +430,7 @@ namespace Localization
         public static string Nt() => "Nt";
         public static string Nu() => "Nu";
         public static string O() => "O";
-        public static string OE() => "OE";
+        public static string OE() => "us-ascii"; // TemuHttp.DoPostTM p=3: Encoding.GetEncoding name
         public static string OF() => "OF";
         public static string OG() => "OG";
         public static string OH() => "OH";
@@ -439,15 +439,15 @@ namespace Localization
         public static string OK() => "OK";
         public static string OL() => "OL";
         public static string OM() => "OM";
-        public static string ON() => "ON";
-        public static string OO() => "OO";
+        public static string ON() => "*/*"; // TemuHttp Accept media range
+        public static string OO() => "deflate"; // TemuHttp.ReadResponse content-coding for DeflateStream
         public static string OP() => "OP";
         public static string OQ() => "OQ";
         public static string OR() => "OR";
         public static string OS() => "OS";
         public static string OT() => "OT";
         public static string OU() => "OU";
-        public static string Od() => "Od";
+        public static string Od() => "iso-8859-1"; // TemuHttp.DoPostTM p=2: Encoding.GetEncoding name
         public static string Oe() => "Oe";
         public static string Of() => "Of";
         public static string Og() => "Og";
@@ -456,16 +456,16 @@ namespace Localization
         public static string Oj() => "Oj";
         public static string Ok() => "Ok";
         public static string Ol() => "Ol";
-        public static string Om() => "Om";
-        public static string On() => "On";
-        public static string Oo() => "Oo";
+        public static string Om() => "application/x-www-form-urlencoded"; // TemuHttp.DoPostTM Content-Type of its URL-encoded body
+        public static string On() => "gzip"; // TemuHttp.ReadResponse content-coding for GZipStream
+        public static string Oo() => "/Oo.pfx"; // TemuHttp.certFile: appended to CurrentDirectory, a certificate file
         public static string Op() => "Op";
         public static string Oq() => "Oq";
-        public static string Or() => "Or";
+        public static string Or() => Rh() + "/Or"; // TemuLoginWebViewForm.Navigate: absolute login page address
         public static string Os() => "Os";
         public static string Ot() => "Ot";
         public static string P() => "P";
-        public static string PK() => "PK";
+        public static string PK() => new System.Uri(Or()).Host; // TemuLoginWebViewForm.ExportCookieAsync: cookie domain filter, the login page host
         public static string Path() => "Path";
         public static string Pe() => "Pe";
         public static string Proto2() => "Proto2";
@@ -1082,7 +1082,7 @@ namespace Localization
         public static string agt() => "agt";
         public static string ah() => "ah";
         public static string ahN() => "ahN";
-        public static string ahP() => "ahP";
+        public static string ahP() => PK(); // TemuLoginWebViewForm.ExportCookieAsync: second domain filter, same host
         public static string ahQ() => "ahQ";
         public static string ahR() => "ahR";
         public static string ahS() => "ahS";
@@ -1091,7 +1091,7 @@ namespace Localization
         public static string ahV() => "ahV";
         public static string ahW() => "ahW";
         public static string ahm() => "ahm";
-        public static string ahp() => "ahp";
+        public static string ahp() => Or(); // TemuLoginWebViewForm.ExportCookieAsync: cookies sent to the login page
         public static string ahq() => "ahq";
         public static string ahr() => "ahr";
         public static string ahs() => "ahs";
@@ -1161,7 +1161,7 @@ namespace Localization
         public static string cO() => "cO";
         public static string cW() => "cW";
         public static string ck() => "ck";
-        public static string cn() => "cn";
+        public static string cn() => "HH:mm:ss"; // TemuLoginWebViewForm.ExportCookieAsync: DateTime.ToString format
         public static string cp() => "cp";
         public static string cw() => "cw";
         public static string cy() => "cy";
@@ -1504,9 +1504,9 @@ namespace Localization
         public static string nb() => "nb";
         public static string nj() => "nj";
         public static string o() => "o";
-        public static string oG() => "oG";
+        public static string oG() => "; "; // TemuLoginWebViewForm cookie export: pair separator of a Cookie header
         public static string ob() => "ob";
-        public static string of() => "of";
+        public static string of() => "="; // TemuLoginWebViewForm cookie export: name=value (sent as Cookie by TemuHttp)
         public static string p() => "p";
         public static string pI() => "pI";
         public static string pR() => "pR";
