@@ -5,24 +5,24 @@ namespace Localization
 {
     internal static class Strings
     {
-        public static readonly string CRLF = "CRLF";
+        public static readonly string CRLF = "\r\n"; // WELNEREXAiClean turns CRLF into LF
         public static readonly string DEFAULT = "DEFAULT";
         public static readonly string EMPTY = "EMPTY";
-        public static readonly string FENCE = "FENCE";
+        public static readonly string FENCE = "```"; // WELNEREXAiClean.StripFences: the Markdown code fence
         public static readonly string GROUP_CLOSE = "GROUP_CLOSE";
         public static readonly string GROUP_OPEN = "GROUP_OPEN";
         public static readonly string IGNORED_REASON = "IGNORED_REASON";
         public static readonly string IN_SYNC = "IN_SYNC";
         public static readonly string LEGACY = "LEGACY";
         public static readonly string LEGACY_ARRAY = "LEGACY_ARRAY";
-        public static readonly string LF = "LF";
+        public static readonly string LF = "\n"; // WELNEREXAiClean splits lines on '\n'
         public static readonly string LIST_FIELD = "LIST_FIELD";
-        public static readonly string LOCAL_NEWER = "LOCAL_NEWER";
+        public static readonly string LOCAL_NEWER = "{0} {1} > {2} {3}"; // WELNEREXSync.Compare formats four values into it
         public static readonly string LOCAL_ONLY = "LOCAL_ONLY";
-        public static readonly string SCHEMA = "SCHEMA";
-        public static readonly string SEP = "SEP";
+        public static readonly string SCHEMA = 产品图片生成.WELNEREX.SCHEMA; // WELNEREX.Schema default equals the model's schema constant
+        public static readonly string SEP = "|"; // WELNEREX.MakeKey / SchemeTemplate lists join with it; SplitPipe and ParseKey split on '|'
         public static readonly string SERVER_EXISTS = "SERVER_EXISTS";
-        public static readonly string SERVER_NEWER = "SERVER_NEWER";
+        public static readonly string SERVER_NEWER = "{0} {1} > {2} {3}"; // WELNEREXSync.Compare formats four values into it
         public static readonly string SINGLE_FIELD = "SINGLE_FIELD";
         public static readonly string SOURCE_DEFAULT = "SOURCE_DEFAULT";
         public static readonly string TAG_AI = "TAG_AI";
@@ -43,22 +43,22 @@ namespace Localization
         public static string BI() => "BI";
         public static string BS() => "BS";
         public static string BX() => "BX";
-        public static string BZ() => "BZ";
+        public static string BZ() => "GET"; // WELNEREXStore: HTTP verb passed to ApiSession.Send
         public static string Bd() => "Bd";
         public static string Bi() => "Bi";
         public static string Bl() => "Bl";
         public static string Bm() => "Bm";
         public static string Bo() => "Bo";
         public static string Br() => "Br";
-        public static string Bt() => "Bt";
+        public static string Bt() => "\n"; // WELNEREXSchemeForm.ReadSchemeConfig replaces CA() with it, then splits on '\n'
         public static string Bu() => "Bu";
         public static string Bx() => "Bx";
         public static string By() => "By";
-        public static string C() => "C";
-        public static string CA() => "CA";
+        public static string C() => "yyyy-MM-dd HH:mm:ss"; // WELNEREXSync.Compare reads UpdatedAt written with it back through DateTime.TryParse
+        public static string CA() => "\r\n"; // WELNEREXSchemeForm.WriteSchemeConfig ends each line with it
         public static string CL() => "CL";
         public static string CQ() => "CQ";
-        public static string CT() => "CT";
+        public static string CT() => "/"; // WELNEREXSchemeForm.GetOrAddGroup tests a folder for the alternate separator
         public static string Cb() => "Cb";
         public static string Cj() => "Cj";
         public static string Co() => "Co";
@@ -69,7 +69,7 @@ namespace Localization
         public static string DL() => "DL";
         public static string DO() => "DO";
         public static string Dash() => "Dash";
-        public static string DefaultAddr() => "DefaultAddr";
+        public static string DefaultAddr() => lC(); // WELNEREXDevices.Load default must equal Form1.ReloadDevices' fallback address
         public static string DefaultName() => "DefaultName";
         public static string Df() => "multipart/form-data; boundary="; // TemuHttp.DoPostM appends form.Boundary
         public static string Dir() => "Dir";
@@ -82,14 +82,14 @@ namespace Localization
         public static string F() => "F";
         public static string FL() => "FL";
         public static string FO() => "FO";
-        public static string FS() => "FS";
+        public static string FS() => ","; // WELNEREXSchemeForm.WriteSchemeConfig escapes the cell separator
         public static string FV() => "FV";
-        public static string FW() => "FW";
+        public static string FW() => System.IO.Path.DirectorySeparatorChar.ToString(); // WELNEREXSchemeForm.ToRelativePath strips root + separator; paths are joined with it
         public static string Fc() => "Fc";
         public static string Ff() => "Ff";
         public static string Fn() => "Fn";
         public static string Font1() => "Font1";
-        public static string Fw() => "Fw";
+        public static string Fw() => "\\\\"; // WELNEREXSchemeForm.ToRelativePath leaves a UNC-style root unshortened
         public static string G() => "G";
         public static string GG() => "GG";
         public static string GH() => "GH";
@@ -137,7 +137,7 @@ namespace Localization
         public static string HA() => "HA";
         public static string HB() => "HB";
         public static string HC() => "HC";
-        public static string HD() => "HD";
+        public static string HD() => "【"; // ImgPlanLib.ValidateName requires a name starting with this bracket
         public static string HE() => "HE";
         public static string HF() => "HF";
         public static string HG() => "HG";
@@ -155,7 +155,7 @@ namespace Localization
         public static string Ha() => "Ha";
         public static string Hb() => "Hb";
         public static string Hc() => "Hc";
-        public static string Hd() => "Hd";
+        public static string Hd() => "】"; // ImgPlanLib.ValidateName requires this closing bracket after the title
         public static string He() => "He";
         public static string Hf() => "Hf";
         public static string Hg() => "Hg";
@@ -165,7 +165,7 @@ namespace Localization
         public static string Hn() => "Hn";
         public static string Ho() => "Ho";
         public static string Hp() => "Hp";
-        public static string Hs() => "Hs";
+        public static string Hs() => "yyyyMMddHHmmss"; // WELNEREXSchemeForm.DeleteGroup puts this timestamp into a file name
         public static string Hv() => "Hv";
         public static string Hx() => "Hx";
         public static string I() => "I";
@@ -174,9 +174,9 @@ namespace Localization
         public static string IC() => "IC";
         public static string ID() => "ID";
         public static string IG() => "IG";
-        public static string IK() => "IK";
+        public static string IK() => "*" + bY(); // ImgPlanLib.Load / Form1.5.cs list bY() files
         public static string IL() => "IL";
-        public static string IO() => "IO";
+        public static string IO() => "*" + Ur(); // WELNEREXSchemeForm.LoadLocalSchemeTemplates / WELNEREXMbLoad list Ur() files
         public static string IP() => "IP";
         public static string IY() => "IY";
         public static string Ia() => "Ia";
@@ -466,10 +466,10 @@ namespace Localization
         public static string Ot() => "Ot";
         public static string P() => "P";
         public static string PK() => new System.Uri(Or()).Host; // TemuLoginWebViewForm.ExportCookieAsync: cookie domain filter, the login page host
-        public static string Path() => "Path";
+        public static string Path() => "\r\n"; // WELNEREXDevices.Save ends each device line with it
         public static string Pe() => "Pe";
-        public static string Proto2() => "Proto2";
-        public static string Proto8() => "Proto8";
+        public static string Proto2() => "https"; // WELNEREXDevices.ValidAddr accepted protocol (its message names http:// and https://)
+        public static string Proto8() => "http"; // WELNEREXDevices.ValidAddr accepted protocol (its message names http:// and https://)
         public static string Q() => "Q";
         public static string R() => "R";
         public static string RP() => "RP";
@@ -500,8 +500,8 @@ namespace Localization
         public static string SX() => "SX";
         public static string Sb() => "Sb";
         public static string Sc() => "Sc";
-        public static string Scheme() => "Scheme";
-        public static string Scheme2() => "Scheme2";
+        public static string Scheme() => "://"; // WELNEREXDevices.ValidAddr takes the host at Substring(si + 3)
+        public static string Scheme2() => Proto8() + Scheme(); // WELNEREXDevices.NormalizeAddr default prefix
         public static string Sd() => "Sd";
         public static string Se() => "Se";
         public static string Sep() => "Sep";
@@ -576,7 +576,7 @@ namespace Localization
         public static string UG() => "UG";
         public static string UH() => "UH";
         public static string UR() => "UR";
-        public static string US() => "US";
+        public static string US() => ".US"; // WELNEREXSchemeForm.ValidateRows: second template extension (EndsWith)
         public static string Ua() => "Ua";
         public static string Ub() => "Ub";
         public static string Uc() => "Uc";
@@ -584,7 +584,7 @@ namespace Localization
         public static string Ue() => "Ue";
         public static string Uf() => "Uf";
         public static string Ug() => "Ug";
-        public static string Ur() => "Ur";
+        public static string Ur() => ".psd"; // WELNEREXSchemeForm.ValidateRows/ShowScheme: template file extension (psd, as the assistant names it)
         public static string Ut() => "Ut";
         public static string V() => "V";
         public static string VI() => "VI";
@@ -595,12 +595,12 @@ namespace Localization
         public static string VT() => "VT";
         public static string VU() => "VU";
         public static string VW() => "VW";
-        public static string Vg() => "Vg";
+        public static string Vg() => "*" + US(); // WELNEREXMbLoad lists US() files
         public static string Vh() => "Vh";
         public static string Vi() => "Vi";
         public static string Vj() => "Vj";
         public static string Vk() => "Vk";
-        public static string Vm() => "Vm";
+        public static string Vm() => "?"; // WELNEREXStore.ListServer starts the query with it
         public static string Vn() => "Vn";
         public static string Vq() => "Vq";
         public static string Vr() => "Vr";
@@ -616,7 +616,7 @@ namespace Localization
         public static string X() => "0.#"; // AiBgForm/__.cs: numeric format of points
         public static string XA() => "XA";
         public static string XK() => "XK";
-        public static string XO() => "XO";
+        public static string XO() => ".xlsx"; // WELNEREXSchemeForm import/export: workbook extension (SpreadsheetIo reads/writes xlsx)
         public static string Xs() => "Xs";
         public static string Y() => "Y";
         public static string YS() => "YS";
@@ -706,7 +706,7 @@ namespace Localization
         public static string aCN() => "aCN";
         public static string aCO() => "aCO";
         public static string aCP() => "aCP";
-        public static string aCQ() => "aCQ";
+        public static string aCQ() => Kh() + "," + UR() + "," + Ut() + CA(); // WELNEREXSchemeForm.WriteSchemeConfig header line; ReadSchemeConfig skips a first cell equal to Kh()
         public static string aCR() => "aCR";
         public static string aCS() => "aCS";
         public static string aCT() => "aCT";
@@ -731,7 +731,7 @@ namespace Localization
         public static string aCm() => "aCm";
         public static string aCn() => "aCn";
         public static string aCo() => "aCo";
-        public static string aCp() => "aCp";
+        public static string aCp() => "\uFFFD"; // WELNEREXSchemeForm.ReadSchemeConfig re-reads as CP936 when UTF-8 decoding left this mark
         public static string aCq() => "aCq";
         public static string aCr() => "aCr";
         public static string aCs() => "aCs";
@@ -794,22 +794,22 @@ namespace Localization
         public static string aEH() => "aEH";
         public static string aEI() => "aEI";
         public static string aEJ() => "aEJ";
-        public static string aEK() => "aEK";
-        public static string aEL() => "aEL";
+        public static string aEK() => 产品图片生成.WELNEREXStore.Ext; // WELNEREXStore.FileOf archive extension (the Store's own constant)
+        public static string aEL() => "*" + aEK(); // WELNEREXStore.LoadLocalAll/RebuildIndex list aEK() files
         public static string aEM() => "aEM";
         public static string aEN() => "aEN";
         public static string aEO() => "aEO";
         public static string aEP() => "aEP";
         public static string aEQ() => "aEQ";
         public static string aER() => "aER";
-        public static string aES() => "aES";
-        public static string aET() => "aET";
-        public static string aEU() => "aEU";
+        public static string aES() => "aES="; // WELNEREXStore query part, value follows
+        public static string aET() => "aET="; // WELNEREXStore query part, value follows
+        public static string aEU() => "aEU=1"; // WELNEREXStore.LoadServer whole query flag
         public static string aEV() => "aEV";
-        public static string aEW() => "aEW";
-        public static string aEX() => "aEX";
+        public static string aEW() => "/aEW"; // WELNEREXStore.ListServer: path joined to the base URL
+        public static string aEX() => "/aEX"; // WELNEREXStore.SaveServer: path joined to the base URL
         public static string aEY() => "aEY";
-        public static string aEZ() => "aEZ";
+        public static string aEZ() => "aEZ=1"; // WELNEREXStore.LoadBlobServer whole query flag
         public static string aEa() => "aEa";
         public static string aEb() => "aEb";
         public static string aEc() => "aEc";
@@ -821,21 +821,21 @@ namespace Localization
         public static string aEi() => "aEi";
         public static string aEj() => "aEj";
         public static string aEk() => "aEk";
-        public static string aEl() => "aEl";
+        public static string aEl() => 产品图片生成.WELNEREXStore.INDEX_NAME; // WELNEREXStore index file, matched by aEL() and skipped by name (the Store's own constant)
         public static string aEm() => "aEm";
         public static string aEn() => "aEn";
         public static string aEo() => "aEo";
         public static string aEp() => "aEp";
         public static string aEq() => "aEq";
-        public static string aEr() => "aEr";
-        public static string aEs() => "aEs";
-        public static string aEt() => "aEt";
-        public static string aEu() => "aEu";
-        public static string aEv() => "aEv";
+        public static string aEr() => "aEr="; // WELNEREXStore query part, value follows
+        public static string aEs() => "aEs="; // WELNEREXStore query part, value follows
+        public static string aEt() => "aEt="; // WELNEREXStore query part, value follows
+        public static string aEu() => "/aEu?"; // WELNEREXStore.LoadServer: path joined to the base URL, query follows
+        public static string aEv() => "aEv="; // WELNEREXStore query part, value follows
         public static string aEw() => "aEw";
         public static string aEx() => "aEx";
-        public static string aEy() => "aEy";
-        public static string aEz() => "aEz";
+        public static string aEy() => "/aEy"; // WELNEREXStore.ImportTable: path joined to the base URL
+        public static string aEz() => "/aEz?"; // WELNEREXStore.LoadBlobServer: path joined to the base URL, query follows
         public static string aF() => "aF";
         public static string aG() => "aG";
         public static string aGO() => "aGO";
@@ -880,7 +880,7 @@ namespace Localization
         public static string aR() => "aR";
         public static string aS() => "aS";
         public static string aT() => "aT";
-        public static string aU() => "aU";
+        public static string aU() => "-"; // Form1.Designer.cs startup keeps device lines containing the file's name-address separator
         public static string aW() => "aW";
         public static string aa() => "aa";
         public static string aaF() => "aaF";
@@ -965,7 +965,7 @@ namespace Localization
         public static string acS() => "acS";
         public static string acT() => "acT";
         public static string acU() => "acU";
-        public static string acV() => "acV";
+        public static string acV() => Kh(); // WELNEREXSchemeForm.MapHeader finds the file column under its title Kh()
         public static string acW() => "acW";
         public static string acX() => "acX";
         public static string acY() => "acY";
@@ -979,7 +979,7 @@ namespace Localization
         public static string acg() => "acg";
         public static string ach() => "ach";
         public static string aci() => "aci";
-        public static string acm() => "acm";
+        public static string acm() => "*" + XO() + "|*" + XO() + "|*.csv|*.csv"; // WELNEREXSchemeForm.ImportFromFile dialog filter (workbook or SpreadsheetIo.WriteCsv text)
         public static string acn() => "acn";
         public static string aco() => "aco";
         public static string acp() => "acp";
@@ -989,7 +989,7 @@ namespace Localization
         public static string act() => "act";
         public static string acu() => "acu";
         public static string acv() => "acv";
-        public static string acw() => "acw";
+        public static string acw() => acm(); // WELNEREXSchemeForm.ExportToFile dialog filter
         public static string acx() => "acx";
         public static string acy() => "acy";
         public static string acz() => "acz";
@@ -1031,10 +1031,10 @@ namespace Localization
         public static string adz() => "adz";
         public static string ae() => "ae";
         public static string aeA() => "aeA";
-        public static string aeB() => "aeB";
+        public static string aeB() => "/aeB"; // WELNEREXStore.SaveBlobServer: path joined to the base URL
         public static string aeC() => "aeC";
         public static string aeD() => "aeD";
-        public static string aeE() => "aeE";
+        public static string aeE() => "/aeE"; // WELNEREXStore.DeleteServer: path joined to the base URL
         public static string aea() => "aea";
         public static string aeb() => "aeb";
         public static string aec() => "aec";
@@ -1133,7 +1133,7 @@ namespace Localization
         public static string bV() => "bV";
         public static string bW() => "bW";
         public static string bX() => "bX";
-        public static string bY() => "bY";
+        public static string bY() => ".txt"; // ImgPlanLib.FileOf extension; Form1.4.cs FindFileByName compares with name + ".txt"
         public static string bZ() => "bZ";
         public static string bb() => "bb";
         public static string bd() => "ai"; // __.cs FuncLabel compares it with AIName.FuncName's default
@@ -1169,7 +1169,7 @@ namespace Localization
         public static string dH() => "dH";
         public static string de() => "de";
         public static string e() => ""; // WELNEREXServerConfig.NormalizeBase/ctor use it as "nothing"
-        public static string eM() => "eM";
+        public static string eM() => "|"; // CategoryIndex splits on '|' after replacing Gf() with it; scheme keys join with it
         public static string el() => "el";
         public static string en() => "en";
         public static string f() => "f";
@@ -1598,8 +1598,8 @@ namespace Localization
         public static string yN() => "yN";
         public static string yf() => "yf";
         public static string z() => "*"; // AiBgForm.RefreshPatterns GetDirectories pattern; Form1.5.cs: z()+ext is a search pattern
-        public static string zH() => "zH";
-        public static string zI() => "zI";
+        public static string zH() => "zH="; // WELNEREXStore query part, value follows
+        public static string zI() => "&"; // WELNEREXStore joins query parts with it
         public static string zN() => "zN";
         public static string zf() => "zf";
         public static string zk() => "zk";
