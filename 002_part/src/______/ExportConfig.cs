@@ -105,7 +105,7 @@ namespace 产品图片生成 {
             this.ID = 66;
             this.SaveName = qz;
             this.SaveDirectory = savept;
-            this.Template = WELNEREXPathFix.FixUnc(xx.mbwj.mbwj.FullName);
+            this.Template = WELNEREXPathFix.FixUnc(xx.mbwj.File.FullName);
             // Overrides the 0 set above, so exports built from an ImageEntry always use SaveFormat
             // 1.
             this.SaveFormat = 1;
@@ -132,7 +132,7 @@ namespace 产品图片生成 {
             this.ID = 66;
             this.SaveName = qz;
             this.SaveDirectory = savept;
-            this.Template = WELNEREXPathFix.FixUnc(xx.mbwj.mbwj.FullName);
+            this.Template = WELNEREXPathFix.FixUnc(xx.mbwj.File.FullName);
             this.SaveFormat = 1;
             //循环替换图标签
             foreach(string key in  tccslist.Keys) {

@@ -33,10 +33,10 @@ namespace 产品图片生成
             Dictionary<string, List<ImageEntry>> zdlist = new Dictionary<string, List<ImageEntry>>();
 
             #region
-            foreach (String storeName in connectionState.mbxx.bxzdlist.Keys)
+            foreach (String storeName in connectionState.mbxx.BatchMap.Keys)
             {
 
-                TaskBatch XXZDfilter = connectionState.mbxx.bxzdlist[storeName];
+                TaskBatch XXZDfilter = connectionState.mbxx.BatchMap[storeName];
 
                 List<ImageEntry> temp1 = new List<ImageEntry>();
                 List<ImageEntry> temp2 = new List<ImageEntry>();
@@ -194,7 +194,7 @@ namespace 产品图片生成
                                 }
                             }
 
-                            var __c = new ExportConfig(px.mbwj.mbwj.FullName, replaceIMGList, WELNEREXName.SaveName(WELNEREXName.TemplateName(px.mbwj.mbwj.Name), zj), replaceTXTList, fsaveDirectory);
+                            var __c = new ExportConfig(px.mbwj.File.FullName, replaceIMGList, WELNEREXName.SaveName(WELNEREXName.TemplateName(px.mbwj.File.Name), zj), replaceTXTList, fsaveDirectory);
                             __taList.Add(__c);
                         }
                     }

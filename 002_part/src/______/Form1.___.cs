@@ -61,9 +61,9 @@ namespace 产品图片生成
                         continue;
                     }
                     Dictionary<string, List<ImageEntry>> sfytgtabk = new Dictionary<string, List<ImageEntry>>();
-                    foreach (var mc in cs.mbxx.bxzdlist.Keys)//按机型遍历
+                    foreach (var mc in cs.mbxx.BatchMap.Keys)//按机型遍历
                     {
-                        TaskBatch mb = cs.mbxx.bxzdlist[mc];
+                        TaskBatch mb = cs.mbxx.BatchMap[mc];
                         List<ImageEntry> sfyqdlist = new List<ImageEntry>();
                         List<ImageEntry> sfynttbk = new List<ImageEntry>();
                         // Only the two categories below collect templates; any other Ratio leaves
@@ -220,7 +220,7 @@ namespace 产品图片生成
                                     {
                                         if (ta.mbxq.tathlist == null || ta.mbxq.tathlist.Count == 0)
                                         {
-                                            noimgname = (noimgname.Length > 0 ? noimgname + "；" : "") + WELNEREXName.TemplateName(ta.mbwj.mbwj.Name) + "【模板无小图位】";
+                                            noimgname = (noimgname.Length > 0 ? noimgname + "；" : "") + WELNEREXName.TemplateName(ta.mbwj.File.Name) + "【模板无小图位】";
                                             continue;
                                         }
                                         if (count == 0)//没有客户的商品图片了，下面提示要跳到上一层
@@ -287,8 +287,8 @@ namespace 产品图片生成
                                         // skipped templates leave no gap: save names run 1, 2, 3
                                         // within the row.
                                         wfshmbsl++;//方案内的有序编号
-                                        string xtjgmc = WELNEREXName.SaveName(WELNEREXName.TemplateName(ta.mbwj.mbwj.Name), wfshmbsl);
-                                        ExportConfig dBX = new ExportConfig(ta.mbwj.mbwj.FullName, hwbbks, xtjgmc, qdlwbbks, imgpath);
+                                        string xtjgmc = WELNEREXName.SaveName(WELNEREXName.TemplateName(ta.mbwj.File.Name), wfshmbsl);
+                                        ExportConfig dBX = new ExportConfig(ta.mbwj.File.FullName, hwbbks, xtjgmc, qdlwbbks, imgpath);
                                         dBXlist.Add(dBX);
                                         ddbcsm++;
                                     }

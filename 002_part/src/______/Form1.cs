@@ -187,7 +187,7 @@ namespace 产品图片生成
 				{
 					var store = new WELNEREXStore(ApiSession.Send, null);
 					int remote = 0;
-					var blob = store.LoadBlobServer(projUid, out remote, bestEffort: false);
+					var blob = store.LoadBlobServer(projUid, out remote, all: false);
 					var byKey = new Dictionary<string, WELNEREX>();
 					foreach (var t in blob)
 					{

@@ -97,6 +97,11 @@ namespace 产品图片生成 {
             }
         }
 
+        /// <summary>Category, product and pattern number the job's scene pictures are looked up by.</summary>
+        public string cplb { get; set; }
+        public string cpmc { get; set; }
+        public string tah { get; set; }
+
         public List<AttachmentInfo> sclist {
             get {
                 return this.fjlist;

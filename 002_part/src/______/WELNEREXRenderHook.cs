@@ -23,6 +23,9 @@ namespace 产品图片生成 {
     /// 返回由远端指令还原的 ExportConfig 列表；失败抛出。
     /// </summary>
     public static class WELNEREXRenderHook {
+        /// <summary>Reason given to WELNEREXRenderQueue.CleanPending when a run starts (the one the older run passes).</summary>
+        public static string StagingRoot { get { return Localization.Strings.hQ(); } }
+
         /// <summary>已补建过产品方案的键（用户+类别+产品+BX），每进程只补一次。</summary>
         static readonly HashSet<string> seededSchemes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 

@@ -79,8 +79,8 @@ namespace 产品图片生成
                     templates = p.Req.Templates?.Count ?? 0,
                     scene = p.Req.Scene ?? "",
                     title = p.Req.Title ?? "",
-                    scheme_key = (p.Req.Org != null && p.Req.Org.Category != "" && p.Req.Org.Product != "" && p.Req.Org.Bx != "")
-                        ? (p.Req.Org.Category + "" + p.Req.Org.Product + "" + p.Req.Org.Bx) : "",
+                    scheme_key = (p.Req.Org != null && p.Req.Org.Category != "" && p.Req.Org.Product != "" && p.Req.Org.Packaging != "")
+                        ? (p.Req.Org.Category + "" + p.Req.Org.Product + "" + p.Req.Org.Packaging) : "",
                     req = p.Req,
                 });
             }

@@ -231,6 +231,12 @@ namespace 产品图片生成
             return (bracket >= 0 ? s.Substring(0, bracket) : s).Trim();
         }
 
+        /// <summary>A text file's name without its copy suffix: "A (2).txt" gives "A.txt".</summary>
+        public static string TxtStem(string fileName)
+        {
+            return TahOfImageName(fileName) + Path.GetExtension(fileName ?? "");
+        }
+
         public static string TahClean(string tah)
         {
             if (string.IsNullOrEmpty(tah)) return "";
