@@ -79,7 +79,7 @@ namespace TalvoNo.Assistant
 
                 // 换到新的一套（不同输出目录）时，相邻任务之间主动拉开间隔；
                 // 同一套内的连续任务不等。
-                if (PsRunner.TaskIntervalMs > 0
+                if (PsRunner.TaskIntervalMs > 0 && _lastObsDir.Length > 0
                     && !string.Equals(NormDir(work.Request.OutDir), _lastObsDir, StringComparison.OrdinalIgnoreCase))
                     Thread.Sleep(PsRunner.TaskIntervalMs);
 

@@ -150,10 +150,8 @@ namespace TalvoNo.Assistant
             {
                 case "0": return "jpg";
                 case "1": return "png";
-                case "2": return "psd";
                 case "3": return "tif";
-                case "4": return "pdf";
-                case "5": return "psb";
+                case "2": case "4": case "5": return "png"; // exportDocFile writes only jpg/tif/png
             }
             // Anything else is matched by substring, e.g. "JPEG" or "image/jpeg" gives "jpg";
             // unrecognised text ends as "png".
@@ -210,12 +208,12 @@ namespace TalvoNo.Assistant
                 switch (raw)
                 {
                     case "bottomleft": case "bottom-left":   return "bottom-left";
-                    case "bottomcenter": case "bottom":      return "bottom-center";
+                    case "bottomcenter": case "bottom-center": case "bottom": return "bottom-center";
                     case "bottomright": case "bottom-right": return "bottom-right";
-                    case "middleleft": case "left":          return "middle-left";
-                    case "middleright": case "right":        return "middle-right";
+                    case "middleleft": case "middle-left": case "left": return "middle-left";
+                    case "middleright": case "middle-right": case "right": return "middle-right";
                     case "topleft": case "top-left":         return "top-left";
-                    case "topcenter": case "top":            return "top-center";
+                    case "topcenter": case "top-center": case "top": return "top-center";
                     case "topright": case "top-right":       return "top-right";
                     default:                                  return "center";
                 }
