@@ -1426,7 +1426,7 @@ namespace Localization
         public static string l() => "l";
         public static string lA() => "lA";
         public static string lB() => "lB";
-        public static string lC() => "lC";
+        public static string lC() => "http://127.0.0.1:7735"; // WELNEREXHelper.IsListening/PortOf need scheme and :port (assistant AppConfig port 7735)
         public static string lD() => "lD";
         public static string lE() => "lE";
         public static string lF() => "lF";
