@@ -314,8 +314,9 @@ namespace 产品图片生成
                     EnsureLedgerDir();
                     DateTime now = DateTime.Now;
                     var list = LoadLedger(now);
-                    // Example: today's ids 1, 2, 5 give 6; an empty or unreadable day starts at 1.
-                    long rowId = list.Count > 0 ? list.Max(r => r.DraftId) + 1 : 1;
+                    // Ids run on across every day file, since the edits look a row up in any day:
+                    // ids 1, 2, 5 give 6; no readable row at all starts at 1.
+                    long rowId = All().Select(r => r.DraftId).DefaultIfEmpty(0).Max() + 1;
 
                     // Title falls back to patternNo only when queryName is null; an empty
                     // queryName gives an empty title.
