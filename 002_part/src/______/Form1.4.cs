@@ -247,7 +247,7 @@ namespace 产品图片生成
             if (CustomerBox.SelectedIndex > 0)
             {
                 string text = CustomerBox.Text;
-                ProductList.Items.Clear();
+                ProductList.Items.Clear(); runnablePlcms.Clear(); plcmComboBox.Items.Clear(); plcmComboBox.Items.Add(Localization.Strings.gF());
                 foreach (ProductRecord3 plcm in Products)
                 {
                     try
