@@ -67,7 +67,7 @@ namespace Localization
         public static string DA() => "image/jpeg"; // ImageProcessor.SaveImage: encoder MimeType for cW() files
         public static string DF() => "POST"; // TemuHttp.DoPostTM/DoPostM write a body (GetRequestStream); WELNEREXStore transport verb
         public static string DL() => "DL";
-        public static string DO() => "DO";
+        public static string DO() => "\r"; // WELNEREXRenderHook.Clip/FailLocal flatten line breaks (plain twin RenderClient.Clip)
         public static string Dash() => "Dash";
         public static string DefaultAddr() => lC(); // WELNEREXDevices.Load default must equal Form1.ReloadDevices' fallback address
         public static string DefaultName() => "DefaultName";
@@ -78,10 +78,10 @@ namespace Localization
         public static string EW() => "EW";
         public static string EX() => "EX";
         public static string Eh() => "Eh";
-        public static string En() => "En";
+        public static string En() => "助手\\TalvoNo.Assistant.exe"; // WELNEREXHelper.ExePath: its plain twin AssistantExeRelativePath
         public static string F() => "配置.xz"; // Form1.Designer.cs/AiBgForm config file: the one Form1.4.cs LoadConfig opens
         public static string FL() => "FL";
-        public static string FO() => "FO";
+        public static string FO() => "TalvoNo"; // WELNEREXHelper flag paths: the assistant's CommonApplicationData folder (AppPaths.Root)
         public static string FS() => ","; // WELNEREXSchemeForm.WriteSchemeConfig escapes the cell separator
         public static string FV() => "FV";
         public static string FW() => System.IO.Path.DirectorySeparatorChar.ToString(); // WELNEREXSchemeForm.ToRelativePath strips root + separator; paths are joined with it
@@ -564,14 +564,14 @@ namespace Localization
         public static string T46() => "T46";
         public static string T47() => "T47";
         public static string T48() => "T48";
-        public static string Tj() => "Tj";
+        public static string Tj() => "://"; // WELNEREXHelper.HostOf/PortOf skip sch+3
         public static string Tz() => "Tz";
         public static string U() => "U";
-        public static string UA() => "UA";
+        public static string UA() => "0.0.0.0"; // WELNEREXHelper.IsListening replaces the wildcard host with ty()
         public static string UB() => "UB";
         public static string UC() => "UC";
         public static string UD() => "UD";
-        public static string UE() => "UE";
+        public static string UE() => "assistant_update_quit.flag"; // WELNEREXHelper.UpdateQuitFlagPath = the assistant's AppPaths.UpdateQuitFlagFile
         public static string UF() => "UF";
         public static string UG() => "UG";
         public static string UH() => "UH";
@@ -581,8 +581,8 @@ namespace Localization
         public static string Ub() => "Ub";
         public static string Uc() => "Uc";
         public static string Ud() => "Ud";
-        public static string Ue() => "Ue";
-        public static string Uf() => "Uf";
+        public static string Ue() => "assistant_idle.flag"; // WELNEREXHelper.IdleFlagPath = the assistant's AppPaths.IdleFlagFile
+        public static string Uf() => "yyyy-MM-dd HH:mm:ss"; // WELNEREXHelper.AppendError stamps lines with DateTime.ToString
         public static string Ug() => "Ug";
         public static string Ur() => ".psd"; // WELNEREXSchemeForm.ValidateRows/ShowScheme: template file extension (psd, as the assistant names it)
         public static string Ut() => "Ut";
@@ -1276,6 +1276,7 @@ namespace Localization
         public static string iD() => "iD";
         public static string iE() => "iE";
         public static string iF() => "iF";
+        public static string @if() => "if"; // Form1.5.cs OnCreateFoldersClick calls it (a keyword name, so written with @)
         public static string iG() => "iG";
         public static string iH() => "iH";
         public static string iI() => "iI";
@@ -1284,11 +1285,13 @@ namespace Localization
         public static string iL() => "iL";
         public static string iM() => "iM";
         public static string iN() => "iN";
+        public static string @in() => "in"; // Form1.5.cs OnScanClick calls it (a keyword name, so written with @)
         public static string iO() => "iO";
         public static string iP() => "iP";
         public static string iQ() => ")"; // Form1.5.cs IsNumberedCopyName: the bracket closing "("
         public static string iR() => "iR";
         public static string iS() => "iS";
+        public static string @is() => "is"; // Form1.5.cs OnGenerateClick2 calls it (a keyword name, so written with @)
         public static string iT() => "iT";
         public static string iU() => "iU";
         public static string iV() => "iV";
@@ -1552,7 +1555,7 @@ namespace Localization
         public static string tW() => "tW";
         public static string tX() => "tX";
         public static string tY() => "tY";
-        public static string tZ() => "tZ";
+        public static string tZ() => "localhost"; // WELNEREXHelper.IsLocalTarget loopback name
         public static string te() => "te";
         public static string tf() => "tf";
         public static string tg() => "tg";
@@ -1573,8 +1576,8 @@ namespace Localization
         public static string tv() => "tv";
         public static string tw() => "tw";
         public static string tx() => "tx";
-        public static string ty() => "ty";
-        public static string tz() => "tz";
+        public static string ty() => "127.0.0.1"; // WELNEREXHelper.IsListening default host for TcpClient
+        public static string tz() => "::1"; // WELNEREXHelper.IsLocalTarget loopback name
         public static string u() => "u";
         public static string v() => "v";
         public static string vO() => "vO";
