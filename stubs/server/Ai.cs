@@ -130,7 +130,9 @@ namespace StubServer
                 jobs.Add(job);
                 Store.Write("ai_jobs", jobs);
             }
-            Start(job.Id);   // the job also runs when no run call arrives
+            // hold=1 keeps the job queued until its run call, or for at most 2 s when none arrives.
+            if (p["hold"] == "1") { long id = job.Id; ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(2000); Start(id); }); }
+            else Start(job.Id);
             return Ok(new { job_id = job.Id });
         }
 
@@ -188,7 +190,7 @@ namespace StubServer
 
         static void Work(long id)
         {
-            Thread.Sleep(300);
+            Thread.Sleep(200);
             AiJob j = null;
             lock (Store.Sync)
             {
