@@ -475,7 +475,7 @@ namespace 产品图片生成
                             }
                             else if (exportMode == Localization.Strings.ga())
                             {
-                                string host = D();
+                                string host = GetImageUrlPrefix();
                                 // The warning sits inside the SPU loop, so it appears once per SPU
                                 // while the host stays empty.
                                 if (host.Length == 0)

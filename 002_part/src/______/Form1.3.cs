@@ -18,7 +18,7 @@ using Newtonsoft.Json;
 namespace 产品图片生成 {
     public partial class Form1 : Form {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnConnectClick(object sender, EventArgs e) {
+        private void OnConfirmClick(object sender, EventArgs e) {
             string text = NoteBox.Text;
             // ConnectAsync is not awaited, and the UI thread is blocked for 500 ms whether or not
             // it has finished.
@@ -159,7 +159,7 @@ namespace 产品图片生成 {
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnNoActionClick(object sender, EventArgs e) {
+        private void OnSortClick(object sender, EventArgs e) {
         }
 
         // +++ 关键注释：提取录单 +++
@@ -181,7 +181,7 @@ namespace 产品图片生成 {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnListFoldersClick(object sender, EventArgs e) {
+        private void OnSaveClick(object sender, EventArgs e) {
             ProductListView.Items.Clear();
             DateTime dateTime1 = datePicker.Value;
             string text = endDatePicker.Value.ToString(Localization.Strings.aC());
@@ -239,7 +239,7 @@ namespace 产品图片生成 {
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnStartDateChanged(object sender, EventArgs e) {
             // Together with OnEndDateChanged, this keeps start <= end, which the day loop in
-            // OnListFoldersClick needs in order to stop.
+            // OnSaveClick needs in order to stop.
             endDatePicker.MinDate = datePicker.Value;
         }
 
@@ -251,7 +251,7 @@ namespace 产品图片生成 {
 
         // +++ 关键注释：提取商品任务 +++
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnCheckProductsClick(object sender, EventArgs e) {
+        private void OnExportClick(object sender, EventArgs e) {
             if (IsSessionExpired()) {
                 MessageBox.Show(Localization.Strings.Hj());
                 return;
@@ -278,7 +278,7 @@ namespace 产品图片生成 {
                     string time = item.SubItems[1].Text;//录单的时间
                     string xllxStr = item.SubItems[2].Text; //录单的产品类型
                     string cpmcStr = item.SubItems[3].Text; //录单的产品名称
-                    // Column 6 holds ProductImageCount, which OnListFoldersClick writes only when
+                    // Column 6 holds ProductImageCount, which OnSaveClick writes only when
                     // a product record matched.
                     int ns = Convert.ToInt32(item.SubItems[6].Text);//录单文件夹内子文件数量
                     List<ProductDraft> LuDanList = new List<ProductDraft>();
@@ -628,7 +628,7 @@ namespace 产品图片生成 {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnDeleteProductsClick(object sender, EventArgs e) {
+        private void OnExportFolderClick(object sender, EventArgs e) {
             if (IsSessionExpired()) {
                 MessageBox.Show(Localization.Strings.Hj());
                 return;

@@ -291,7 +291,7 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnNoOp(object ac, EventArgs ad)
+        private void OnLoadClick(object ac, EventArgs ad)
         {
 
         }

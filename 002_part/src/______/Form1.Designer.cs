@@ -372,7 +372,7 @@ namespace 产品图片生成
             config = new WELNEREXConfig(Localization.Strings.F());
             placeholderLabel.Visible = false; placeholderTextBox.Visible = false; placeholderButton.Visible = false; hiddenButton.Visible = false;
             confirmButton.Text = Localization.Strings.Gr();
-            confirmButton.Click -= new System.EventHandler(this.OnConfirmClicked);
+            confirmButton.Click -= new System.EventHandler(this.OnConfirmClick);
             confirmButton.Click += new System.EventHandler(this.OnDevicesClicked);
             loadButton.Visible = false;
             System.Windows.Forms.Button pc = new System.Windows.Forms.Button();
@@ -429,10 +429,11 @@ namespace 产品图片生成
             {
                 if (line.IndexOf(Localization.Strings.aU()) != -1)
                 {
-                    ProductRecord vr = new ProductRecord(Rotation.Count + 1, line.Split('-'));
+                    ProductRecord vr = new ProductRecord(Rotation.Count + 1, line.Split(new[] { '-' }, 2));
                     Rotation.Add(vr);
                 }
             }
+            if (Rotation.Count == 0) Rotation.Add(new ProductRecord(1, new string[] { Localization.Strings.lE(), Localization.Strings.lC() }));
             LoadMB();
             Annotations.TimingLog.Log(Localization.Strings.gE());
             LoadDataFolderState();

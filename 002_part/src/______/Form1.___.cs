@@ -474,7 +474,7 @@ namespace 产品图片生成
                 aab.SubItems[3].Text = "正在处理数据第" + (i).ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + FKlA2.Count.ToString() + "个,缺失" + scjs.ToString() + "个";
                 Thread.Sleep(500);
             }
-            A(FKlA2, aac);
+            ShowTasks(FKlA2, aac);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ScanFoldersGrouped(ProcessContext cs, ListViewItem aab, int aac, out int nopicjs)
@@ -594,7 +594,7 @@ namespace 产品图片生成
                 // A 500 ms pause per series folder: 20 series add 10 seconds to the scan.
                 Thread.Sleep(500);
             }
-            A(tainfolist, aac);
+            ShowTasks(tainfolist, aac);
         }
     }
 }
