@@ -17,7 +17,7 @@ namespace Annotations
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         [STAThread]
-        private static void Launch(string[] o)
+        internal static void Launch(string[] o)
         {
             TimingLog.Log(Strings.NH());
 
@@ -330,7 +330,7 @@ namespace Annotations
                 // fails, the default page is captured.
                 if (!string.IsNullOrEmpty(page) && ShellHost.GetInstance() != null)
                 {
-                    try { ShellHost.GetInstance().GetSideNav().QuickOpenPage(page); } catch { }
+                    try { ShellHost.GetInstance().GetSideNav().SelectAndNotify(page); } catch { }
                     for (int i = 0; i < 12; i++)
                     {
                         System.Windows.Forms.Application.DoEvents();
