@@ -425,7 +425,7 @@ namespace Localization
         public static string Nm() => "Nm";
         public static string Nn() => "Nn";
         public static string Np() => "Np";
-        public static string Nq() => "Nq";
+        public static string Nq() => "Nq2"; // AppLauncher.HasArg matches flags case-insensitively: must differ from NQ() in more than case
         public static string Nr() => "Nr";
         public static string Nt() => "Nt";
         public static string Nu() => "Nu";
@@ -1503,7 +1503,7 @@ namespace Localization
         public static string mz() => "mz";
         public static string n() => "n";
         public static string nB() => "nB";
-        public static string na() => "na";
+        public static string na() => "na.png"; // AppLauncher.ShotMainForm saves its default screenshot as PNG under this file name
         public static string nb() => "nb";
         public static string nj() => "nj";
         public static string o() => "yyyy-MM-dd"; // Form1.3.cs OnListFoldersClick: a date format for the range text
