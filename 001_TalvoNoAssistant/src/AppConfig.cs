@@ -56,7 +56,6 @@ namespace TalvoNo.Assistant
         public void Apply()
         {
             PsRunner.Command = PhotoshopPath ?? "";
-            PsRunner.Configured = true;
             PsRunner.TaskIntervalMs = Math.Max(0, TaskIntervalMs);
             PsRunner.TimeoutMs = PsTimeoutMs > 0 ? PsTimeoutMs : 300000;
             PsRunner.StallMs = PsStallMs > 0 ? PsStallMs : 20000;

@@ -16,8 +16,6 @@ namespace TalvoNo.Assistant
     {
         /// <summary>photoshop_path：程序路径，可带参数；脚本路径追加为最后一个参数。</summary>
         internal static string Command = "";
-        /// <summary>AppConfig.Apply 跑过没有（--probe-ps 不走托盘启动，自己读配置）。</summary>
-        internal static bool Configured;
         /// <summary>换一套（输出目录变了）时，相邻任务之间的间隔。</summary>
         public static int TaskIntervalMs;
         internal static int TimeoutMs = 300000;
@@ -253,7 +251,7 @@ namespace TalvoNo.Assistant
         // ── 诊断 / 预热 / 闸门 ────────────────────────────────────────────
         public static string Probe()
         {
-            if (!Configured) AppConfig.Load().Apply();
+            AppConfig.Load().Apply();   // 报的是配置文件里此刻写的程序
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("配置 photoshop_path：" + (Command.Length == 0 ? "（空，自动查找）" : Command));
             string[] cmd = Resolve(Command);
