@@ -72,7 +72,7 @@ namespace Localization
         public static string DefaultAddr() => lC(); // WELNEREXDevices.Load default must equal Form1.ReloadDevices' fallback address
         public static string DefaultName() => "DefaultName";
         public static string Df() => "multipart/form-data; boundary="; // TemuHttp.DoPostM appends form.Boundary
-        public static string Dir() => "Dir";
+        public static string Dir() => EW(); // WELNEREXDevices.PathOf and Form1.Designer startup (WELNEREXPaths.DataPath(gD())) must name the same device file
         public static string Do() => "Do";
         public static string E() => "0.#"; // AiBgForm: numeric format of points
         public static string EW() => "EW";
@@ -1008,7 +1008,7 @@ namespace Localization
         public static string adU() => "adU";
         public static string adV() => "adV";
         public static string adW() => "adW";
-        public static string adX() => "adX";
+        public static string adX() => Proto8() + Scheme(); // WELNEREXSettingsForm.OnEdit: accepted URL prefix of the gc() value
         public static string adY() => "adY";
         public static string adZ() => "adZ";
         public static string adi() => "adi";
@@ -1026,7 +1026,7 @@ namespace Localization
         public static string adu() => "adu";
         public static string adv() => "adv";
         public static string adw() => "adw";
-        public static string adx() => "adx";
+        public static string adx() => Proto2() + Scheme(); // WELNEREXSettingsForm.OnEdit: accepted URL prefix of the gc() value
         public static string ady() => "ady";
         public static string adz() => "adz";
         public static string ae() => "ae";
@@ -1178,7 +1178,7 @@ namespace Localization
         public static string gA() => 产品图片生成.WELNEREXProcessType.Updole; // WELNEREXSettingsForm/Form1.Designer.cs compare the stored type with WELNEREXProcessType.Updole
         public static string gB() => 产品图片生成.WELNEREXProcessType.Test; // WELNEREXSettingsForm/Form1.Designer.cs compare the stored type with WELNEREXProcessType.Test
         public static string gC() => "gC";
-        public static string gD() => "gD";
+        public static string gD() => 产品图片生成.WELNEREXDevices.FILE_NAME; // Form1.Designer startup reads the device list WELNEREXDevices writes under Dir()
         public static string gE() => "gE";
         public static string gF() => "gF";
         public static string gG() => "gG";
