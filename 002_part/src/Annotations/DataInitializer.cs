@@ -27,8 +27,8 @@ namespace Annotations
                 }
                 catch { }
                 EnsureFile("config.json", "", created);
-                EnsureFile("TestJsonDiff/1.txt", "12345678", created);
                 EnsureDirectory(产品图片生成.WELNEREXPaths.DataPath("TestJsonDiff"), "TestJsonDiff测试目录", created);
+                EnsureFile("TestJsonDiff/1.txt", "12345678", created);
                 // A note is written only when something was created, and it lists what was
                 // rebuilt.
                 if (created.Count > 0)
