@@ -6,9 +6,10 @@ using System.Text;
 namespace 产品图片生成
 {
     /// <summary>
-    /// A key=value settings file (one entry a line, UTF-8, split at the first '='). A relative
-    /// file name lives in the program folder. get gives null for a key the file lacks; set changes
-    /// the copy in memory until save writes the file (keys keep their order).
+    /// A key=value settings file (one "key=value" line each, split at the first '=', sealed like
+    /// the client's other files — the format WELNEREXAppCfg reads). A relative file name lives in
+    /// the client's data folder. get gives null for a key the file lacks; set changes the copy in
+    /// memory until save writes the file (keys keep their order).
     /// </summary>
     public class WELNEREXConfig
     {
@@ -18,14 +19,14 @@ namespace 产品图片生成
 
         public WELNEREXConfig(string file)
         {
-            path = Path.IsPathRooted(file) ? file : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
-            if (!File.Exists(path)) return;
-            foreach (string raw in File.ReadAllLines(path, Encoding.UTF8))
+            path = Path.IsPathRooted(file) ? file : WELNEREXPaths.DataPath(file);
+            string text = File.Exists(path) ? WELNEREXSealed.UnsealFile(path) : null;
+            foreach (string raw in (text ?? "").Split('\n'))
             {
-                string line = raw.TrimStart('\uFEFF');
+                string line = raw.TrimEnd('\r').TrimStart('\uFEFF');
                 int eq = line.IndexOf('=');
-                if (eq <= 0) continue;
-                set(line.Substring(0, eq).Trim(), line.Substring(eq + 1).Trim());
+                if (eq <= 0 || line.TrimStart().StartsWith("#")) continue;
+                set(line.Substring(0, eq).Trim(), line.Substring(eq + 1));
             }
         }
 
@@ -38,7 +39,7 @@ namespace 产品图片生成
         public void set(string key, string value)
         {
             if (!values.ContainsKey(key)) keys.Add(key);
-            values[key] = (value ?? "").Replace("\r", "").Replace("\n", " ");
+            values[key] = (value ?? "").Replace("\r", " ").Replace("\n", " ");
         }
 
         public void save()
@@ -47,7 +48,7 @@ namespace 产品图片生成
             foreach (string k in keys) sb.Append(k).Append('=').Append(values[k]).Append("\r\n");
             string dir = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
+            WELNEREXSealed.SealFile(path, sb.ToString());
         }
     }
 }
