@@ -167,6 +167,75 @@ namespace Tests
             Assert.True(Directory.Exists(saved.get(S.gP())));
         }
 
+        /// <summary>Keeps a file of the program folder's data (Form1 reads it beside the running program) and puts it back afterwards.</summary>
+        sealed class Keep : IDisposable
+        {
+            readonly string path; readonly byte[] old;
+            public Keep(string path) { this.path = path; old = File.Exists(path) ? File.ReadAllBytes(path) : null; }
+            public void Dispose() { if (old != null) File.WriteAllBytes(path, old); else if (File.Exists(path)) File.Delete(path); }
+        }
+
+        [Fact]
+        public void Folder_creation_makes_the_name_under_the_configured_roots()
+        {
+            string exe = Application.StartupPath;
+            using (new Keep(WELNEREXAppCfg.PathOf(exe)))
+            {
+                var keys = new[] { S.gP(), S.gp(), S.gt(), S.gU(), S.gu(), S.G(), S.gq(), S.gs() };
+                foreach (var k in keys) WELNEREXAppCfg.Set(exe, k, Dir("roots", Array.IndexOf(keys, k).ToString()));
+                Text("previewTextBox", "新品类");
+                Call("OnCreateFoldersClick", null, null);
+                Assert.Equal(8, Directory.GetDirectories(Path.Combine(root, "roots"), "新品类", SearchOption.AllDirectories).Length);
+                Assert.Contains("新品类", Form1.SchemeCategorySync.GetCached());
+            }
+        }
+
+        [Fact]
+        public void Reload_takes_the_server_product_list_and_the_editor_saves_it()
+        {
+            int port = StubServer.Server.Start(0, Dir("server"));
+            ApiSession.BaseUrl = "http://127.0.0.1:" + port;
+            WELNEREXLogin.Transport = ApiSession.Send;
+            try
+            {
+                var reg = WELNEREXLogin.Register("plcm-" + Guid.NewGuid().ToString("N").Substring(0, 8), "pw");
+                Assert.True(reg.Ok, reg.Error);
+                ApiSession.Uid = reg.Uid;
+                // the editor: a new row, saved to the file and the server
+                var store = new WELNEREXPlcmStore(ApiSession.Send, Dir("editor"));
+                onDialog = d =>
+                {
+                    var ed = d as WELNEREXPlcmForm;
+                    if (ed == null) return false;
+                    ed.Grid.Rows.Add("【P】C9", S.Hn(), "", "", "1:1", "5");
+                    ed.SaveAll();
+                    return true;
+                };
+                WELNEREXPlcmForm.Open(null, store);
+                Assert.Equal("C9", store.LoadLocal().Single().ProductName.Substring(3));
+
+                // reload all data: the products come back from the server, the paths from the config
+                using (new Keep(WELNEREXPaths.PlcmFile(Application.StartupPath)))
+                {
+                    var cfg = Get<WELNEREXConfig>("config");
+                    cfg.set(S.gP(), Dir("tplroot"));
+                    Call("ReloadAllData");   // LoadPlcms reads the product file, then refreshes it from the server,
+                    Call("ReloadAllData");   // so the server's list shows from the next load on
+                    var products = Get<List<ProductRecord3>>("Products");
+                    Assert.Equal("C9", products.Single().ProductCode);
+                    Assert.Equal(5, products[0].ProductImageCount);
+                    Assert.Equal(2, Get<ComboBox>("plcmComboBox").Items.Count);
+                    Assert.Equal(WELNEREXPathFix.FixUnc(Path.Combine(root, "tplroot")), Get<Control>("rootPathBox").Text);
+                    Assert.Contains(answered, m => m.Contains(S.gn() + "1" + S.gO()));
+                }
+            }
+            finally
+            {
+                StubServer.Server.Stop();
+                ApiSession.BaseUrl = ""; ApiSession.Uid = 0;
+            }
+        }
+
         [Fact]
         public void Rename_tab_scans_plans_and_copies()
         {
