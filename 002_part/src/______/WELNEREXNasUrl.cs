@@ -31,6 +31,8 @@ namespace 产品图片生成
             // The result is always trimmed, even when the prefix is left unchanged.
             var s = (p ?? "").Trim();
             if (s.Length == 0) return s;
+            // On Unix FW() is '/', the start of every absolute path, and there is no UNC to mend.
+            if (System.IO.Path.DirectorySeparatorChar == '/') return s;
             // This check must stay before the next one, so an already-normalised value is not
             // prefixed twice.
             if (s.StartsWith(Strings.Fw(), StringComparison.Ordinal))
@@ -47,6 +49,7 @@ namespace 产品图片生成
         {
             var s = (p ?? "").Trim();
             if (s.Length == 0) return s;
+            if (System.IO.Path.DirectorySeparatorChar == '/') return s;
             if (s.StartsWith(Strings.Fw(), StringComparison.Ordinal)) return s;
             if (!s.StartsWith(Strings.FW(), StringComparison.Ordinal)) return s;
             var norm = Strings.FW() + s;
@@ -71,6 +74,7 @@ namespace 产品图片生成
         static bool LooksAbsUnc(string v)
         {
             var s = (v ?? "").Trim();
+            if (System.IO.Path.DirectorySeparatorChar == '/') return false;
             return s.Length > 0 && s.StartsWith(Strings.FW(), StringComparison.Ordinal)
                 && !s.StartsWith(Strings.Fw(), StringComparison.Ordinal);
         }
