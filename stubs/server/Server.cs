@@ -135,6 +135,7 @@ namespace StubServer
                 }
             }
             catch (Exception e) { reply = Reply.Json(new { ok = false, error = e.Message }, 500); }
+            Console.WriteLine(q.HttpMethod + " " + q.Url.PathAndQuery + " " + reply.Status);
             try
             {
                 var bytes = reply.Bytes ?? Encoding.UTF8.GetBytes(reply.Text ?? "");
