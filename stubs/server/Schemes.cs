@@ -20,7 +20,7 @@ namespace StubServer
         // envelope: success flag, message, data
         const string Ok = "bj", Msg = "qL", Data = "Ff";
         // record fields
-        const string Id = "aEV", Cat = "qi", Prod = "qj", Var = "aao", Text = "zk", Ver = "sM", Uid = "bh", List = "aER";
+        const string Id = "aEV", Cat = "qi", Prod = "qj", Var = "aao", Text = "zk", Ver = "sM", Uid = "uid", List = "aER";
         const string Same = "sm", Added = "aeb", Updated = "aeC", FullReplace = "aea", Table = "aEY", Format = "bt", DryRun = "zt";
 
         public static List<SchemeRecord> All() => Store.Read<List<SchemeRecord>>(File) ?? new List<SchemeRecord>();
@@ -56,14 +56,30 @@ namespace StubServer
             rec = Match(all.Where(x => x.Uid == uid).ToList(), id, cat, prod, bx);
             if (rec == null)
             {
-                rec = new SchemeRecord { Id = all.Count == 0 ? 1 : all.Max(x => x.Id) + 1, Uid = uid, Version = 1, Cplb = cat ?? "", Cpmc = prod ?? "", Bx = bx ?? "", Text = text ?? "" };
+                rec = new SchemeRecord { Id = all.Count == 0 ? 1 : all.Max(x => x.Id) + 1, Uid = uid, Version = 1, Cplb = cat ?? "", Cpmc = prod ?? "", Bx = bx ?? "" };
+                rec.Text = Stamp(text, rec.Id, uid);
                 all.Add(rec);
                 return 0;
             }
             rec.Cplb = cat ?? rec.Cplb; rec.Cpmc = prod ?? rec.Cpmc; rec.Bx = bx ?? rec.Bx;
-            if (rec.Text == (text ?? "")) return 2;
-            rec.Text = text ?? ""; rec.Version++;
+            text = Stamp(text, rec.Id, uid);
+            if (rec.Text == text) return 2;
+            rec.Text = text; rec.Version++;
             return 1;
+        }
+
+        /// <summary>Writes the record's id (and a missing uid) into the scheme text, as the client reads them back; other text stays as sent.</summary>
+        static string Stamp(string text, long id, long uid)
+        {
+            try
+            {
+                var o = JObject.Parse(text ?? "");
+                bool changed = false;
+                if (o["scheme_id"] != null && (long)o["scheme_id"] != id) { o["scheme_id"] = id; changed = true; }
+                if (o["uid"] != null && (long)o["uid"] <= 0) { o["uid"] = uid; changed = true; }
+                return changed ? o.ToString() : text;
+            }
+            catch { return text ?? ""; }
         }
 
         [Route("GET", "/aEu")]
