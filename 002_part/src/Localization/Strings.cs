@@ -51,7 +51,7 @@ namespace Localization
         public static string Bo() => "Bo";
         public static string Br() => "Br";
         public static string Bt() => "\n"; // WELNEREXSchemeForm.ReadSchemeConfig replaces CA() with it, then splits on '\n'
-        public static string Bu() => "Bu";
+        public static string Bu() => "0.##"; // Form1.Designer.cs:367/600 format Session.Points for the account status
         public static string Bx() => "png"; // Form1.5.cs CopyProductFiles: undotted extension that selects JC()
         public static string By() => "By";
         public static string C() => "yyyy-MM-dd HH:mm:ss"; // WELNEREXSync.Compare reads UpdatedAt written with it back through DateTime.TryParse
