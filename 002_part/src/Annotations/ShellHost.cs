@@ -571,6 +571,10 @@ namespace Annotations
             {
                 return Localization.Strings.bF();
             }
+            if (key == Localization.Strings.Gl())
+            {
+                return Localization.Strings.H();
+            }
             if (key == Localization.Strings.GM())
             {
                 return Localization.Strings.aGP();
