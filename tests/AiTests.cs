@@ -123,6 +123,31 @@ namespace Tests
         }
 
         [Fact]
+        public void Template_library_opens_saves_and_picks_into_the_prompt()
+        {
+            QueryTplLib.FilePath = Path.Combine(dir, "quick_query_templates.txt");
+            using (var f = new AiTitleForm())
+            {
+                var t = new System.Windows.Forms.Timer { Interval = 100 };
+                t.Tick += (s, e) =>
+                {
+                    var ed = Application.OpenForms.OfType<QueryTplEditForm>().FirstOrDefault();
+                    if (ed == null || !ed.Visible) return;
+                    t.Stop();
+                    ed.nameBox.Text = "short"; ed.textBox.Text = "line one\r\nline two";
+                    Assert.True(ed.SaveItem());
+                    ed.Pick();
+                };
+                t.Start();
+                Call(f, "OpenTemplateEditor");
+                t.Dispose();
+                Assert.Equal("short", ((ComboBox)Get(f, "templateCombo")).Text);
+                Assert.Equal("line one\r\nline two", ((TextBox)Get(f, "promptTextBox")).Text);
+            }
+            Assert.Equal("line two", QueryTplLib.Load().Single(i => i.name == "short").text.Split('\n')[1]);
+        }
+
+        [Fact]
         public void Cancelling_the_cost_confirmation_runs_nothing()
         {
             string root = Path.Combine(dir, "bg"), pat = Path.Combine(root, DateTime.Today.ToString("yyyyMMdd"), "P1");
