@@ -58,7 +58,13 @@ namespace 产品图片生成
             catch { fresh.Dispose(); throw; }
             lock (syncLock)
             {
-                if (webSocketsByKey.TryGetValue(key, out ws) && ws != fresh) { try { ws.Dispose(); } catch { } }
+                // Another thread may have connected meanwhile; its socket stays in use.
+                if (webSocketsByKey.TryGetValue(key, out ws) && ws.State == WebSocketState.Open)
+                {
+                    try { fresh.Dispose(); } catch { }
+                    fresh = ws;
+                }
+                else if (ws != null) { try { ws.Dispose(); } catch { } }
                 webSocketsByKey[key] = fresh;
                 webSocket = fresh; socketAddress = key;
             }
