@@ -33,6 +33,7 @@ namespace Tests
         {
             try { listener?.Close(); } catch { }
             StubServer.Server.Stop();
+            ApiSession.BaseUrl = "";
             try { Directory.Delete(dir, true); } catch { }
         }
 
@@ -56,7 +57,7 @@ namespace Tests
             }
             TemuTPSCForm.ShotMode = TemuTPSCForm.ShotCookieStart = false;
 
-            var main = new Form1 { user = new ads.User() };
+            var main = new Form1 { user = new ads.User(), config = new WELNEREXConfig(Path.Combine(dir, "main.ini")) };
             TemuTPSCForm opened = null;
             var t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += delegate
@@ -76,7 +77,7 @@ namespace Tests
         public void Login_page_cookies_are_exported_into_the_window_and_cleared()
         {
             TemuTPSCForm.ShotMode = TemuTPSCForm.ShotCookieStart = false;
-            StubServer.Server.Start(new Uri(Strings.Or()).Port, dir);
+            ApiSession.BaseUrl = "http://127.0.0.1:" + StubServer.Server.Start(0, dir);
             var cfg = new WELNEREXConfig(Path.Combine(dir, "cfg.ini"));
             string inJar = null, exported = null, status = null; int left = -1;
             using (var w = new TemuTPSCForm { config = cfg })

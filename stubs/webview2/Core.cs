@@ -102,23 +102,32 @@ namespace Microsoft.Web.WebView2.Core
             });
         }
 
+        /// <summary>GET with the profile's cookies; redirects are followed here so each hop's cookies are kept.</summary>
         private string Fetch(Uri target)
         {
-            var req = (HttpWebRequest)WebRequest.Create(target);
-            req.CookieContainer = env.Cookies.Container;
-            req.AllowAutoRedirect = true;
-            req.Timeout = 30000;
-            HttpWebResponse resp;
-            try { resp = (HttpWebResponse)req.GetResponse(); }
-            catch (WebException ex) when (ex.Response is HttpWebResponse r) { resp = r; }
-            catch (Exception ex) { return ex.Message; }
-            using (resp)
-            using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+            for (int hop = 0; ; hop++)
             {
-                string body = reader.ReadToEnd();
-                env.Cookies.Keep(resp.Cookies);
-                Source = resp.ResponseUri.AbsoluteUri;
-                return (int)resp.StatusCode + " " + resp.StatusDescription + "\n" + body;
+                var req = (HttpWebRequest)WebRequest.Create(target);
+                req.CookieContainer = env.Cookies.Container;
+                req.AllowAutoRedirect = false;
+                req.Timeout = 30000;
+                HttpWebResponse resp;
+                try { resp = (HttpWebResponse)req.GetResponse(); }
+                catch (WebException ex) when (ex.Response is HttpWebResponse r) { resp = r; }
+                catch (Exception ex) { return ex.Message; }
+                using (resp)
+                using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                {
+                    env.Cookies.Keep(resp.Cookies);
+                    Source = target.AbsoluteUri;
+                    string location = resp.Headers["Location"];
+                    if ((int)resp.StatusCode / 100 == 3 && !string.IsNullOrEmpty(location) && hop < 10)
+                    {
+                        target = new Uri(target, location);
+                        continue;
+                    }
+                    return (int)resp.StatusCode + " " + resp.StatusDescription + "\n" + reader.ReadToEnd();
+                }
             }
         }
     }
@@ -138,11 +147,13 @@ namespace Microsoft.Web.WebView2.Core
             {
                 string[] f = line.Split('\t');
                 if (f.Length < 5) continue;
-                var c = new Cookie(f[0], f[1], f[3], f[2]);
+                // A domain with a leading dot came from a Domain attribute; otherwise the cookie is host-only.
+                bool host = !f[2].StartsWith(".");
+                var c = host ? new Cookie(f[0], f[1], f[3]) : new Cookie(f[0], f[1], f[3], f[2]);
                 if (long.TryParse(f[4], out long ticks) && ticks > 0) c.Expires = new DateTime(ticks, DateTimeKind.Utc).ToLocalTime();
                 if (c.Expires != DateTime.MinValue && c.Expires < DateTime.Now) continue;
+                if (host) Container.Add(new Uri("http://" + f[2] + "/"), c); else Container.Add(c);
                 all.Add(c);
-                Container.Add(c);
             }
         }
 

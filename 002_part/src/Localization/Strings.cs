@@ -461,7 +461,7 @@ namespace Localization
         public static string Oo() => "/Oo.pfx"; // TemuHttp.certFile: appended to CurrentDirectory, a certificate file
         public static string Op() => "Op";
         public static string Oq() => "Oq";
-        public static string Or() => Rh() + "/Or"; // TemuLoginWebViewForm.Navigate: absolute login page address
+        public static string Or() => (string.IsNullOrEmpty(产品图片生成.ApiSession.BaseUrl) ? Rh() : 产品图片生成.ApiSession.BaseUrl).TrimEnd('/') + "/Or"; // TemuLoginWebViewForm.Navigate: absolute login page, on the server-config base (as ApiSession.Send)
         public static string Os() => "Os";
         public static string Ot() => "Ot";
         public static string P() => "P";

@@ -39,7 +39,6 @@ namespace 产品图片生成
             loginButton.SetBounds(10, 10, 160, 30);
             loginButton.Click += delegate { OpenLogin(); };
             cookieBox.SetBounds(10, 50, 760, 200);
-            cookieBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             cookiePage.Controls.Add(loginButton);
             cookiePage.Controls.Add(cookieBox);
             try
