@@ -38,8 +38,7 @@ namespace 产品图片生成
                     var shared = new List<string>();
                     var ss = Load(zip, "xl/sharedStrings.xml");
                     if (ss != null)
-                        foreach (var si in ss.Root.Elements(M + "si"))
-                            shared.Add(string.Concat(si.Descendants(M + "t").Select(t => t.Value)));
+                        foreach (var si in ss.Root.Elements(M + "si")) shared.Add(Text(si));
                     var rels = Load(zip, "xl/_rels/workbook.xml.rels");
                     var book = Load(zip, "xl/workbook.xml");
                     if (book == null) { error = "xl/workbook.xml"; return null; }
@@ -76,13 +75,16 @@ namespace 产品图片生成
                     string type = (string)c.Attribute("t"), v = (string)c.Element(M + "v");
                     string text;
                     if (type == "s") text = v != null && int.Parse(v) < shared.Count ? shared[int.Parse(v)] : "";
-                    else if (type == "inlineStr") text = string.Concat(c.Descendants(M + "t").Select(t => t.Value));
+                    else if (type == "inlineStr") text = c.Element(M + "is") != null ? Text(c.Element(M + "is")) : "";
                     else text = v ?? "";
                     cells.Add(text);
                 }
                 sheet.Add(cells.ToArray());
             }
         }
+
+        /// <summary>A string item's text: its plain t, or its runs' t (phonetic guides left out).</summary>
+        static string Text(XElement si) => string.Concat(si.Elements(M + "t").Concat(si.Elements(M + "r").Elements(M + "t")).Select(t => t.Value));
 
         static int ColIndex(string cellRef)
         {
