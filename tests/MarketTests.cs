@@ -76,6 +76,8 @@ namespace Tests
         [Fact]
         public void Login_page_cookies_are_exported_into_the_window_and_cleared()
         {
+            // The WebView2 stand-in (stubs/webview2) must be the one built in; the real control shows a blocking warning on Linux.
+            Assert.Equal("Microsoft.Web.WebView2.WinForms", typeof(Microsoft.Web.WebView2.Core.CoreWebView2Environment).Assembly.GetName().Name);
             TemuTPSCForm.ShotMode = TemuTPSCForm.ShotCookieStart = false;
             ApiSession.BaseUrl = "http://127.0.0.1:" + StubServer.Server.Start(0, dir);
             var cfg = new WELNEREXConfig(Path.Combine(dir, "cfg.ini"));
