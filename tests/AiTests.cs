@@ -34,6 +34,7 @@ namespace Tests
         {
             StubServer.Server.Stop();
             ApiSession.BaseUrl = ""; ApiSession.Uid = 0;
+            typeof(AIHistory).GetField("_rootResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             try { Directory.Delete(Data, true); } catch { }
         }
     }
@@ -125,26 +126,31 @@ namespace Tests
         [Fact]
         public void Template_library_opens_saves_and_picks_into_the_prompt()
         {
+            string keep = QueryTplLib.FilePath;
             QueryTplLib.FilePath = Path.Combine(dir, "quick_query_templates.txt");
-            using (var f = new AiTitleForm())
+            try
             {
-                var t = new System.Windows.Forms.Timer { Interval = 100 };
-                t.Tick += (s, e) =>
+                using (var f = new AiTitleForm())
                 {
-                    var ed = Application.OpenForms.OfType<QueryTplEditForm>().FirstOrDefault();
-                    if (ed == null || !ed.Visible) return;
-                    t.Stop();
-                    ed.nameBox.Text = "short"; ed.textBox.Text = "line one\r\nline two";
-                    Assert.True(ed.SaveItem());
-                    ed.Pick();
-                };
-                t.Start();
-                Call(f, "OpenTemplateEditor");
-                t.Dispose();
-                Assert.Equal("short", ((ComboBox)Get(f, "templateCombo")).Text);
-                Assert.Equal("line one\r\nline two", ((TextBox)Get(f, "promptTextBox")).Text);
+                    var t = new System.Windows.Forms.Timer { Interval = 100 };
+                    t.Tick += (s, e) =>
+                    {
+                        var ed = Application.OpenForms.OfType<QueryTplEditForm>().FirstOrDefault();
+                        if (ed == null || !ed.Visible) return;
+                        t.Stop();
+                        ed.nameBox.Text = "short"; ed.textBox.Text = "line one\r\nline two";
+                        Assert.True(ed.SaveItem());
+                        ed.Pick();
+                    };
+                    t.Start();
+                    Call(f, "OpenTemplateEditor");
+                    t.Dispose();
+                    Assert.Equal("short", ((ComboBox)Get(f, "templateCombo")).Text);
+                    Assert.Equal("line one\r\nline two", ((TextBox)Get(f, "promptTextBox")).Text);
+                }
+                Assert.Equal("line two", QueryTplLib.Load().Single(i => i.name == "short").text.Split('\n')[1]);
             }
-            Assert.Equal("line two", QueryTplLib.Load().Single(i => i.name == "short").text.Split('\n')[1]);
+            finally { QueryTplLib.FilePath = keep; }
         }
 
         [Fact]
