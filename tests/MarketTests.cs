@@ -143,20 +143,23 @@ namespace Tests
             {
                 while (l.IsListening)
                 {
-                    HttpListenerContext c;
-                    try { c = l.GetContext(); } catch { return; }
-                    var ms = new MemoryStream(); c.Request.InputStream.CopyTo(ms);
-                    lock (seen) seen.Add((c.Request.HttpMethod, c.Request.Headers, ms.ToArray()));
-                    byte[] reply = Encoding.UTF8.GetBytes("é");
-                    if (c.Request.Url.Query.Contains("gz"))
+                    try
                     {
-                        var z = new MemoryStream();
-                        using (var g = new GZipStream(z, CompressionMode.Compress, true)) g.Write(reply, 0, reply.Length);
-                        reply = z.ToArray();
-                        c.Response.AddHeader("Content-Encoding", "gzip");
+                        var c = l.GetContext();
+                        var ms = new MemoryStream(); c.Request.InputStream.CopyTo(ms);
+                        lock (seen) seen.Add((c.Request.HttpMethod, c.Request.Headers, ms.ToArray()));
+                        byte[] reply = Encoding.UTF8.GetBytes("é");
+                        if (c.Request.Url.Query.Contains("gz"))
+                        {
+                            var z = new MemoryStream();
+                            using (var g = new GZipStream(z, CompressionMode.Compress, true)) g.Write(reply, 0, reply.Length);
+                            reply = z.ToArray();
+                            c.Response.AddHeader("Content-Encoding", "gzip");
+                        }
+                        c.Response.OutputStream.Write(reply, 0, reply.Length);
+                        c.Response.Close();
                     }
-                    c.Response.OutputStream.Write(reply, 0, reply.Length);
-                    c.Response.Close();
+                    catch { if (!l.IsListening) return; }
                 }
             }) { IsBackground = true }.Start();
             return "http://127.0.0.1:" + port + "/";
