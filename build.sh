@@ -7,9 +7,22 @@ dotnet build TalvoNo.slnx -c Release -nologo -v q
 if [ "${1:-}" = "test" ]; then
   runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
   if [ -z "${DISPLAY:-}" ]; then
-    Xvfb :97 -screen 0 1280x1024x24 >/dev/null 2>&1 & xvfb=$!
-    trap 'kill $xvfb 2>/dev/null || true' EXIT
-    export DISPLAY=:97
+    dfile=$(mktemp)
+    Xvfb -displayfd 3 -screen 0 1280x1024x24 3>"$dfile" >/dev/null 2>&1 & xvfb=$!
+    trap 'kill $xvfb 2>/dev/null || true; rm -f "$dfile"' EXIT
+    for _ in $(seq 50); do [ -s "$dfile" ] && break; sleep 0.1; done
+    export DISPLAY=":$(cat "$dfile")"
   fi
-  mono "$runner" tests/bin/Release/Tests.dll -parallel none -noshadow
+  result=tests/bin/Release/TestResults.xml
+  rm -f "$result"
+  # Mono may abort while tearing down after the last test (background threads); the verdict is the
+  # result file the runner writes once every test has run.
+  mono "$runner" tests/bin/Release/Tests.dll -parallel none -noshadow -xml "$result" || true
+  python3 - "$result" <<'PY'
+import sys, xml.etree.ElementTree as ET
+a = ET.parse(sys.argv[1]).getroot().find("assembly")
+failed = int(a.get("failed")) + int(a.get("errors", "0"))
+print("%s passed, %d failed, %s skipped" % (a.get("passed"), failed, a.get("skipped")))
+sys.exit(1 if failed or int(a.get("total")) == 0 else 0)
+PY
 fi
