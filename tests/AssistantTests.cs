@@ -224,10 +224,10 @@ public sealed class AssistantTests : IDisposable
         Assert.Contains(_root, r.text);
         r = RunMain("--mcode");
         Assert.Equal(0, r.rc);
-        Assert.Equal(ClientMachine.Code, r.text.Trim());
+        // The same code as the client's own (both build the client's WELNEREXMachineCode).
+        var clientCode = typeof(产品图片生成.Form1).Assembly.GetType("产品图片生成.WELNEREXMachineCode").GetProperty("Code").GetValue(null);
+        Assert.Equal(clientCode, r.text.Trim());
         Assert.Matches("^[0-9A-F]{24}$", r.text.Trim());
-        // Same fold as the client's WELNEREXMachineCode: SHA256, byte i ^= byte 31-i (i<8), first 12 bytes in hex.
-        Assert.Equal("0F3A5E13147EC5AF012F4380", ClientMachine.ComputeStableHash("N/AN/AN/AN/A"));
         r = RunMain("--probe-ps");
         Assert.Equal(0, r.rc);
         Assert.Contains(StandIn() + "（存在，可启动）", r.text);

@@ -379,7 +379,7 @@ namespace TalvoNo.Assistant
         // 机器码采集失败不能带崩启动流程
         private static string SafeClientCode()
         {
-            try { return ClientMachine.Code; }
+            try { return 产品图片生成.WELNEREXMachineCode.Code; }
             catch { return "(采集失败)"; }
         }
 
