@@ -14,6 +14,7 @@ namespace StubServer
                 if (args[i] == "--port") port = int.Parse(args[++i]);
                 else if (args[i] == "--data") data = args[++i];
             }
+            Server.Verbose = true;
             port = Server.Start(port, data);
             Console.WriteLine("listening on " + Server.BaseUrl + " data " + Store.Dir);
             var quit = new ManualResetEvent(false);

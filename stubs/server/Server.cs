@@ -57,6 +57,8 @@ namespace StubServer
         static List<(RouteAttribute route, MethodInfo handler)> _routes;
 
         public static int Port { get; private set; }
+        /// <summary>Print one line per request (the command-line start sets it).</summary>
+        public static bool Verbose;
         public static string BaseUrl => "http://127.0.0.1:" + Port;
 
         /// <summary>Starts listening on 127.0.0.1 (port 0 picks a free one); returns the port.</summary>
@@ -135,7 +137,7 @@ namespace StubServer
                 }
             }
             catch (Exception e) { reply = Reply.Json(new { ok = false, error = e.Message }, 500); }
-            Console.WriteLine(q.HttpMethod + " " + q.Url.PathAndQuery + " " + reply.Status);
+            if (Verbose) Console.WriteLine(q.HttpMethod + " " + q.Url.PathAndQuery + " " + reply.Status);
             try
             {
                 var bytes = reply.Bytes ?? Encoding.UTF8.GetBytes(reply.Text ?? "");
