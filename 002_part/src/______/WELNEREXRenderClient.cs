@@ -200,6 +200,7 @@ namespace 产品图片生成
                 // a later retry, so callers never see it.
                 WELNEREXRenderArchive.MarkPending(jobId, dispatched);   // 没报成 → 留档待补传
                 Log(string.Format("渲染存档上报失败(已留待补传) job={0} msg={1}", jobId, ex.Message));
+                return;
             }
             try
             {

@@ -80,7 +80,7 @@ namespace 产品图片生成
                     scene = p.Req.Scene ?? "",
                     title = p.Req.Title ?? "",
                     scheme_key = (p.Req.Org != null && p.Req.Org.Category != "" && p.Req.Org.Product != "" && p.Req.Org.Packaging != "")
-                        ? (p.Req.Org.Category + "" + p.Req.Org.Product + "" + p.Req.Org.Packaging) : "",
+                        ? WELNEREX.MakeKey(p.Req.Org.Category, p.Req.Org.Product, p.Req.Org.Packaging) : "",
                     req = p.Req,
                 });
             }
