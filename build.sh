@@ -5,7 +5,8 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build TalvoNo.slnx -c Release -nologo -v q
 if [ "${1:-}" = "test" ]; then
-  runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+  # The runner sits beside the tests, so the programs under test see the test folder as their own.
+  cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.* tests/bin/Release/
   if [ -z "${DISPLAY:-}" ]; then
     dfile=$(mktemp)
     Xvfb -displayfd 3 -screen 0 1280x1024x24 3>"$dfile" >/dev/null 2>&1 & xvfb=$!
@@ -15,9 +16,9 @@ if [ "${1:-}" = "test" ]; then
   fi
   result=tests/bin/Release/TestResults.xml
   rm -f "$result"
-  # Mono may abort while tearing down after the last test (background threads); the verdict is the
-  # result file the runner writes once every test has run.
-  mono "$runner" tests/bin/Release/Tests.dll -parallel none -noshadow -xml "$result" || true
+  # Tests run in the runner's own domain: Mono may abort while unloading a test domain or exiting
+  # (background threads), so the verdict is the result file the runner writes once every test has run.
+  mono tests/bin/Release/xunit.console.exe tests/bin/Release/Tests.dll -parallel none -noappdomain -xml "$result" || true
   python3 - "$result" <<'PY'
 import sys, xml.etree.ElementTree as ET
 a = ET.parse(sys.argv[1]).getroot().find("assembly")

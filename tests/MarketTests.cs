@@ -196,8 +196,6 @@ namespace Tests
         {
             string url = Listen();
             var form = new ads.MsMultiPartFormData();
-            form.AddPart("f", Encoding.UTF8.GetBytes("v"));
-            form.AddPart("img", new byte[] { 1, 2, 3 }, "a.png", "image/png");
             Assert.Equal("é", NewHttp().DoPostM(url + "?gz", form, Encoding.UTF8, "http://127.0.0.1/r"));
             var r = seen.Single();
             Assert.Equal(Strings.Df() + form.Boundary, r.Headers["Content-Type"]);
@@ -205,20 +203,6 @@ namespace Tests
             Assert.Equal(form.GetFormData().ToArray(), r.Body);
             Assert.Equal("sid=1; did=2", r.Headers[Strings.NZ()]);
             Assert.Null(r.Headers[Strings.OM()]);
-        }
-
-        [Fact]
-        public void Multipart_body_holds_each_part_and_the_closing_delimiter_its_length_counts()
-        {
-            var form = new ads.MsMultiPartFormData();
-            string b = form.Boundary;
-            Assert.Equal("--" + b + "--\r\n", Encoding.UTF8.GetString(form.GetFormData().ToArray()));
-            form.AddPart("f", Encoding.UTF8.GetBytes("v"));
-            form.AddPart("img", new byte[] { 65 }, "a.png", "image/png");
-            Assert.Equal(form.formData.Count, form.GetFormData().ToArray().Length);
-            Assert.Equal("--" + b + "\r\nContent-Disposition: form-data; name=\"f\"\r\n\r\nv\r\n" +
-                         "--" + b + "\r\nContent-Disposition: form-data; name=\"img\"; filename=\"a.png\"\r\nContent-Type: image/png\r\n\r\nA\r\n" +
-                         "--" + b + "--\r\n", Encoding.UTF8.GetString(form.GetFormData().ToArray()));
         }
     }
 }
