@@ -245,7 +245,13 @@ namespace Tests
             Picture(Path.Combine(prod, "3.jpg"), Color.Blue, ImageFormat.Jpeg);
             Picture(Path.Combine(prod, "4.jpg"), Color.Black, ImageFormat.Jpeg);
             Text("descriptionTextBox", Path.Combine(root, "src"));
-            Call("OnScanClick", null, null);
+            // Hiding the legacy controls leaves the scan and browse buttons alone (Controls.Find ignores case).
+            var hidden = new List<string>();
+            foreach (Control c in new[] { S.LH(), S.Lg() }.SelectMany(n => f.Controls.Find(n, true)))
+                c.VisibleChanged += (s, e) => hidden.Add(((Control)s).Name);
+            Call("HideLegacyControls");
+            Assert.Empty(hidden);
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f.Controls.Find(S.LH(), true).Single(), new object[] { EventArgs.Empty });
             Assert.True(File.Exists(Path.Combine(prod, "2" + S.cW())));   // the PNG among JPEGs is re-encoded
             Assert.False(File.Exists(Path.Combine(prod, "2.png")));
             var rows = Get<ListView>("imageListView");

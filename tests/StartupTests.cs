@@ -206,5 +206,26 @@ namespace Tests
             t.Dispose();
             Assert.True(seen);
         }
+
+        [Fact]
+        public void A_start_removes_the_leftover_legacy_program_and_keeps_itself()
+        {
+            // The client as built, started under Mono in a folder of its own beside an old client.exe.
+            string app = F("app"), built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "002_part", "bin", "Release");
+            Directory.CreateDirectory(app);
+            foreach (string file in Directory.GetFiles(built)) File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(app, "client.exe"), "old");
+            var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(app, "产品图片生成.exe") + "\"") { UseShellExecute = false, WorkingDirectory = app };
+            psi.EnvironmentVariables["HOME"] = tmp;
+            var p = System.Diagnostics.Process.Start(psi);
+            try
+            {
+                for (int i = 0; i < 300 && File.Exists(Path.Combine(app, "client.exe")); i++) System.Threading.Thread.Sleep(100);
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(File.Exists(Path.Combine(app, "client.exe")));
+                Assert.True(File.Exists(Path.Combine(app, "产品图片生成.exe")));
+            }
+            finally { if (!p.HasExited) p.Kill(); }
+        }
     }
 }

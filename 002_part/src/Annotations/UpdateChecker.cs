@@ -130,8 +130,9 @@ namespace Annotations
             {
                 var p = Process.GetCurrentProcess();
                 // MainModule access can throw; the fallback is ExecutablePath. If both fail the
-                // name is "", and that disables the keep-name check.
-                if (p != null && p.MainModule != null)
+                // name is "", and that disables the keep-name check. Under Mono the main module is
+                // the runtime itself, so there ExecutablePath names the program.
+                if (p != null && p.MainModule != null && Type.GetType("Mono.Runtime") == null)
                     return p.MainModule.FileName;
             }
             catch { }

@@ -258,7 +258,7 @@ namespace Localization
         public static string KP() => "KP";
         public static string KQ() => "KQ";
         public static string KR() => "KR";
-        public static string KS() => "KS";
+        public static string KS() => "KS2"; // Form1.HideLegacyControls finds it with Controls.Find, which ignores case: must differ from ks() and kS() in more than case
         public static string KT() => "KT";
         public static string KU() => "KU";
         public static string KV() => "KV";
@@ -283,7 +283,7 @@ namespace Localization
         public static string Ko() => "Ko";
         public static string Kp() => "Kp";
         public static string Kq() => "Kq";
-        public static string Kr() => "Kr";
+        public static string Kr() => "Kr2"; // Form1.HideLegacyControls finds it with Controls.Find, which ignores case: must differ from kR() in more than case
         public static string Ks() => "Ks";
         public static string Kt() => "Kt";
         public static string Ku() => "Ku";
@@ -1434,7 +1434,7 @@ namespace Localization
         public static string lE() => "lE";
         public static string lF() => "lF";
         public static string lG() => "lG";
-        public static string lH() => "lH";
+        public static string lH() => "lH2"; // Form1.HideLegacyControls finds it with Controls.Find, which ignores case: must differ from LH() in more than case
         public static string lI() => "lI";
         public static string lJ() => "lJ";
         public static string lK() => "lK";
@@ -1459,7 +1459,7 @@ namespace Localization
         public static string ld() => "ld";
         public static string le() => "le";
         public static string lf() => "lf";
-        public static string lg() => "lg";
+        public static string lg() => "lg2"; // Form1.HideLegacyControls finds it with Controls.Find, which ignores case: must differ from Lg() in more than case
         public static string lh() => "lh";
         public static string li() => "li";
         public static string lj() => "lj";
@@ -1482,7 +1482,7 @@ namespace Localization
         public static string m() => "m";
         public static string mA() => "mA";
         public static string mB() => "mB";
-        public static string mC() => "mC";
+        public static string mC() => "产品图片生成.exe"; // UpdateChecker.RunCleanup: the main program file, its plain twin MainExeFileName
         public static string mD() => "mD";
         public static string mE() => "mE";
         public static string mF() => "mF";
@@ -1495,7 +1495,7 @@ namespace Localization
         public static string mb() => "mb";
         public static string mc() => "mc";
         public static string md() => "md";
-        public static string me() => "me";
+        public static string me() => "client.exe"; // UpdateChecker.RunCleanup: the legacy program file, its plain twin LegacyExeFileName
         public static string mf() => "mf";
         public static string mh() => "mh";
         public static string mt() => "mt";
