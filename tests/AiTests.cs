@@ -92,6 +92,27 @@ namespace Tests
             return text;
         }
 
+        /// <summary>Runs act, answering each folder dialog with the next path (null cancels).</summary>
+        static void PickingFolders(Action act, params string[] paths)
+        {
+            int next = 0;
+            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                    if (f.Visible && f.DialogResult == DialogResult.None && f.GetType().Name == "DialogForm" && Get(f, "owner") is FolderBrowserDialog d)
+                    {
+                        string path = paths[next++];
+                        if (path != null) d.SelectedPath = path;
+                        f.DialogResult = path == null ? DialogResult.Cancel : DialogResult.OK;
+                    }
+            };
+            t.Start();
+            act();
+            t.Stop(); t.Dispose();
+            Assert.Equal(paths.Length, next);
+        }
+
         static long Points(AiServer s) => StubServer.Accounts.Get(s.Uid).Points;
 
         [Fact]
@@ -100,11 +121,18 @@ namespace Tests
             string day = DateTime.Today.ToString("yyyy-MM-dd"), img = Path.Combine(dir, "img"), outp = Path.Combine(dir, "out");
             Picture(Path.Combine(img, day, "G1", "1 Alpha", "主图-1.jpg"), 240, 120);
             Picture(Path.Combine(img, day, "G1", "2 Beta", "主图-1.png"), 90, 160);
-            var cfg = new WELNEREXConfig("ai_config.ini"); cfg.set("img_dir", img); cfg.set("prompt_dir", outp); cfg.save();
             long before = Points(srv);
-            using (var f = new AiTitleForm())
+            using (var main = new Form1())
             {
+                // The page as the main window's load hosts it; its folders come from the menu entry.
+                var f = new AiTitleForm { TopLevel = false };
+                ((TabPage)Get(main, "aiTitleTab")).Controls.Add(f);
                 f.Show();
+                string kept = new WELNEREXConfig("ai_config.ini").get("img_dir");
+                PickingFolders(() => Call(main, "OnAiTitleFoldersClick", null, EventArgs.Empty), img, null);
+                Assert.Equal(kept, new WELNEREXConfig("ai_config.ini").get("img_dir"));   // the title folder was cancelled
+                PickingFolders(() => Call(main, "OnAiTitleFoldersClick", null, EventArgs.Empty), img, outp);
+                Assert.Same(((TabPage)Get(main, "aiTitleTab")), ((TabControl)Get(main, "mainTabs")).SelectedTab);
                 var list = (ListView)Get(f, "itemList");
                 Assert.Equal(2, list.Items.Count);
                 foreach (ListViewItem it in list.Items) it.Checked = true;

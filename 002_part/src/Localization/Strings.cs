@@ -1112,6 +1112,8 @@ namespace Localization
         public static string au() => "au";
         public static string av() => "av";
         public static string ax() => "ax";
+        public static string ay() => "ay";
+        public static string az() => "az";
         public static string b() => "b";
         public static string bE() => "bE";
         public static string bF() => "bF";

@@ -1597,7 +1597,7 @@ namespace 产品图片生成
         /// missing root still runs ApplyFilter so the list empties. A scan error is logged and the
         /// items found before it are kept.
         /// </summary>
-        private void ReloadItems()
+        internal void ReloadItems()
         {
             loadedDate = DateTime.Now.Date;
             LoadSettings();

@@ -96,6 +96,7 @@ namespace 产品图片生成
                 root.DropDownItems.Add(CreateMenuItem(Localization.Strings.LT(), Localization.Strings.Lt(), OnSchemeButtonClick));
                 root.DropDownItems.Add(CreateMenuItem(Localization.Strings.LU(), Localization.Strings.Lu(), OnPlcmButtonClick));
                 root.DropDownItems.Add(CreateMenuItem(Localization.Strings.Gr(), Localization.Strings.LV(), OnDevicesButtonClick));
+                root.DropDownItems.Add(CreateMenuItem(Localization.Strings.ay(), Localization.Strings.az(), OnAiTitleFoldersClick));
                 menu.Items.Add(root);
                 this.Controls.Add(menu);
                 // WinForms docks the control with the highest index first. Moving the menu to the
@@ -916,6 +917,26 @@ namespace 产品图片生成
                 AiTitleForm form = aiTitleTab.Controls.Count > 0 ? aiTitleTab.Controls[0] as AiTitleForm : null;
                 if (form != null) form.RelayoutNow();
             }
+        }
+
+        /// <summary>
+        /// Sets the AI title page's picture folder (img_dir) and title folder (prompt_dir) in
+        /// ai_config.ini, then shows that page with its list reloaded. A cancelled pick saves nothing.
+        /// </summary>
+        private void OnAiTitleFoldersClick(object sender, EventArgs e)
+        {
+            using (FolderBrowserDialog pictures = new FolderBrowserDialog())
+            using (FolderBrowserDialog titles = new FolderBrowserDialog())
+            {
+                if (pictures.ShowDialog(this) != DialogResult.OK || titles.ShowDialog(this) != DialogResult.OK) return;
+                WELNEREXConfig aiConfig = new WELNEREXConfig("ai_config.ini");
+                aiConfig.set("img_dir", pictures.SelectedPath);
+                aiConfig.set("prompt_dir", titles.SelectedPath);
+                aiConfig.save();
+            }
+            mainTabs.SelectedTab = aiTitleTab;
+            AiTitleForm form = aiTitleTab.Controls.Count > 0 ? aiTitleTab.Controls[0] as AiTitleForm : null;
+            if (form != null) form.ReloadItems();
         }
 
         private void OnDevicesClicked(object sender, EventArgs e)
