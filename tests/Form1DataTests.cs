@@ -293,6 +293,30 @@ namespace Tests
         }
 
         [Fact]
+        public void Check_lists_only_the_short_spu_against_its_own_product_and_delete_removes_only_it()
+        {
+            // Two products of one category in today's ledger: 马克杯 expects 5 pictures, 抱枕 expects 8.
+            string day = DateTime.Today.ToString("yyyyMMdd"), series = Dir("out", day, "杯类", "马克杯", "S1");
+            foreach (var spu in new[] { Tuple.Create(series, "MKA01", 5), Tuple.Create(series, "MKA02", 4), Tuple.Create(Dir("out", day, "杯类", "抱枕", "S1"), "BZB01", 8) })
+                for (int i = 1; i <= spu.Item3; i++) Picture(Path.Combine(Dir(spu.Item1, spu.Item2), i + ".jpg"), Color.Red, ImageFormat.Jpeg);
+            string ledger = Path.Combine(Dir("day"), day + S.bY());
+            File.WriteAllLines(ledger, new[] { "杯类----马克杯----S1----A01", "杯类----马克杯----S1----A02", "杯类----抱枕----S1----B01" });
+            Set("Products", new List<ProductRecord3> { new ProductRecord3 { ProductName = "马克杯", ProductCode = "MK", ProductImageCount = 5 }, new ProductRecord3 { ProductName = "抱枕", ProductCode = "BZ", ProductImageCount = 8 } });
+            Text("TargetDirBox", Path.Combine(root, "out")); Text("CategoryBox", Dir("day")); Text("MappingDirBox", Dir("map"));
+            Text("imagePathBox", Dir("json")); Text("filterBox", Dir("collect")); Text("backgroundPathBox", Dir("thumbs"));
+            var cats = Get<ComboBox>("categoryComboBox");
+            cats.Items.Clear(); cats.Items.Add("-"); cats.Items.Add("杯类"); cats.SelectedIndex = 1;
+            Call("OnSaveClick", null, null);
+            Assert.Equal(2, Get<ListView>("ProductListView").Items.Count);
+            Call("DQSP", (object)null);
+            var row = Get<ListView>("ImageListView").Items.Cast<ListViewItem>().Single();
+            Assert.Equal(new[] { "马克杯", "A02", "4/5" }, new[] { row.SubItems[3].Text, row.SubItems[5].Text, row.SubItems[6].Text });
+            Call("DeleteListedProducts", (object)null);
+            Assert.False(Directory.Exists(Path.Combine(series, "MKA02")));
+            Assert.True(Directory.Exists(Path.Combine(series, "MKA01")) && Directory.Exists(Path.Combine(root, "out", day, "杯类", "抱枕", "S1", "BZB01")));
+        }
+
+        [Fact]
         public void Save_names_number_the_templates_of_a_product()
         {
             Assert.Equal("主图1-1", WELNEREXName.SaveName(WELNEREXName.TemplateName(@"D:\t\主图1.psd"), 1));

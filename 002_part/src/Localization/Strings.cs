@@ -73,7 +73,7 @@ namespace Localization
         public static string DefaultName() => "DefaultName";
         public static string Df() => "multipart/form-data; boundary="; // TemuHttp.DoPostM appends form.Boundary
         public static string Dir() => EW(); // WELNEREXDevices.PathOf and Form1.Designer startup (WELNEREXPaths.DataPath(gD())) must name the same device file
-        public static string Do() => "Do";
+        public static string Do() => "----"; // Form1.3.cs DQSP keeps the day-ledger lines holding it: the cplb----cpmc----xlmc----tah lines WELNEREXDelete.RemoveDailyLines matches
         public static string E() => "0.#"; // AiBgForm: numeric format of points
         public static string EW() => "EW";
         public static string EX() => "EX";

@@ -298,9 +298,9 @@ namespace 产品图片生成 {
 
                     //录单的主路径
                     DirectoryInfo di1 = item.Tag as DirectoryInfo;
-                    // The ledger file is per date, but rows from other categories in it must still
-                    // be filtered out.
-                    List<PendingItem> lutrues = lssj.Where((PendingItem target) => target.rq == time && target.cplb == xllxStr).ToList();
+                    // The ledger file is per date, but rows of other categories and other products in
+                    // it must still be filtered out: ns is this product's picture count.
+                    List<PendingItem> lutrues = lssj.Where((PendingItem target) => target.rq == time && target.cplb == xllxStr && (target.cpmc == cpmcStr || NamesMatch(cpmcStr, target.cpmc))).ToList();
 
                     //第二步,根据录单数据查找对应的产品目录并检查
                     foreach (PendingItem xucup in lutrues) {
