@@ -244,6 +244,7 @@ public sealed class AssistantTests : IDisposable
         Process p = StartTray(FreePort());
         Assert.True(WaitExit(p, 15000));
         Assert.Contains("idle_exit", File.ReadAllText(Path.Combine(_root, "assistant_idle.flag")));
+        Assert.True(产品图片生成.WELNEREXHelper.AssistantRetired);   // the client finds the flag in the same folder
     }
 
     // ── job 4b: update quit: the flag makes it drain and exit, without the idle flag ──
@@ -251,7 +252,7 @@ public sealed class AssistantTests : IDisposable
     public void UpdateQuit_FlagDrainsAndExits()
     {
         Process p = StartTray(FreePort());
-        string flag = Path.Combine(_root, "assistant_update_quit.flag");
+        string flag = 产品图片生成.WELNEREXHelper.UpdateQuitFlagPath;   // where the client writes it
         File.WriteAllText(flag, "");
         Assert.True(WaitExit(p, 10000));
         Assert.False(File.Exists(flag));

@@ -80,44 +80,53 @@ namespace Tests
             Assert.Equal("Microsoft.Web.WebView2.WinForms", typeof(Microsoft.Web.WebView2.Core.CoreWebView2Environment).Assembly.GetName().Name);
             TemuTPSCForm.ShotMode = TemuTPSCForm.ShotCookieStart = false;
             ApiSession.BaseUrl = "http://127.0.0.1:" + StubServer.Server.Start(0, dir);
+            string profile = WELNEREXPaths.CachePath(Strings.aeh());
+            if (Directory.Exists(profile)) Directory.Delete(profile, true);
             var cfg = new WELNEREXConfig(Path.Combine(dir, "cfg.ini"));
-            string inJar = null, exported = null, status = null; int left = -1;
-            using (var w = new TemuTPSCForm { config = cfg })
+            var firstJar = new List<string>();
+            // Three starts of the login window on one profile: the cookies of the first come back each time; the last clears them.
+            for (int start = 0; start < 3; start++)
             {
-                w.Show();
-                w.ShotShowCookie();
-                var t = new System.Windows.Forms.Timer { Interval = 100 };
-                var end = DateTime.Now.AddSeconds(20);
-                t.Tick += delegate
+                string inJar = null, exported = null, status = null; int left = -1;
+                using (var w = new TemuTPSCForm { config = cfg })
                 {
-                    var login = Application.OpenForms.OfType<TemuLoginWebViewForm>().FirstOrDefault();
-                    if (login == null) return;
-                    var core = Field<Microsoft.Web.WebView2.WinForms.WebView2>(login, "webView").CoreWebView2;
-                    var jar = core?.CookieManager.GetCookiesAsync(Strings.ahp()).Result;
-                    if (jar != null && jar.Count == 2 && Field<Button>(login, "btnGetCookie").Enabled)
+                    w.Show();
+                    w.ShotShowCookie();
+                    var t = new System.Windows.Forms.Timer { Interval = 100 };
+                    var end = DateTime.Now.AddSeconds(20);
+                    t.Tick += delegate
                     {
-                        t.Stop();
-                        inJar = string.Join("; ", jar.Select(c => c.Name + "=" + c.Value));
-                        Field<Button>(login, "btnGetCookie").PerformClick();
-                        exported = w.Http.Code;
-                        Field<Button>(login, "btnClearSite").PerformClick();
-                        left = core.CookieManager.GetCookiesAsync(Strings.ahp()).Result.Count;
-                        status = Field<Label>(login, "lbl").Text;
-                        login.Close();
-                    }
-                    else if (DateTime.Now > end) { t.Stop(); login.Close(); }
-                };
-                t.Start();
-                Field<Button>(w, "loginButton").PerformClick();
-                t.Dispose();
-                Assert.NotNull(inJar);
-                // Export format: name=value pairs of the login host's cookies, joined as a Cookie header.
-                Assert.Equal(inJar, exported);
-                Assert.Matches("^(sid|did)=[0-9a-f]{32}; (sid|did)=[0-9a-f]{32}$", exported);
-                Assert.Equal(exported, Field<TextBox>(w, "cookieBox").Text);
-                Assert.Equal(exported, cfg.get(Strings.NZ()));
-                Assert.Equal(0, left);
-                Assert.Equal(Strings.OS(), status);
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToList()) box.Close();
+                        var login = Application.OpenForms.OfType<TemuLoginWebViewForm>().FirstOrDefault();
+                        if (login == null) return;
+                        var core = Field<Microsoft.Web.WebView2.WinForms.WebView2>(login, "webView").CoreWebView2;
+                        var jar = core?.CookieManager.GetCookiesAsync(Strings.ahp()).Result;
+                        if (jar != null && jar.Count == 2 && Field<Button>(login, "btnGetCookie").Enabled)
+                        {
+                            t.Stop();
+                            inJar = string.Join("; ", jar.Select(c => c.Name + "=" + c.Value));
+                            Field<Button>(login, "btnGetCookie").PerformClick();
+                            exported = w.Http.Code;
+                            if (start == 2) Field<Button>(login, "btnClearSite").PerformClick();
+                            left = core.CookieManager.GetCookiesAsync(Strings.ahp()).Result.Count;
+                            status = Field<Label>(login, "lbl").Text;
+                            login.Close();
+                        }
+                        else if (DateTime.Now > end) { t.Stop(); status = Field<Label>(login, "lbl").Text; login.Close(); }
+                    };
+                    t.Start();
+                    Field<Button>(w, "loginButton").PerformClick();
+                    t.Dispose();
+                    Assert.True(inJar != null, status);
+                    // Export format: name=value pairs of the login host's cookies, joined as a Cookie header.
+                    Assert.Equal(inJar, exported);
+                    Assert.Matches("^(sid|did)=[0-9a-f]{32}; (sid|did)=[0-9a-f]{32}$", exported);
+                    Assert.Equal(exported, Field<TextBox>(w, "cookieBox").Text);
+                    Assert.Equal(exported, cfg.get(Strings.NZ()));
+                    if (start == 0) firstJar.AddRange(exported.Split(';').Select(x => x.Trim()));
+                    Assert.Equal(firstJar.OrderBy(x => x), exported.Split(';').Select(x => x.Trim()).OrderBy(x => x));
+                }
+                if (start == 2) { Assert.Equal(0, left); Assert.Equal(Strings.OS(), status); }
             }
         }
 

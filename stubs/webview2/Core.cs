@@ -153,7 +153,8 @@ namespace Microsoft.Web.WebView2.Core
                 if (long.TryParse(f[4], out long ticks) && ticks > 0) c.Expires = new DateTime(ticks, DateTimeKind.Utc).ToLocalTime();
                 if (c.Expires != DateTime.MinValue && c.Expires < DateTime.Now) continue;
                 if (host) Container.Add(new Uri("http://" + f[2] + "/"), c); else Container.Add(c);
-                all.Add(c);
+                // The kept copy carries the host as its domain, as a response's host-only cookie does, so Keep replaces it.
+                all.Add(host ? new Cookie(c.Name, c.Value, c.Path, f[2]) { Expires = c.Expires } : c);
             }
         }
 

@@ -81,7 +81,6 @@ namespace Localization
         public static string En() => "助手\\TalvoNo.Assistant.exe"; // WELNEREXHelper.ExePath: its plain twin AssistantExeRelativePath
         public static string F() => "配置.xz"; // Form1.Designer.cs/AiBgForm config file: the one Form1.4.cs LoadConfig opens
         public static string FL() => "FL";
-        public static string FO() => "TalvoNo"; // WELNEREXHelper flag paths: the assistant's CommonApplicationData folder (AppPaths.Root)
         public static string FS() => ","; // WELNEREXSchemeForm.WriteSchemeConfig escapes the cell separator
         public static string FV() => "FV";
         public static string FW() => System.IO.Path.DirectorySeparatorChar.ToString(); // WELNEREXSchemeForm.ToRelativePath strips root + separator; paths are joined with it

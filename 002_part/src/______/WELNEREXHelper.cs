@@ -121,12 +121,12 @@ namespace 产品图片生成
 
         public static string UpdateQuitFlagPath
         {
-            get { try { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Localization.Strings.FO(), Localization.Strings.UE()); } catch { return Localization.Strings.e(); } }
+            get { try { return Path.Combine(TalvoNo.Assistant.AppPaths.Root, Localization.Strings.UE()); } catch { return Localization.Strings.e(); } }
         }
 
         public static string IdleFlagPath
         {
-            get { try { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Localization.Strings.FO(), Localization.Strings.Ue()); } catch { return Localization.Strings.e(); } }
+            get { try { return Path.Combine(TalvoNo.Assistant.AppPaths.Root, Localization.Strings.Ue()); } catch { return Localization.Strings.e(); } }
         }
         public static bool AssistantRetired
         {
