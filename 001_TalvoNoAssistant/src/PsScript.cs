@@ -16,6 +16,7 @@ var POD_RESULT = (function () {
     var prevDialogs = null;
     var prevUnits = null;
     var prevVisible = null;
+    var preDocs = [];
 
     function writeResult(t) {
         var f = new File(POD_CFG.result);
@@ -247,15 +248,15 @@ var POD_RESULT = (function () {
             var w2 = rect2[2] - x3;
             var h2 = rect2[3] - y3;
 
-            if (dqfx === 1) { x = x2; y = y2; }
-            else if (dqfx === 2) { x = w / 2 - w2 / 2 + x2; y = y2; }
-            else if (dqfx === 3) { x = w - w2 + x2; y = y2; }
+            if (dqfx === 1) { x = x2; y = h - h2 + y2; }
+            else if (dqfx === 2) { x = w / 2 - w2 / 2 + x2; y = h - h2 + y2; }
+            else if (dqfx === 3) { x = w - w2 + x2; y = h - h2 + y2; }
             else if (dqfx === 4) { x = x2; y = h / 2 - h2 / 2 + y2; }
             else if (dqfx === 5) { x = w / 2 - w2 / 2 + x2; y = h / 2 - h2 / 2 + y2; }
             else if (dqfx === 6) { x = w - w2 + x2; y = h / 2 - h2 / 2 + y2; }
-            else if (dqfx === 7) { x = x2; y = h - h2 + y2; }
-            else if (dqfx === 8) { x = w / 2 - w2 / 2 + x2; y = h - h2 + y2; }
-            else if (dqfx === 9) { x = w - w2 + x2; y = h - h2 + y2; }
+            else if (dqfx === 7) { x = x2; y = y2; }
+            else if (dqfx === 8) { x = w / 2 - w2 / 2 + x2; y = y2; }
+            else if (dqfx === 9) { x = w - w2 + x2; y = y2; }
             tmplay2.translate(x - x3, y - y3);
             return 'ok';
         } catch (e) {
@@ -488,6 +489,7 @@ var POD_RESULT = (function () {
 
     try {
         tick('准备');
+        try { for (var p0 = 0; p0 < app.documents.length; p0++) preDocs.push(app.documents[p0]); } catch (ep0) { }
         prevDialogs = app.displayDialogs;
         app.displayDialogs = DialogModes.NO;
         try { prevUnits = app.preferences.rulerUnits; app.preferences.rulerUnits = Units.PIXELS; } catch (e0) { }
@@ -609,14 +611,16 @@ var POD_RESULT = (function () {
         try { writeResult('ERR|' + msg); } catch (e5) { }
         return 'ERR';
     } finally {
-        // ★ 智能对象替换会打开「内部文档」。收尾时先把所有不是模板本身的文档关掉，
+        // ★ 智能对象替换会打开「内部文档」。收尾时先把本次新开的、不是模板本身的文档关掉，
         //   否则每跑一张就残留一个内部文档，最后表现为「读取图层数据出错」弹框。
         try {
             for (var k0 = app.documents.length - 1; k0 >= 0; k0--) {
                 var dx0 = app.documents[k0];
                 var isTpl = false;
                 try { isTpl = dx0.fullName && (workFile.fsName === dx0.fullName.fsName || new File(POD_CFG.psd).fsName === dx0.fullName.fsName); } catch (ei) { }
-                if (!isTpl) {
+                var isPre = false;
+                for (var q0 = 0; q0 < preDocs.length; q0++) { try { if (preDocs[q0] == dx0) isPre = true; } catch (eq0) { } }
+                if (!isTpl && !isPre) {
                     try { app.activeDocument = dx0; dx0.close(SaveOptions.DONOTSAVECHANGES); } catch (ej) { }
                 }
             }
