@@ -885,10 +885,10 @@ namespace Annotations {
             PlaceByName(controls, Localization.Strings.JV(), settingsLeft + Scale(174), top + Scale(34));
 
             PlaceByName(controls, Localization.Strings.jd(), margin, top + Scale(6));
-            var firstField = controls.ContainsKey(Localization.Strings.jD()) ? controls[Localization.Strings.jD()] : null;
-            // The field is moved to the left margin first, and the next control is placed 8 scaled
+            var firstLabel = controls.ContainsKey(Localization.Strings.jd()) ? controls[Localization.Strings.jd()] : null;
+            // The label is moved to the left margin first, and the field is placed 8 scaled
             // pixels after its right edge.
-            var firstLeft = firstField != null ? MoveToLeft(firstField, margin) : margin + Scale(82);
+            var firstLeft = firstLabel != null ? MoveToLeft(firstLabel, margin) : margin + Scale(82);
             PlaceByName(controls, Localization.Strings.jD(), firstLeft, top + Scale(1), Scale(260));
 
             var optionsTop = top + Scale(36);
