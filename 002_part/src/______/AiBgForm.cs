@@ -514,8 +514,8 @@ namespace 产品图片生成 {
             new Thread(delegate () {
                 int lastDone = -1, stallMs = 0;
                 while (true) {
-                    int done; lock (job.lockObject) { done = job.doneCount + job.failCount; }
-                    if (done >= job.total) break;
+                    int done; bool halted; lock (job.lockObject) { done = job.doneCount + job.failCount; halted = stopRequested && done >= job.nextIndex; if (halted) job.nextIndex = job.total; }
+                    if (done >= job.total || halted) break;
                     if (done != lastDone) { lastDone = done; stallMs = 0; }
                     Thread.Sleep(500); stallMs += 500;
                     if (stallMs > 600000) break;
@@ -663,6 +663,7 @@ namespace 产品图片生成 {
         /// </summary>
         private bool SaveResult(PatternFolder bg, int ii, string tmp, byte[] pix, bool keep, out string msg) {
             System.Collections.Generic.List<string[]> undo = new System.Collections.Generic.List<string[]>();
+            System.Collections.Generic.List<string> spill = new System.Collections.Generic.List<string>();
             try {
                 if (keep) {
                     // The backup is taken before the overwrite. If the overwrite fails, the page
@@ -676,13 +677,13 @@ namespace 产品图片生成 {
                     string bNum = BaseName(bg.PagePaths[0]);
                     // The undo list is built before any file moves. Each entry holds a page's
                     // original path and its renumbered path, listed from the last page to the
-                    // first. The rollback uses only these entries.
+                    // first. The rollback uses these entries and the pages still under the
+                    // temporary suffix.
                     for (int k = bg.PagePaths.Count - 1; k >= 0; k--) { undo.Add(new string[] { Localization.Strings.aP(), bg.PagePaths[k], AiBgForm.NumberedPath(bg.PagePaths[k], NextNumber(bg.PagePaths[k], k + 1)) }); }
-                    System.Collections.Generic.List<string> spill = new System.Collections.Generic.List<string>();
                     // Pages are renamed in two passes, first to a temporary suffix and then to
                     // their numbered names. This way no new name can hit a page that has not moved
                     // yet, as when page 1 becomes 2 while page 2 still exists.
-                    for (int i = 0; i < bg.PagePaths.Count; i++) { string dst = bg.PagePaths[i] + Localization.Strings.aN(); File.Move(bg.PagePaths[i], dst); spill.Add(dst); }
+                    for (int i = 0; i < bg.PagePaths.Count; i++) { string dst = bg.PagePaths[i] + Localization.Strings.aN(); try { File.Move(bg.PagePaths[i], dst); } catch { undo.Clear(); throw; } spill.Add(dst); }
                     // Each page takes its own number plus one, for example 3 becomes 4. A page
                     // without a number takes its position plus two, so the unnumbered third file
                     // (i = 2) also becomes 4.
@@ -703,9 +704,11 @@ namespace 产品图片生成 {
             } catch (Exception ex) {
                 // The rollback first moves each renumbered file that still exists to a unique
                 // temporary name, then onto its original path. Doing it in two steps means a
-                // restored page never lands on another renumbered page. Errors during rollback are
+                // restored page never lands on another renumbered page. Pages still under the temporary
+                // suffix then take their own names back. Errors during rollback are
                 // swallowed so the save error is the one reported.
                 try { System.Collections.Generic.List<string[]> t = new System.Collections.Generic.List<string[]>(); for (int k = 0; k < undo.Count; k++) { string[] r = undo[k]; if (r[0] != Localization.Strings.aP()) continue; if (File.Exists(r[2])) { string tmp2 = r[1] + Localization.Strings.aS() + Guid.NewGuid().ToString(Localization.Strings.@as()); File.Move(r[2], tmp2); t.Add(new string[] { tmp2, r[1] }); } } foreach (string[] r in t) { if (File.Exists(r[1])) File.Delete(r[1]); File.Move(r[0], r[1]); } } catch { }
+                foreach (string s in spill) { try { string o = s.Substring(0, s.Length - Localization.Strings.aN().Length); if (File.Exists(s) && !File.Exists(o)) File.Move(s, o); } catch { } }
                 msg = Localization.Strings.aT() + ex.Message; return false;
             }
         }
