@@ -362,6 +362,27 @@ namespace 产品图片生成
                 p.Phase = (string)it[Localization.Strings.bP()] ?? Localization.Strings.bf();
                 p.Points = (double?)it[Localization.Strings.bp()] ?? 1.0;
                 p.Notice = (string)it[Localization.Strings.bQ()] ?? Localization.Strings.e();
+
+                JArray funcs = it[Localization.Strings.bq()] as JArray;
+                if (funcs != null)
+                {
+                    foreach (JToken f in funcs)
+                        p.Funcs.Add((string)f);
+                }
+
+                JToken imgObj = it[Localization.Strings.bR()];
+                if (imgObj != null)
+                {
+                    p.Img.Mode = (string)imgObj[Localization.Strings.br()] ?? p.Img.Mode;
+                    p.Img.Width = (int?)imgObj[Localization.Strings.bS()] ?? p.Img.Width;
+                    p.Img.Dpi = (int?)imgObj[Localization.Strings.bs()] ?? p.Img.Dpi;
+                    p.Img.Quality = (int?)imgObj[Localization.Strings.bT()] ?? p.Img.Quality;
+                    p.Img.Format = (string)imgObj[Localization.Strings.bt()] ?? p.Img.Format;
+                    p.Img.MaxBytes = (int?)imgObj[Localization.Strings.bU()] ?? p.Img.MaxBytes;
+                    p.Img.Upscale = ((int?)imgObj[Localization.Strings.bu()] ?? 0) == 1;
+                    p.Img.AllowRecompress = (int?)imgObj[Localization.Strings.bV()] ?? 1;
+                }
+
                 if (p.Code.Length > 0)
                     _items[p.Code] = p;
             }
