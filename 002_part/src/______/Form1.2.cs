@@ -325,12 +325,16 @@ namespace 产品图片生成
             // The expected layout is target/date/category/product/series/spu, walked as four
             // nested directory levels.
             DirectoryInfo TheFolderall = new DirectoryInfo(TargetDirBox.Text + Localization.Strings.FW() + flbhdateStr);
+            if (!TheFolderall.Exists)
+            {
+                return;
+            }
 
             foreach (DirectoryInfo PPQAH in TheFolderall.GetDirectories())
             {
-                List<ProductDraft> spList = new List<ProductDraft>();
                 foreach (DirectoryInfo ggy in PPQAH.GetDirectories())
                 {
+                    List<ProductDraft> spList = new List<ProductDraft>();
                     foreach (DirectoryInfo xl in ggy.GetDirectories())
                     {
                         foreach (DirectoryInfo spu in xl.GetDirectories())
