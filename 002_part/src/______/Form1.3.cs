@@ -392,8 +392,7 @@ namespace 产品图片生成 {
                             // Categories containing Strings.IC() list files through GetTP, and the
                             // count check against ns is skipped for them.
                             if (xllxStr.IndexOf(Localization.Strings.IC()) == -1) { di2filelist = WELNEREXImage.ListFiles(skudir.FullName); } else { di2filelist = GetTP(skudir.FullName); }
-                            // ShowResults at the end runs only when at least one folder fails this
-                            // count check, and it lists results, not these folders.
+                            // ShowResults at the end lists results, not these folders.
                             if (xllxStr.IndexOf(Localization.Strings.IC()) == -1 && di2filelist.Count != ns) { ProList.Add(time + Localization.Strings.FW() + xllxStr + Localization.Strings.FW() + di1.Name + Localization.Strings.FW() + lu_taxsp.SeriesName + Localization.Strings.FW() + lu_taxsp.spumc); ErrorDirectory.Add(skudir); }
 
                             foreach (FileInfo sku in di2filelist) { lu_taxsp.tpmclist.Add(sku.Name); }
@@ -556,7 +555,7 @@ namespace 产品图片生成 {
                     item.SubItems[5].Text = LuDanList.Count + Localization.Strings.ID() + remain + Localization.Strings.ho();
                 }
             }
-            if (ErrorDirectory.Count > 0) { ShowResults(results); }
+            if (results.Count > 0) { ShowResults(results); }
             // Only UpdateResultTab is marshalled through BeginInvoke. The catch swallows its
             // failure, for example when the form handle no longer exists.
             try { BeginInvoke(new Action(UpdateResultTab)); }
