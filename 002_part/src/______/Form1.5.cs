@@ -355,9 +355,9 @@ namespace 产品图片生成
 
         /// <summary>
         /// Derives an image number from a file name by trying three rules in order, and returns the
-        /// e() value if none applies. int.Parse drops leading zeros: "012-front.jpg" gives "12",
-        /// "shot_07_b.png" gives "7", and "5 copy.jpg" gives "5". A digit run too long for int
-        /// makes int.Parse throw OverflowException.
+        /// e() value if none applies. Leading zeros are dropped: "012-front.jpg" gives "12",
+        /// "shot_07_b.png" gives "7", and "5 copy.jpg" gives "5". A digit run of any length is
+        /// accepted.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private string ExtractNumberFromFileName(string fileName)
@@ -387,7 +387,7 @@ namespace 产品图片生成
                 }
                 if (dashDigits)
                 {
-                    return int.Parse(dashPart).ToString();
+                    return NormalizeDigits(dashPart);
                 }
             }
             int underscoreIndex = name.IndexOf('_');
@@ -415,7 +415,7 @@ namespace 产品图片生成
                 }
                 if (underscoreDigits)
                 {
-                    return int.Parse(underscorePart).ToString();
+                    return NormalizeDigits(underscorePart);
                 }
             }
             // Fallback rule: the leading digits of the trimmed name.
@@ -427,9 +427,15 @@ namespace 产品图片生成
             }
             if (digitCount > 0)
             {
-                return int.Parse(name.Substring(0, digitCount)).ToString();
+                return NormalizeDigits(name.Substring(0, digitCount));
             }
             return Localization.Strings.e();
+        }
+
+        private static string NormalizeDigits(string digits)
+        {
+            string trimmed = digits.TrimStart('0');
+            return trimmed.Length == 0 ? "0" : trimmed;
         }
 
         /// <summary>
@@ -528,6 +534,10 @@ namespace 产品图片生成
                         if (!(sourceExtension == Localization.Strings.cW()) && !(sourceExtension == Localization.Strings.cw()))
                         {
                             string targetPath = Path.Combine(folder.FullName, Path.GetFileNameWithoutExtension(source.Name) + Localization.Strings.cW());
+                            if (System.IO.File.Exists(targetPath))
+                            {
+                                continue;
+                            }
                             try
                             {
                                 // Image.FromFile keeps the source file locked until it is
