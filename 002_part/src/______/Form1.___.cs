@@ -391,10 +391,9 @@ namespace 产品图片生成
                                     foreach (var fb in flightBatches) WELNEREXRenderQueue.FailLocal(fb, aaa.Error.Message);
                                     WELNEREXRenderHook.Discard(flightBatches.SelectMany(DelegateCache.Instance.GetPendingRenders));
                                     MessageBox.Show(aaa.Error.ToString() + "\n本款已中止。", "萤火虫POD图片管家");
-                                    // This return ends the whole run, not just this product: the
-                                    // remaining checked products and the closing progress report
-                                    // are skipped.
-                                    return;
+                                    // Only this product stops: the remaining checked products
+                                    // and the closing progress report still run.
+                                    continue;
                                 }
                             }
                         }
