@@ -409,7 +409,7 @@ namespace 产品图片生成
 				{
 					// Stores the chosen folder relative to the source directory. For example,
 					// source "D:\src" and choice "D:\src\A\B" give "\A\B".
-					codeTextBox.Text = folder.SelectedPath.Replace(SourceDirBox.Text, Strings.e());
+					codeTextBox.Text = string.IsNullOrEmpty(SourceDirBox.Text) ? folder.SelectedPath : folder.SelectedPath.Replace(SourceDirBox.Text, Strings.e());
 				}
 			}
 		}
@@ -512,7 +512,7 @@ namespace 产品图片生成
 								_list.SubItems.Add(Strings.e());
 							_list.SubItems.Add(_bxzd);
 							_list.SubItems.Add(_ysmb);
-							_list.SubItems.Add(_mbxq.mbwj.DirectoryName);
+							_list.SubItems.Add(_mbxq.mbwj != null ? _mbxq.mbwj.DirectoryName : Strings.e());
 							_list.SubItems.Add(_mbxq.mbxq.SourceFileName);
 
 							// The count column adds both number lists. If SplitPipe returns 2 and
@@ -576,7 +576,7 @@ namespace 产品图片生成
 
 								_list.SubItems.Add(_bxzd);
 								_list.SubItems.Add(_ysmb);
-								_list.SubItems.Add(_mbxq.mbwj.DirectoryName);
+								_list.SubItems.Add(_mbxq.mbwj != null ? _mbxq.mbwj.DirectoryName : Strings.e());
 								_list.SubItems.Add(_mbxq.mbxq.SourceFileName);
 
 								int __hnrscount = SchemeTemplate.SplitPipe(_mbxq.mbxq.tathnrs).Count;
