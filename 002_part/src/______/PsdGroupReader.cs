@@ -92,17 +92,17 @@ namespace 产品图片生成
                 Skip(fs, irLen);
 
                 // ---- Layer and Mask Information section ----
-                long layerSectionLen = ReadU32(fs);
+                long layerSectionLen = ReadLen(fs, version == 2);
                 long layerSectionEnd = fs.Position + layerSectionLen;
-                // A section too short to hold the 4-byte layer info length means there are no
+                // A section too short to hold the 4- or 8-byte layer info length means there are no
                 // layers. This is returned as success, not as an error.
-                if (fs.Position + 4 > layerSectionEnd)
+                if (fs.Position + (version == 2 ? 8 : 4) > layerSectionEnd)
                 {
                     meta.LayerCount = 0;
                     return roots;
                 }
 
-                long globalInfoLen = ReadU32(fs);
+                long globalInfoLen = ReadLen(fs, version == 2);
                 // Clamped so a bad inner length can never carry reading past the outer section.
                 long infoEnd = Math.Min(fs.Position + globalInfoLen, layerSectionEnd);
 
@@ -130,8 +130,8 @@ namespace 产品图片生成
                         int bottom = ReadI32(fs);
                         int right = ReadI32(fs);
                         int channelCount = ReadU16(fs);
-                        // 通道信息:每通道 6 字节
-                        Skip(fs, channelCount * 6L);
+                        // 通道信息:每通道 6 字节(版本 2 为 10 字节)
+                        Skip(fs, channelCount * (version == 2 ? 10L : 6L));
                         // 混合模式签名 + 混合模式键 + 不透明度 + 剪切 + 标志 + 填充
                         Skip(fs, 4);     // '8BIM'
                         Skip(fs, 4);     // 'norm'
@@ -550,6 +550,13 @@ namespace 产品图片生成
         private static int ReadI32(Stream fs)
         {
             return (int)ReadU32(fs);
+        }
+
+        private static long ReadLen(Stream fs, bool big)
+        {
+            if (!big) return ReadU32(fs);
+            long hi = ReadU32(fs);
+            return (hi << 32) | ReadU32(fs);
         }
 
         private static long ReadU32(Stream fs)
