@@ -688,16 +688,17 @@ namespace 产品图片生成 {
         /// <summary>请求内容签名（去重键，不作安全用途）。</summary>
         static string ComputeIdemKey(WELNEREXRenderReq req) {
             StringBuilder sb = new StringBuilder();
-            // Only the count of images per template is hashed, not image paths, layer names, text,
-            // Cpdm or the roots. Requests that differ only in those fields get the same key and
-            // are treated as duplicates.
+            // Image paths, layer names and text are hashed, but not Cpdm or the roots. Requests
+            // that differ only in those fields get the same key and are treated as duplicates.
             sb.Append(req.Layout).Append('|').Append(req.Scene).Append('|').Append(req.Title).Append('|').Append(req.Cpmc).Append('|')
               .Append(req.SaveFormat).Append('|').Append(req.Org.Date).Append('|').Append(req.Org.Category).Append('|')
               .Append(req.Org.Product).Append('|').Append(req.Org.Packaging).Append('|').Append(req.Org.Series).Append('|')
               .Append(req.Org.Tah).Append('|');
             foreach (WELNEREXRenderTpl tpl in req.Templates) {
-                sb.Append(tpl.Name).Append('>').Append(tpl.SaveName).Append('>').Append(tpl.SaveDir).Append('>').Append(tpl.Images.Count).Append('|');
+                sb.Append(tpl.Name).Append('>').Append(tpl.SaveName).Append('>').Append(tpl.SaveDir).Append('>').Append(tpl.Images.Count).Append('>');
+                sb.Append(JsonConvert.SerializeObject(tpl.Layers)).Append('>').Append(JsonConvert.SerializeObject(tpl.Images)).Append('|');
             }
+            sb.Append(JsonConvert.SerializeObject(req.Text));
             // The MD5 hash serves only as a content fingerprint. Only the first 24 hex characters
             // follow the prefix.
             using (MD5 md5 = MD5.Create()) {
