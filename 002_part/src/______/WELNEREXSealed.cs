@@ -108,10 +108,20 @@ namespace 产品图片生成
                 byte[] bytes = Encoding.UTF8.GetBytes(line ?? "");
                 byte[] enc = ProtectedData.Protect(bytes, Entropy,
                     DataProtectionScope.LocalMachine);
-                // The marker is written only when the file is missing or empty. Each record is
+                // The marker is written when the file is missing or empty, and a legacy plain file
+                // is first rewritten in sealed form. Each record is
                 // encrypted separately, so one corrupt line cannot hide the others.
                 string sep = (File.Exists(path) && new FileInfo(path).Length > 0)
                     ? "" : MagicLine + "\r\n";
+                if (sep.Length == 0 && !FileIsSealed(path))
+                {
+                    var sealedText = new StringBuilder(MagicLine + "\r\n");
+                    foreach (string old in File.ReadAllLines(path, Encoding.UTF8))
+                        sealedText.Append(Convert.ToBase64String(ProtectedData.Protect(
+                            Encoding.UTF8.GetBytes(old ?? ""), Entropy,
+                            DataProtectionScope.LocalMachine))).Append("\r\n");
+                    File.WriteAllText(path, sealedText.ToString(), NoBom);
+                }
                 File.AppendAllText(path, sep + Convert.ToBase64String(enc) + "\r\n",
                     NoBom);
             }
