@@ -166,7 +166,7 @@ namespace 产品图片生成
             var jtxt = body[Localization.Strings.Ff()]?[Localization.Strings.zk()]?.ToString(); WELNEREX s = string.IsNullOrWhiteSpace(jtxt) ? new WELNEREX() : WELNEREX.FromJson(jtxt); if (s == null) s = new WELNEREX();
             // The server's version overwrites the local Version. When the reply has no id, the
             // requested schemeId is kept.
-            var dataObj = body[Localization.Strings.Ff()]; s.SchemeId = dataObj.Value<long?>(Localization.Strings.aEV()).GetValueOrDefault(schemeId); s.ServerVersion = dataObj.Value<int?>(Localization.Strings.sM()).HasValue ? dataObj.Value<int?>(Localization.Strings.sM()).GetValueOrDefault() : s.Version; s.Version = s.ServerVersion;
+            var dataObj = body[Localization.Strings.Ff()] ?? new JObject(); s.SchemeId = dataObj.Value<long?>(Localization.Strings.aEV()).GetValueOrDefault(schemeId); s.ServerVersion = dataObj.Value<int?>(Localization.Strings.sM()).HasValue ? dataObj.Value<int?>(Localization.Strings.sM()).GetValueOrDefault() : s.Version; s.Version = s.ServerVersion;
             // Fields inside the scheme JSON win. Reply fields fill blanks first, then the request
             // arguments.
             if (string.IsNullOrEmpty(s.ProductCategory)) s.ProductCategory = dataObj.Value<string>(Localization.Strings.qi()) ?? cplb ?? Localization.Strings.e();
@@ -203,7 +203,7 @@ namespace 产品图片生成
             var body = ParseEnvelope(transport(Localization.Strings.DF(), Localization.Strings.aEX(), obj.ToString(Formatting.None)));
             if (body == null) { msg = Localization.Strings.zo(); return false; }
             if (!body.Value<bool?>(Localization.Strings.bj()).GetValueOrDefault()) { msg = body.Value<string>(Localization.Strings.qL()) ?? Localization.Strings.dH(); return false; }
-            var data = body[Localization.Strings.Ff()]; s.SchemeId=data.Value<long?>(Localization.Strings.aEV()).HasValue?data.Value<long?>(Localization.Strings.aEV()).GetValueOrDefault():s.SchemeId; newVersion= data.Value<int?>(Localization.Strings.sM()).HasValue?data.Value<int?>(Localization.Strings.sM()).GetValueOrDefault():s.Version;
+            var data = body[Localization.Strings.Ff()] ?? new JObject(); s.SchemeId=data.Value<long?>(Localization.Strings.aEV()).HasValue?data.Value<long?>(Localization.Strings.aEV()).GetValueOrDefault():s.SchemeId; newVersion= data.Value<int?>(Localization.Strings.sM()).HasValue?data.Value<int?>(Localization.Strings.sM()).GetValueOrDefault():s.Version;
             // UpdatedAt uses local time and is set even when the server reports no change.
             s.ServerVersion=newVersion; s.Version=newVersion; s.UpdatedAt=System.DateTime.Now.ToString(Localization.Strings.C());
             // The message differs for an unchanged save and one that produced a new version.
