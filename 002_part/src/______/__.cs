@@ -154,11 +154,16 @@ namespace 产品图片生成
             try
             {
                 JObject result = AiJobClient.SubAdd(ApiSession.Uid, text);
+                bool added = ((bool?)result[Localization.Strings.SL()]).GetValueOrDefault();
                 // Both outcomes are shown in the ok colour. A false or missing SL flag appends the
                 // server's rj text.
-                SetStatus((((bool?)result[Localization.Strings.SL()]).GetValueOrDefault() ? Localization.Strings.SM() : (Localization.Strings.Sl() + (string)result[Localization.Strings.rj()])), ok: true);
-                // The box is cleared and the list reloaded only when SubAdd returns, so on an
-                // exception the typed name stays.
+                SetStatus((added ? Localization.Strings.SM() : (Localization.Strings.Sl() + (string)result[Localization.Strings.rj()])), ok: true);
+                if (!added)
+                {
+                    return;
+                }
+                // The box is cleared and the list reloaded only when SubAdd reports success, so on
+                // a failure or an exception the typed name stays.
                 nameBox.Text = Localization.Strings.e();
                 LoadList();
             }
