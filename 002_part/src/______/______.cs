@@ -419,7 +419,7 @@ namespace 产品图片生成
                 // The plan being edited is skipped, so saving under its own name overwrites it
                 // instead of being reported as a duplicate.
                 if (i == cur) continue;
-                if (string.Equals(plans[i].name, newName, StringComparison.Ordinal))
+                if (string.Equals(plans[i].name, newName, StringComparison.OrdinalIgnoreCase))
                 {
                     MessageBox.Show(this, Strings.Mk() + newName + Strings.ML(), Strings.Co(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
