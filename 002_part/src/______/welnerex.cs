@@ -154,15 +154,18 @@ namespace 产品图片生成
         /// <summary>
         /// 反序列化前置净化（在 JToken 层做）：
         ///   1. 旧键迁到新键；
-        ///   2. 模板数组里的非文本项压成"分组 + 名称"文本；
+        ///   2. 模板数组里的对象项把 NameRule 迁到 group，其余非文本项压成"分组 + 名称"文本；
         ///   3. 缺失或为空的列表字段用单值字段补成数组；
         ///   4. 缺省 whitelist → true；
         ///   5. 输出定义里的旧键迁到新键。
         /// </summary>
         private static void Prenormalize(JObject root)
         {
-            MoveLegacyProperty(root, "tath_nrs", "tathnrs");
-            MoveLegacyProperty(root, "wbth_nrs", "wbthnrs");
+            foreach (var tp in new[] { root["Templates"], root["templates"] }.OfType<JArray>().SelectMany(a => a.OfType<JObject>()))
+            {
+                MoveLegacyProperty(tp, "tath_nrs", "tathnrs");
+                MoveLegacyProperty(tp, "wbth_nrs", "wbthnrs");
+            }
             MoveLegacyProperty(root, "weighted", "Weighted");
             var arr = root["Templates"] as JArray;
             if (arr != null)
@@ -171,6 +174,11 @@ namespace 产品图片生成
                 foreach (var t in arr)
                 {
                     if (t.Type == JTokenType.String) items.Add(t);
+                    else if (t is JObject)
+                    {
+                        MoveLegacyProperty((JObject)t, "NameRule", "group");
+                        items.Add(t);
+                    }
                     else
                     {
                         // A non-string item without Mbwjmc falls back to its whole JSON text as
@@ -207,7 +215,7 @@ namespace 产品图片生成
             {
                 foreach (var o in outs.OfType<JObject>())
                 {
-                    MoveLegacyProperty(o, "name_rule", "NameRule");
+                    MoveLegacyProperty(o, "NameRule", "name_rule");
                     MoveLegacyProperty(o, "suggest_tag", "SuggestTag");
                     MoveLegacyProperty(o, "review_count", "ReviewCount");
                     MoveLegacyProperty(o, "review_ws", "ReviewWs");
