@@ -433,7 +433,7 @@ namespace 产品图片生成
                                 else { listViewItem.SubItems.Add(""); listViewItem.SubItems.Add(""); }
                                 listViewItem.SubItems.Add(key2);
                                 listViewItem.SubItems.Add(key3);
-                                listViewItem.SubItems.Add(xx.mbwj.DirectoryName);
+                                listViewItem.SubItems.Add(xx.mbwj != null ? xx.mbwj.DirectoryName : "");
                                 listViewItem.SubItems.Add(xx.mbxq.SourceFileName);
                                 int count = SchemeTemplate.SplitPipe(xx.mbxq.tathnrs).Count;
                                 int count2 = SchemeTemplate.SplitPipe(xx.mbxq.SecondaryNumbers).Count;
