@@ -229,6 +229,15 @@ namespace Tests
                 Assert.NotEqual(old, File.ReadAllBytes(Path.Combine(brand, "Q", "P2", "1-aA.png")));
                 Assert.Equal(3, Directory.GetFiles(Path.Combine(brand, "P1"), "*aA*").Length);
                 Assert.True(File.Exists(Path.Combine(brand, "Q", "P2", S.A())));
+
+                // a renumbering that fails half-way (the second page is gone) puts the pages back
+                string p1 = Path.Combine(brand, "P1");
+                File.Delete(Path.Combine(p1, "2-aA.jpg"));
+                object stale = Activator.CreateInstance(typeof(AiBgForm).GetNestedType("PatternFolder", Any));
+                stale.GetType().GetField("FullPath").SetValue(stale, p1);
+                stale.GetType().GetField("PagePaths").SetValue(stale, new[] { "1-aA.png", "2-aA.jpg", "3-aA.jpg" }.Select(n => Path.Combine(p1, n)).ToList());
+                Assert.False((bool)Call(f, "SaveResult", stale, 0, Path.Combine(p1, "1-aA.png"), old, false, null));
+                Assert.Equal(new[] { "1-aA.png", "3-aA.jpg" }, Directory.GetFiles(p1, "*aA*").Select(Path.GetFileName).OrderBy(n => n));
             }
             var rows = AIHistory.All().Where(r => r.Uid == srv.Uid && r.Func == S.bb()).ToList();
             Assert.Equal(3, rows.Count(r => r.Status == 4));
@@ -245,6 +254,9 @@ namespace Tests
                 ((TextBox)Get(f, "nameBox")).Text = "  helper1 ";
                 Call(f, "OnAdd", null, EventArgs.Empty);
                 Assert.Equal("helper1", list.Items.Cast<ListViewItem>().Single().Text);
+                ((TextBox)Get(f, "nameBox")).Text = "helper1";   // the same name again: the refusal stays on show
+                Call(f, "OnAdd", null, EventArgs.Empty);
+                Assert.Equal(S.Sl() + "CONFLICT", ((Label)Get(f, "statusLabel")).Text);
                 list.Items[0].Selected = true;
                 Answering(DialogResult.Yes, () => Call(f, "OnDel", null, EventArgs.Empty));
                 Assert.Empty(list.Items);

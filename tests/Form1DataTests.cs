@@ -66,7 +66,7 @@ namespace Tests
         }
 
         /// <summary>A PSD whose one group "pct{slot}=>{bucket}" holds a smart object {slot} (the bucket names the group of templates).</summary>
-        static void Psd(string path, string slot, string bucket)
+        static void Psd(string path, string slot, string bucket, int version = 1)
         {
             var layers = new MemoryStream();
             U16(layers, 3);
@@ -74,8 +74,9 @@ namespace Tests
             if (layers.Length % 2 == 1) layers.WriteByte(0);
             using (var o = File.Create(path))
             {
-                Raw(o, Encoding.ASCII.GetBytes("8BPS")); U16(o, 1); Raw(o, new byte[6]); U16(o, 3); U32(o, 4); U32(o, 4); U16(o, 8); U16(o, 3);
-                U32(o, 0); U32(o, 0); U32(o, 4 + layers.Length + 4); U32(o, layers.Length); Raw(o, layers.ToArray()); U32(o, 0);
+                Raw(o, Encoding.ASCII.GetBytes("8BPS")); U16(o, version); Raw(o, new byte[6]); U16(o, 3); U32(o, 4); U32(o, 4); U16(o, 8); U16(o, 3);
+                U32(o, 0); U32(o, 0); bool big = version == 2;   // version 2 has 8-byte section lengths
+                if (big) U32(o, 0); U32(o, 4 + layers.Length + 4 + (big ? 4 : 0)); if (big) U32(o, 0); U32(o, layers.Length); Raw(o, layers.ToArray()); U32(o, 0);
                 U16(o, 0); Raw(o, new byte[48]);
             }
         }
@@ -97,7 +98,7 @@ namespace Tests
         {
             string set = Dir("tpl", "客户A", "产品X", "套1");
             Psd(Path.Combine(set, "主图1.psd"), "A", "G1");
-            Psd(Path.Combine(set, "主图2.psd"), "A", "G1");
+            Psd(Path.Combine(set, "主图2.psd"), "A", "G1", 2);   // a large-document file
             File.WriteAllText(Path.Combine(set, S.Vt()), S.Kh() + ",x,y\n主图1.psd,A,\n主图2.psd,A,\n");
             Text("fallbackPathBox", Path.Combine(root, "tpl"));
             Call("ScanTemplates");
@@ -115,6 +116,7 @@ namespace Tests
             string spu = Dir("out", day, "cat1", "【P】C9", "系列1", "C9A07");
             Picture(Path.Combine(spu, "1.jpg"), Color.Red, ImageFormat.Jpeg);
             Picture(Path.Combine(spu, "2.jpg"), Color.Blue, ImageFormat.Jpeg);
+            Picture(Path.Combine(Dir("out", day, "cat1", "【P】D1", "系列1", "D1B02"), "1.jpg"), Color.Red, ImageFormat.Jpeg);
             string msc = Dir("msc", "cat1");
             File.WriteAllLines(Path.Combine(msc, "A07" + S.bY()), new[] { " t1 ", "", "t2" });
             Text("TargetDirBox", Path.Combine(root, "out")); Text("filterBox", Path.Combine(root, "msc"));
@@ -132,6 +134,11 @@ namespace Tests
             Assert.True(d.IsCollected);
             Assert.Equal(new[] { "t1", "t2" }, d.msclist);
             Assert.Equal("2/3", d.Message); // two pictures where three were expected
+            // each product's catalog holds its own SPUs only, whichever product was read first
+            Assert.Equal("D1B02", JsonConvert.DeserializeObject<List<ProductDraft>>(File.ReadAllText(Path.Combine(root, "cat", "cat1", "【P】D1", day + S.bY()))).Single().spumc);
+            Get<DateTimePicker>("datePicker").Value = new DateTime(2024, 1, 6);   // no folder for that day
+            Call("ScanProductFolders", (object)null);
+            Assert.False(File.Exists(Path.Combine(root, "cat", "cat1", "【P】C9", "20240106" + S.bY())));
 
             Call("ScanAndIndexFiles", null, null);
             string ledger = Path.Combine(root, "ledger", "cat1", "【P】C9.txt");
@@ -254,6 +261,12 @@ namespace Tests
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f.Controls.Find(S.LH(), true).Single(), new object[] { EventArgs.Empty });
             Assert.True(File.Exists(Path.Combine(prod, "2" + S.cW())));   // the PNG among JPEGs is re-encoded
             Assert.False(File.Exists(Path.Combine(prod, "2.png")));
+            string twin = Dir("twin");   // a PNG beside a JPEG of the same name is left alone
+            Picture(Path.Combine(twin, "5.jpg"), Color.Blue, ImageFormat.Jpeg);
+            Picture(Path.Combine(twin, "5.png"), Color.Green, ImageFormat.Png);
+            Assert.Equal(0, Call("ConvertNonJpegImages", new DirectoryInfo(twin)));
+            Assert.True(File.Exists(Path.Combine(twin, "5.png")));
+            Assert.Equal("20241231235959", Call("ExtractNumberFromFileName", "020241231235959-a.jpg"));   // a time stamp as number
             var rows = Get<ListView>("imageListView");
             Assert.Equal("P001", rows.Items.Cast<ListViewItem>().Single().SubItems[2].Text);
 
@@ -314,6 +327,12 @@ namespace Tests
             Call("DeleteListedProducts", (object)null);
             Assert.False(Directory.Exists(Path.Combine(series, "MKA02")));
             Assert.True(Directory.Exists(Path.Combine(series, "MKA01")) && Directory.Exists(Path.Combine(root, "out", day, "杯类", "抱枕", "S1", "BZB01")));
+
+            // a ledger SPU without its folder is listed, also when every folder holds its count
+            File.AppendAllLines(ledger, new[] { "杯类----马克杯----S1----A03" });
+            Get<ListView>("ImageListView").Items.Clear();
+            Call("DQSP", (object)null);
+            Assert.Contains(Get<ListView>("ImageListView").Items.Cast<ListViewItem>(), i => i.SubItems[5].Text == "A03");
         }
 
         [Fact]

@@ -190,6 +190,7 @@ namespace Tests
             File.WriteAllText(token, "x");
             try
             {
+                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "release_code3_pending.jsonl"), "12\t1\t-\r\n");   // a plain queue of an older version
                 accept = false;
                 WELNEREXRenderClient.ReportSynced(11, 0);
                 Assert.Equal("synced", (string)seen.Last()["archive_status"]);
@@ -201,7 +202,7 @@ namespace Tests
                 Assert.False(File.Exists(token));
                 Assert.DoesNotContain(WELNEREXRenderArchive.PendingList(), kv => kv.Key == 11);
             }
-            finally { File.Delete(token); WELNEREXRenderArchive.ClearPending(11); }
+            finally { File.Delete(token); WELNEREXRenderArchive.ClearPending(11); WELNEREXRenderArchive.ClearPending(12); }
         }
     }
 }

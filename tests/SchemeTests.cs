@@ -246,6 +246,9 @@ namespace Tests
             var back = WELNEREX.FromJson(s.ToJson());
             Assert.Equal(new[] { "1", "2" }, back.Templates[0].Tathlist);
             Assert.Equal(s.ToJson(), back.ToJson());
+            // a legacy file: template objects with Mbwjmc, NameRule and tath_nrs, an output with NameRule
+            var old = WELNEREX.FromJson("{\"Templates\":[{\"Mbwjmc\":\"a.psd\",\"NameRule\":\"G\",\"tath_nrs\":\"1|2\"}],\"Outputs\":[{\"label\":\"L\",\"NameRule\":\"R\"}]}");
+            Assert.Equal(("a.psd", "G", "1|2", "R"), (old.Templates.Single().TemplateFileName, old.Templates[0].Group, old.Templates[0].Tathnrs, old.Outputs.Single().NameRule));
             Assert.Equal("c|p|v", WELNEREX.MakeKey("c", "p", "v"));
 
             WELNEREX At(int v, string t) { var x = back.Clone(); x.Version = v; x.UpdatedAt = t; return x; }
