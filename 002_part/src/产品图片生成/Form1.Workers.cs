@@ -148,7 +148,7 @@ namespace 产品图片生成
         }
 
         // ------------------------------------------------------------------
-        //  Generate images (GenerateImages in Form1.___.cs)
+        //  Generate images (GenerateImages in Form1.Generate.cs)
         // ------------------------------------------------------------------
 
         /// <summary>One run of GenerateImages: its window, ledger folder, category, day and pacing.</summary>

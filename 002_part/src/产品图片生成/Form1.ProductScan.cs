@@ -21,7 +21,7 @@ namespace 产品图片生成
 {
     public partial class Form1 : Form
     {
-#if FORM1_ALT_PIPELINE // the Form1.___.cs copy of GenerateImages is the one built
+#if FORM1_ALT_PIPELINE // the Form1.Generate.cs copy of GenerateImages is the one built
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void GenerateImages(object ac)
         {
