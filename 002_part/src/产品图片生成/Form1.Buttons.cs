@@ -33,21 +33,21 @@ namespace 产品图片生成
             AppGuard.ShowStartupCheck(this);
         }
 
-        private void OnSchemeButtonClick(object ac, EventArgs ad)
+        private void OnSchemeButtonClick(object sender, EventArgs e)
         {
             OpenWelnerexScheme();
         }
-        private void OnPlcmButtonClick(object ac, EventArgs ad)
+        private void OnPlcmButtonClick(object sender, EventArgs e)
         {
             OpenWelnerexPlcm();
         }
 
-        private void OnDevicesButtonClick(object ac, EventArgs ad)
+        private void OnDevicesButtonClick(object sender, EventArgs e)
         {
             OpenDevices();
         }
 
-        private void OnRefreshButtonClick(object ac, EventArgs ad)
+        private void OnRefreshButtonClick(object sender, EventArgs e)
         {
             TryStartListener();
         }

@@ -105,7 +105,7 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ScanAndIndexFiles(object ac, EventArgs ad)
+        private void ScanAndIndexFiles(object sender, EventArgs e)
         {
             string path = imagePathBox.Text;
             if (!Directory.Exists(path))
@@ -241,7 +241,7 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void LoadProducts(object ac, EventArgs ad)
+        private void LoadProducts(object sender, EventArgs e)
         {
             // Index 0 is not a customer, so no products load while it is selected.
             if (CustomerBox.SelectedIndex > 0)
@@ -291,26 +291,26 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnLoadClick(object ac, EventArgs ad)
+        private void OnLoadClick(object sender, EventArgs e)
         {
 
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void UpdateClock(object ac, EventArgs ad)
+        private void UpdateClock(object sender, EventArgs e)
         {
             statusItem5.Text = DateTime.Now.ToString("yyyy年MM月dd日 HH:mm:ss");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnFormClosed(object ac, FormClosedEventArgs ad)
+        private void OnFormClosed(object sender, FormClosedEventArgs e)
         {
             // Exit ends the whole process, including any worker threads still running.
             Environment.Exit(0);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnRefreshClicked(object ac, EventArgs ad)
+        private void OnRefreshClicked(object sender, EventArgs e)
         {
             ScanTemplates();
         }
@@ -485,7 +485,7 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void BrowseSetupFolder(object ac, EventArgs ad)
+        private void BrowseSetupFolder(object sender, EventArgs e)
         {
             using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog())
             {
@@ -498,7 +498,7 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CreateDirectoryLayout(object ac, EventArgs ad)
+        private void CreateDirectoryLayout(object sender, EventArgs e)
         {
             // Both the template set name and the buffer folder must be filled in before anything
             // is created.

@@ -333,7 +333,7 @@ namespace 产品图片生成
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnFormLoad(object aed, System.EventArgs aee)
+        private void OnFormLoad(object sender, System.EventArgs e)
         {
             System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = false;
             try { WELNEREXRenderQueue.ScanAndOfferClean(); } catch (System.Exception qa) { AppGuard.Log(Localization.Strings.Gm(), qa); }
@@ -486,7 +486,7 @@ namespace 产品图片生成
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnPickPlanClick(object aed, System.EventArgs aee)
+        private void OnPickPlanClick(object sender, System.EventArgs e)
         {
             try
             {
@@ -575,7 +575,7 @@ namespace 产品图片生成
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnNameTextChanged(object ac, System.EventArgs ad)
+        private void OnNameTextChanged(object sender, System.EventArgs e)
         {
             UpdateTaqz();
             if (config2 != null)

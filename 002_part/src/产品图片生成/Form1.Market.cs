@@ -12,7 +12,7 @@ namespace 产品图片生成
 {
     public partial class Form1 : Form
     {
-        private void ResetView(object ac, EventArgs ad)
+        private void ResetView(object sender, EventArgs e)
         {
             // 清空图片列表
             ProductListView.Items.Clear();
@@ -26,13 +26,13 @@ namespace 产品图片生成
             return WELNEREXImage.ListFiles(pt);
         }
 
-        private void OpenTemuToolbar(object ac, EventArgs ad)
+        private void OpenTemuToolbar(object sender, EventArgs e)
         {
             // Modal; CurrentUser stays unset here, so only the settings reach the dialog.
             new TemuTPSCForm() { config = this.config }.ShowDialog();
         }
 
-        private void OpenTemuForm(object ac, EventArgs ad)
+        private void OpenTemuForm(object sender, EventArgs e)
         {
             new TemuTPSCForm() { config = this.config }.ShowDialog();
         }
@@ -40,18 +40,18 @@ namespace 产品图片生成
         /// <summary>
         /// The only opener that also hands over the account.
         /// </summary>
-        private void OpenTemuFormWithUser(object ac, EventArgs ad)
+        private void OpenTemuFormWithUser(object sender, EventArgs e)
         {
             // 打开TemuTPSCForm并传递用户信息和配置
             new TemuTPSCForm() { CurrentUser = this.user, config = this.config }.ShowDialog();
         }
 
-        private void OpenTemuFormFromMenu(object ac, EventArgs ad)
+        private void OpenTemuFormFromMenu(object sender, EventArgs e)
         {
             new TemuTPSCForm() { config = this.config }.ShowDialog();
         }
 
-        private void HandleNoAction(object ac, EventArgs ad)
+        private void HandleNoAction(object sender, EventArgs e)
         {
         }
 

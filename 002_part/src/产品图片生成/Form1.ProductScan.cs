@@ -297,13 +297,13 @@ namespace 产品图片生成
 #endif
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void HandleLoadMbClick(object ac, EventArgs ad)
+        private void HandleLoadMbClick(object sender, EventArgs e)
         {
             LoadMB();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void HandleProcessClick(object ac, EventArgs ad)
+        private void HandleProcessClick(object sender, EventArgs e)
         {
             ThreadPool.QueueUserWorkItem(ScanProductFolders, Localization.Strings.e());
         }
@@ -526,7 +526,7 @@ namespace 产品图片生成
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void HandleLoadTaClick(object ac, EventArgs ad)
+        private void HandleLoadTaClick(object sender, EventArgs e)
         {
             ThreadPool.QueueUserWorkItem(LoadTA, Localization.Strings.e());
         }
