@@ -16,14 +16,14 @@ namespace 产品图片生成
         /// Sorts by the number taken from each name when both parse, so a file numbered 2 comes
         /// before one numbered 10.
         /// </summary>
-        private int CompareByNumericName(System.IO.FileInfo ac, System.IO.FileInfo ad)
+        private int CompareByNumericName(System.IO.FileInfo x, System.IO.FileInfo y)
         {
-            int ae; bool ah = int.TryParse(ExtractNumberFromFileName(ac.Name), out ae);
-            int af; bool ag = int.TryParse(ExtractNumberFromFileName(ad.Name), out af);
+            int xNumber; bool xParsed = int.TryParse(ExtractNumberFromFileName(x.Name), out xNumber);
+            int yNumber; bool yParsed = int.TryParse(ExtractNumberFromFileName(y.Name), out yNumber);
             // Equal numbers, or a name with no parsable number, fall through to ordinal name
             // comparison, so ties still get a fixed order.
-            if (ah && ag && ae != af) return ae.CompareTo(af);
-            return string.Compare(ac.Name, ad.Name, StringComparison.Ordinal);
+            if (xParsed && yParsed && xNumber != yNumber) return xNumber.CompareTo(yNumber);
+            return string.Compare(x.Name, y.Name, StringComparison.Ordinal);
         }
 
 

@@ -107,11 +107,11 @@ namespace 产品图片生成 {
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ShowTasks(List<Tainfo> ac, int ad) {
+        private void ShowTasks(List<Tainfo> tasks, int limit) {
             FileList.Items.Clear();
             FileList.BeginUpdate();
-            int ae = 0;
-            foreach (Tainfo ta in ac) {
+            int count = 0;
+            foreach (Tainfo ta in tasks) {
                 if (!(ta.sfsc)) {
                     ListViewItem item = new ListViewItem();
                     // Numbering uses the current item count, so numbers stay consecutive even
@@ -126,20 +126,20 @@ namespace 产品图片生成 {
                     item.Tag = ta;
                     FileList.Items.Add(item);
 
-                    ae += 1;
-                    // ae is incremented before the test, so a limit of 0 or less never matches and
+                    count += 1;
+                    // count is incremented before the test, so a limit of 0 or less never matches and
                     // every new task is listed.
-                    if (ae == ad) { break; }
+                    if (count == limit) { break; }
                 }
             }
             FileList.EndUpdate();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ShowTasks(List<Tainfo> ac) {
+        private void ShowTasks(List<Tainfo> tasks) {
             FileList.Items.Clear();
             FileList.BeginUpdate();
-            foreach (Tainfo ta in ac) {
+            foreach (Tainfo ta in tasks) {
                 if (!(ta.sfsc)) {
                     ListViewItem item = new ListViewItem();
                     item.SubItems[0].Text = FileList.Items.Count + 1 + Localization.Strings.e();
@@ -568,16 +568,16 @@ namespace 产品图片生成 {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private List<String> ReadNonEmptyLines(string ac) {
-            List<String> al = new List<String>();
-            if (File.Exists(ac)) {
-                foreach (string val in LedgerFile.ReadLines(ac)) {
+        private List<String> ReadNonEmptyLines(string path) {
+            List<String> lines = new List<String>();
+            if (File.Exists(path)) {
+                foreach (string val in LedgerFile.ReadLines(path)) {
                     if (val.Length > 0) {
-                        al.Add(val);
+                        lines.Add(val);
                     }
                 }
             }
-            return al;
+            return lines;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

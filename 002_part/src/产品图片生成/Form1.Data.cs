@@ -18,7 +18,7 @@ namespace 产品图片生成
     public partial class Form1
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void DeleteListedProducts(object ac)
+        private void DeleteListedProducts(object state)
         {
             string text = TargetDirBox.Text;
             foreach (ListViewItem listViewItem in ImageListView.Items)
@@ -78,27 +78,27 @@ namespace 产品图片生成
             }
         }
 
-        private string RemoveProductRecords(PendingItem ac)
+        private string RemoveProductRecords(PendingItem item)
         {
-            string bhi = WELNEREXSemantic.LegacyPlainName(ac.cpmc);
+            string bhi = WELNEREXSemantic.LegacyPlainName(item.cpmc);
             // The ledger file is looked up under the current product name first. The legacy plain
             // name is used only when its file exists and the current one does not.
-            string text = MappingDirBox.Text + "\\" + ac.cplb + "\\" + ac.cpmc + ".txt";
-            if (ac.cpmc != bhi)
+            string text = MappingDirBox.Text + "\\" + item.cplb + "\\" + item.cpmc + ".txt";
+            if (item.cpmc != bhi)
             {
-                string text2 = MappingDirBox.Text + "\\" + ac.cplb + "\\" + bhi + ".txt";
+                string text2 = MappingDirBox.Text + "\\" + item.cplb + "\\" + bhi + ".txt";
                 if (File.Exists(text2) && !File.Exists(text)) { text = text2; }
             }
-            int num = WELNEREXDelete.RemoveLedgerLines(text, ac.tah);
-            string text3 = CategoryBox.Text + "\\" + ac.rq + ".txt";
-            int num2 = WELNEREXDelete.RemoveDailyLines(text3, ac.cplb, ac.cpmc, ac.xlmc, ac.tah);
+            int num = WELNEREXDelete.RemoveLedgerLines(text, item.tah);
+            string text3 = CategoryBox.Text + "\\" + item.rq + ".txt";
+            int num2 = WELNEREXDelete.RemoveDailyLines(text3, item.cplb, item.cpmc, item.xlmc, item.tah);
             // Daily lines may be recorded under either name, so both spellings are removed and the
             // counts added. For example, 2 + 1 gives 3.
-            if (bhi != ac.cpmc)
-            { num2 += WELNEREXDelete.RemoveDailyLines(text3, ac.cplb, bhi, ac.xlmc, ac.tah); }
+            if (bhi != item.cpmc)
+            { num2 += WELNEREXDelete.RemoveDailyLines(text3, item.cplb, bhi, item.xlmc, item.tah); }
             int num3 = 0;
             // Thumbnail deletion errors are swallowed, and the thumbnail count then reports 0.
-            try { num3 = WELNEREXDelete.DeleteThumbFiles(backgroundPathBox.Text, ac.cplb, ac.tah); } catch { }
+            try { num3 = WELNEREXDelete.DeleteThumbFiles(backgroundPathBox.Text, item.cplb, item.tah); } catch { }
             // The three numbers in parentheses are, in order, ledger lines removed, daily lines
             // removed and thumbnail files deleted.
             return "已经完成对历史记录文件的修改！\n（\n" + num + "\n" + num2 + "\n" + num3 + "\n）\n";
@@ -223,18 +223,18 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private List<string> ReadLines(FileInfo ac)
+        private List<string> ReadLines(FileInfo file)
         {
-            return File.ReadAllLines(ac.FullName, Encoding.UTF8).ToList<string>();
+            return File.ReadAllLines(file.FullName, Encoding.UTF8).ToList<string>();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private FileInfo FindFileByName(string ac, List<FileInfo> ad)
+        private FileInfo FindFileByName(string name, List<FileInfo> files)
         {
-            var ae = ac + ".txt";
+            var fileName = name + ".txt";
             // A name matches when TxtStem of the file name equals the name plus ".txt". The first
             // match in list order wins, and the result is null when nothing matches.
-            List<FileInfo> list = ad.Where(df => WELNEREXSemantic.TxtStem(df.Name) == ae).ToList<FileInfo>();
+            List<FileInfo> list = files.Where(df => WELNEREXSemantic.TxtStem(df.Name) == fileName).ToList<FileInfo>();
             FileInfo result;
             if (list.Count > 0) { result = list[0]; } else { result = null; }
             return result;
@@ -463,23 +463,23 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private string FindSourceImage(string ac, string ad, string ae)
+        private string FindSourceImage(string tah, string cpmc, string cplb)
         {
             string result = "";
-            // ac is matched against tah, ad against cpmc and ae against cplb. Only the first
+            // Each argument is matched against the bundle field of the same name. Only the first
             // matching bundle is used, and one of its images is picked at random.
-            List<SchemeBundle> list = sceneList.Where(kv => kv.tah == ac && kv.cpmc == ad && kv.cplb == ae).ToList<SchemeBundle>();
+            List<SchemeBundle> list = sceneList.Where(kv => kv.tah == tah && kv.cpmc == cpmc && kv.cplb == cplb).ToList<SchemeBundle>();
             if (list.Count > 0) { result = list[0].sctplist[random.Next(0, list[0].sctplist.Count)].FullName; }
             // An empty string means no bundle matched.
             return result;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private AttachmentInfo FindSourceFile(ImageJob ac, string ad)
+        private AttachmentInfo FindSourceFile(ImageJob job, string targetName)
         {
-            List<SchemeBundle> list = sceneList.Where(kv => kv.tah == ac.tah && kv.cpmc == ac.cpmc && kv.cplb == ac.cplb).ToList<SchemeBundle>();
+            List<SchemeBundle> list = sceneList.Where(kv => kv.tah == job.tah && kv.cpmc == job.cpmc && kv.cplb == job.cplb).ToList<SchemeBundle>();
             AttachmentInfo result;
-            if (list.Count > 0) { result = new AttachmentInfo { TargetName = ad, Series = list[0].Route, File = list[0].sctplist[random.Next(0, list[0].sctplist.Count)] }; }
+            if (list.Count > 0) { result = new AttachmentInfo { TargetName = targetName, Series = list[0].Route, File = list[0].sctplist[random.Next(0, list[0].sctplist.Count)] }; }
             else { result = new AttachmentInfo { File = null }; }
             return result;
         }
@@ -609,13 +609,13 @@ namespace 产品图片生成
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnModeChanged(ComboBox ac)
+        private void OnModeChanged(ComboBox combo)
         {
-            if (ac == null || ac.IsDisposed) { return; }
+            if (combo == null || combo.IsDisposed) { return; }
             // LoadConfig sets SelectedIndex on this combo while the flag is raised. This return
             // stops that assignment from saving and reloading again.
             if (isSelectionUpdating) { return; }
-            int selectedIndex = ac.SelectedIndex;
+            int selectedIndex = combo.SelectedIndex;
             if (selectedIndex < 0) { return; }
             // Index 0 maps to Old and 1 to Updole. Any other index maps to Test.
             string text = selectedIndex == 0 ? WELNEREXProcessType.Old : (selectedIndex == 1 ? WELNEREXProcessType.Updole : WELNEREXProcessType.Test);
@@ -684,22 +684,22 @@ namespace 产品图片生成
         {
             // Paths are read through WELNEREXAppCfg relative to the start folder, not through the
             // config object, and each goes through FixUnc.
-            string ad = Application.StartupPath;
-            rootPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时缓冲文件夹路径"));
-            SourceDirBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时队列1缓冲文件夹路径"));
-            TargetDirBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时结果1缓冲文件夹路径"));
-            filterBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时对照1缓冲文件夹路径"));
-            NoteBox.Text = WELNEREXAppCfg.Get(ad, "图片处理类型所属柜台", "");
-            imagePathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时详情1缓冲文件夹路径"));
-            MappingDirBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时详情1对照缓冲文件夹路径"));
-            CategoryBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时队列2缓冲文件夹路径"));
-            exportTextBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时结果2缓冲文件夹路径"));
-            backgroundPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时对照2缓冲文件夹路径"));
-            fontPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时详情2缓冲文件夹路径"));
-            heightTextBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时详情2对照缓冲文件夹路径"));
-            fallbackPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时队列3缓冲文件夹路径"));
-            cachePathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(ad, "临时复制路径测试缓冲文件夹路径"));
-            limitTextBox.Text = WELNEREXAppCfg.Get(ad, "临时文件夹名称", "");
+            string startupPath = Application.StartupPath;
+            rootPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时缓冲文件夹路径"));
+            SourceDirBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时队列1缓冲文件夹路径"));
+            TargetDirBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时结果1缓冲文件夹路径"));
+            filterBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时对照1缓冲文件夹路径"));
+            NoteBox.Text = WELNEREXAppCfg.Get(startupPath, "图片处理类型所属柜台", "");
+            imagePathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时详情1缓冲文件夹路径"));
+            MappingDirBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时详情1对照缓冲文件夹路径"));
+            CategoryBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时队列2缓冲文件夹路径"));
+            exportTextBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时结果2缓冲文件夹路径"));
+            backgroundPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时对照2缓冲文件夹路径"));
+            fontPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时详情2缓冲文件夹路径"));
+            heightTextBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时详情2对照缓冲文件夹路径"));
+            fallbackPathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时队列3缓冲文件夹路径"));
+            cachePathBox.Text = WELNEREXPathFix.FixUnc(WELNEREXAppCfg.GetAbs(startupPath, "临时复制路径测试缓冲文件夹路径"));
+            limitTextBox.Text = WELNEREXAppCfg.Get(startupPath, "临时文件夹名称", "");
             // True locks every path box. False leaves the current read-only state unchanged.
             if (ac)
             {

@@ -20,24 +20,23 @@ namespace 产品图片生成
     public partial class Form1 : Form
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void GenerateImages(Object ac)
+        private void GenerateImages(Object state)
         {
-            RenderJobState ad = new RenderJobState();
-            ad.Owner = this;
-            int ae = (int)PageCountInput.Value;
-            ad.BasePath = MappingDirBox.Text;
-            ad.ProjectName = CategoryBox.Text;
-            string ag = CustomerBox.Text;
-            RenderJobState co = ad;
-            co.ProjectCode = DateTime.Now.ToString("yyyyMMdd");
-            ad.TimeoutSeconds = (int)LimitInput.Value;
+            RenderJobState job = new RenderJobState();
+            job.Owner = this;
+            int pageCount = (int)PageCountInput.Value;
+            job.BasePath = MappingDirBox.Text;
+            job.ProjectName = CategoryBox.Text;
+            string customer = CustomerBox.Text;
+            job.ProjectCode = DateTime.Now.ToString("yyyyMMdd");
+            job.TimeoutSeconds = (int)LimitInput.Value;
             ProductTotal = ProductList.Items.Count;
             CheckedCount = 0;
             // Counted before processing so the opening log line can report checked against total.
-            foreach (var ad2 in ProductList.Items)
+            foreach (var item in ProductList.Items)
             {
-                var cp = (ListViewItem)ad2;
-                if (cp.Checked)
+                var row = (ListViewItem)item;
+                if (row.Checked)
                 {
                     CheckedCount++;
                 }
@@ -51,13 +50,13 @@ namespace 产品图片生成
                 {
                     ProcessContext cs = new ProcessContext();
                     cs.plcm = listViewItem.Tag as ProductRecord3;
-                    cs.mbxx = this.FindMbxxForPlcm(cs.plcm, ag);
-                    cs.khname = ag;
+                    cs.mbxx = this.FindMbxxForPlcm(cs.plcm, customer);
+                    cs.khname = customer;
                     if (cs.mbxx == null)//说明没有空白底图模板
                     {
                         listViewItem.SubItems[4].Text = "【未匹配到模板】";
                         MissingConfigCount++;
-                        AddRecent(WELNEREXSemantic.Plname(cs.plcm.plname, cs.plcm.ProductName) + "无空白底图模板文件夹，跳过" + ag + "客户");
+                        AddRecent(WELNEREXSemantic.Plname(cs.plcm.plname, cs.plcm.ProductName) + "无空白底图模板文件夹，跳过" + customer + "客户");
                         continue;
                     }
                     Dictionary<string, List<ImageEntry>> sfytgtabk = new Dictionary<string, List<ImageEntry>>();
@@ -120,13 +119,13 @@ namespace 产品图片生成
                         AddRecent("客户图片目录缺失：" + khpath);
                         continue;
                     }
-                    FileListContext aaa = new FileListContext();
-                    aaa.Job = ad;
+                    FileListContext runner = new FileListContext();
+                    runner.Job = job;
                     // Cleared before the scan so the count checked below reflects only this
                     // product's folders.
                     FileList.Items.Clear();
                     int nopicjs;
-                    this.ScanFoldersGrouped(cs, listViewItem, ae, out nopicjs);
+                    this.ScanFoldersGrouped(cs, listViewItem, pageCount, out nopicjs);
                     // Reset for each product, so every product starts at the first pool entry;
                     // only rows that pass the checks below advance it.
                     int poolCur = 0;//本款商品已使用模板池脚标（模板池为共享数据，不引用模板对象本身）
@@ -156,40 +155,40 @@ namespace 产品图片生成
                             string flightDay = DateTime.Now.ToString("yyyyMMdd");
                             System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
                             int submitted = 0;
-                            aaa.PipelineState = new WELNEREXRenderHook.WELNEREXRenderPipelineState();
-                            aaa.Error = null;
+                            runner.PipelineState = new WELNEREXRenderHook.WELNEREXRenderPipelineState();
+                            runner.Error = null;
                             Thread asmThread = null;
                             // The pipeline thread exists only when online; offline, each row calls
                             // execAction directly and nothing is sealed.
                             if (WELNEREXRenderClient.Online)
                             {
-                                asmThread = new Thread(aaa.RunPipeline);
+                                asmThread = new Thread(runner.RunPipeline);
                                 asmThread.IsBackground = true;
                                 asmThread.Start();
                             }
                             foreach (var o in FileList.Items)
                             {
-                                ItemContext aaaaaa = new ItemContext();
-                                aaaaaa.Runner = aaa;
-                                aaaaaa.Row = (ListViewItem)o;
+                                ItemContext rowContext = new ItemContext();
+                                rowContext.Runner = runner;
+                                rowContext.Row = (ListViewItem)o;
                                 try
                                 {
-                                    BatchContext aaaa = new BatchContext();
-                                    aaaa.PollHandler = aaaaaa;
+                                    BatchContext batch = new BatchContext();
+                                    batch.PollHandler = rowContext;
                                     // The date is read per row, so a run that crosses midnight
                                     // writes later rows under the next day's folder while
                                     // flightDay stays fixed.
                                     cs.scbcml = TargetDirBox.Text + @"\" + DateTime.Now.ToString("yyyyMMdd") + @"\" + cs.khname + @"\" + WELNEREXSemantic.Plname(cs.plcm.plname, cs.plcm.ProductName);//生成目录
-                                    Tainfo tainfo = aaaa.PollHandler.Row.Tag as Tainfo;
+                                    Tainfo tainfo = batch.PollHandler.Row.Tag as Tainfo;
                                     if (tainfo == null)
                                     {
-                                        aaaa.PollHandler.Row.SubItems[5].Text = "【源数据为空数据】";
-                                        AddRecent("【源数据为空数据】【放弃本图片】" + aaaa.PollHandler.Row.Text + "，跳过");
+                                        batch.PollHandler.Row.SubItems[5].Text = "【源数据为空数据】";
+                                        AddRecent("【源数据为空数据】【放弃本图片】" + batch.PollHandler.Row.Text + "，跳过");
                                         continue;
                                     }
                                     if (tainfo.talist == null || tainfo.talist.Count == 0)
                                     {
-                                        aaaa.PollHandler.Row.SubItems[5].Text = "【其他问题：无图片可用】";
+                                        batch.PollHandler.Row.SubItems[5].Text = "【其他问题：无图片可用】";
                                         AddRecent("【其他问题：无图片可用】【放弃本图片】" + tainfo.tah + "，跳过");
                                         continue;
                                     }
@@ -197,9 +196,9 @@ namespace 产品图片生成
                                     // fallback. The product folder name in bx must equal a model
                                     // key of the template set exactly, or the row is skipped
                                     // before it advances the pool index.
-                                    if (!sfytgtabk.TryGetValue(tainfo.bx ?? "", out var aaaaa))
+                                    if (!sfytgtabk.TryGetValue(tainfo.bx ?? "", out var templates))
                                     {
-                                        aaaa.PollHandler.Row.SubItems[5].Text = "【此款不存在等于商品图空间名{" + tainfo.bx + "}的场景目录，跳过】";
+                                        batch.PollHandler.Row.SubItems[5].Text = "【此款不存在等于商品图空间名{" + tainfo.bx + "}的场景目录，跳过】";
                                         continue;
                                     }
                                     //本款取【模板池】（同类模板可多选，第10款处再用第1款的池）——池为共享数据，绝不能移除池元素
@@ -210,13 +209,13 @@ namespace 产品图片生成
                                     // catch, which stops this product.
                                     poolCur++;
                                     if (poolCur >= Rotation.Count) poolCur = 0;
-                                    aaaa.PollHandler.Row.SubItems[5].Text = "正在生成图片...";
+                                    batch.PollHandler.Row.SubItems[5].Text = "正在生成图片...";
                                     int ddbcsm = 1;//本轮生成图片数量统计
                                     int wfshmbsl = 0;//方案内的有序编号
                                     List<ExportConfig> dBXlist = new List<ExportConfig>();
                                     int count = tainfo.talist.Count;
                                     string noimgname = "";
-                                    foreach (ImageEntry ta in aaaaa)//遇到子模板不可用，继续下一个，不弹窗
+                                    foreach (ImageEntry ta in templates)//遇到子模板不可用，继续下一个，不弹窗
                                     {
                                         if (ta.mbxq.tathlist == null || ta.mbxq.tathlist.Count == 0)
                                         {
@@ -294,7 +293,7 @@ namespace 产品图片生成
                                     }
                                     if (noimgname.Length > 0)
                                     {
-                                        aaaa.PollHandler.Row.SubItems[5].Text = aaaa.PollHandler.Row.SubItems[5].Text + "；" + noimgname;
+                                        batch.PollHandler.Row.SubItems[5].Text = batch.PollHandler.Row.SubItems[5].Text + "；" + noimgname;
                                     }
                                     // Such a row is not counted in submitted and nothing is queued
                                     // or run for it.
@@ -306,18 +305,18 @@ namespace 产品图片生成
                                     }
                                     submitted++;
                                     WELNEREXRenderClient.Log("[NineUI] 方案图层入队 #" + submitted.ToString() + " 品类=" + tainfo.tah + " 方案数" + dBXlist.Count.ToString() + " 已用时" + sw.ElapsedMilliseconds.ToString() + "ms");
-                                    aaaa.TaInfo = tainfo;
-                                    aaaa.Plan = cs;
-                                    aaaa.Device = jgxnrkx;
-                                    aaaa.Items = dBXlist;
-                                    aaaa.Attempt = BaseIndex;
-                                    Action<List<ExportConfig>> execAction = aaaa.SendBatch;
+                                    batch.TaInfo = tainfo;
+                                    batch.Plan = cs;
+                                    batch.Device = jgxnrkx;
+                                    batch.Items = dBXlist;
+                                    batch.Attempt = BaseIndex;
+                                    Action<List<ExportConfig>> execAction = batch.SendBatch;
                                     if (WELNEREXRenderClient.Online && dBXlist.Count > 0)
                                     {
                                         WELNEREXRenderClient.Log("[NineUI] 方案已发布品类=" + tainfo.tah + " 方案数" + dBXlist.Count);
                                         var scheme = WELNEREXRenderHook.FromSavedPath(TargetDirBox.Text, dBXlist[0].SaveDirectory, tainfo.bx, cs.plcm.ProductName,
                                             dBXlist.Count > 0 ? dBXlist[0].SaveFormat : 0, cs.plcm.ProductCode);
-                                        scheme.OnTick = aaaa.PollHandler.ApplyPollState;
+                                        scheme.OnTick = batch.PollHandler.ApplyPollState;
                                         WELNEREXRenderClient.Log("[NineUI] SchemeJdp 字段状态=" + scheme.SchemeKey);
                                         pends.Add(WELNEREXRenderHook.PendEnqueue(dBXlist, scheme, execAction));
                                         WELNEREXRenderClient.Log("[NineUI] 累积队列数=" + pends.Count + "/" + flight);
@@ -328,7 +327,7 @@ namespace 产品图片生成
                                             // still being queued, so appends go under
                                             // PipelineState.Lock. Batch numbers are 1-based in
                                             // sealing order: the third sealed batch gets 3.
-                                            lock (aaa.PipelineState.Lock) { aaa.PipelineState.Batches.Add(flightBatches[flightBatches.Count - 1]); }
+                                            lock (runner.PipelineState.Lock) { runner.PipelineState.Batches.Add(flightBatches[flightBatches.Count - 1]); }
                                             OnLogLine("已封装第【" + flightBatches.Count.ToString() + "】批，每批" + flight.ToString() + "个方案");
                                             pends.Clear();
                                         }
@@ -345,7 +344,7 @@ namespace 产品图片生成
                                 {
                                     AppGuard.Log("生成全流程遇到问题", ex);
                                     MessageBox.Show(ex.ToString(), "TFF 生成图片");
-                                    aaaaaa.Row.SubItems[5].Text += "【TFF 生成图片遇问题】【警告：放弃本款商品生成图片，不影响程序运行】";
+                                    rowContext.Row.SubItems[5].Text += "【TFF 生成图片遇问题】【警告：放弃本款商品生成图片，不影响程序运行】";
                                     //统一传输队列：流水线抛错时先 Seal 已入队
                                     if (pends.Count > 0)
                                     {
@@ -354,7 +353,7 @@ namespace 产品图片生成
                                         // rows of this product, and the code after the loop still
                                         // seals nothing more and joins the pipeline thread.
                                         flightBatches.Add(WELNEREXRenderQueue.Seal(pends, flightBatches.Count + 1, flightDay));
-                                        lock (aaa.PipelineState.Lock) { aaa.PipelineState.Batches.Add(flightBatches[flightBatches.Count - 1]); }
+                                        lock (runner.PipelineState.Lock) { runner.PipelineState.Batches.Add(flightBatches[flightBatches.Count - 1]); }
                                         pends.Clear();
                                     }
                                     break;
@@ -370,7 +369,7 @@ namespace 产品图片生成
                                 // Seals the remainder smaller than flight: with flight 10 and 23
                                 // queued schemes, batches of 10, 10 and 3 are sealed.
                                 flightBatches.Add(WELNEREXRenderQueue.Seal(pends, flightBatches.Count + 1, flightDay));
-                                lock (aaa.PipelineState.Lock) { aaa.PipelineState.Batches.Add(flightBatches[flightBatches.Count - 1]); }
+                                lock (runner.PipelineState.Lock) { runner.PipelineState.Batches.Add(flightBatches[flightBatches.Count - 1]); }
                                 pends.Clear();
                             }
                             sw.Stop();
@@ -380,17 +379,17 @@ namespace 产品图片生成
                                 // Raised only after the last Seal, so no batch is added to
                                 // PipelineState after it; Join then waits for the pipeline thread
                                 // to end before its Error is read.
-                                aaa.PipelineState.AssemblyDone = true;
+                                runner.PipelineState.AssemblyDone = true;
                                 asmThread.Join();
-                                if (aaa.Error != null)
+                                if (runner.Error != null)
                                 {
-                                    AppGuard.Log("六工序线上管线致命失败", aaa.Error);
+                                    AppGuard.Log("六工序线上管线致命失败", runner.Error);
                                     // All batches sealed for this product are kept in
                                     // flightBatches, so each is failed locally and its pending
                                     // renders are discarded.
-                                    foreach (var fb in flightBatches) WELNEREXRenderQueue.FailLocal(fb, aaa.Error.Message);
+                                    foreach (var fb in flightBatches) WELNEREXRenderQueue.FailLocal(fb, runner.Error.Message);
                                     WELNEREXRenderHook.Discard(flightBatches.SelectMany(DelegateCache.Instance.GetPendingRenders));
-                                    MessageBox.Show(aaa.Error.ToString() + "\n本款已中止。", "萤火虫POD图片管家");
+                                    MessageBox.Show(runner.Error.ToString() + "\n本款已中止。", "萤火虫POD图片管家");
                                     // Only this product stops: the remaining checked products
                                     // and the closing progress report still run.
                                     continue;
@@ -403,18 +402,18 @@ namespace 产品图片生成
             ReportProgress("本次批量操作以处理完成！");
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ScanFolders(ProcessContext cs, ListViewItem aab, int aac)
+        private void ScanFolders(ProcessContext cs, ListViewItem row, int pageCount)
         {
-            HashSet<string> B0b92 = new HashSet<string>(); // 商品图片名去重：先读
-            List<string> XXwR9 = new List<string>();
-            List<Tainfo> FKlA2 = new List<Tainfo>();
+            HashSet<string> imageNames = new HashSet<string>(); // 商品图片名去重：先读
+            List<string> duplicateNames = new List<string>();
+            List<Tainfo> tasks = new List<Tainfo>();
             string imgpath = SourceDirBox.Text + @"\" + cs.khname;
             if (!Directory.Exists(imgpath))
             {
                 MessageBox.Show("客户【" + cs.khname + "】无此客户图片目录");
                 return;
             }
-            HashSet<string> dyArh2 = new HashSet<string>(); // 源数据去重：先读
+            HashSet<string> ledgerNames = new HashSet<string>(); // 源数据去重：先读
             string pz = WELNEREXSemantic.Plname(cs.plcm.plname, cs.plcm.ProductName);
             string qcdz = MappingDirBox.Text + @"\" + cs.khname + @"\" + pz + ".txt";
             // Same ledger lookup order as the grouped scan: combined name first, product name as
@@ -426,7 +425,7 @@ namespace 产品图片生成
                 {
                     if (img.Length > 2)
                     {
-                        dyArh2.Add(img);
+                        ledgerNames.Add(img);
                     }
 
                 }
@@ -439,7 +438,7 @@ namespace 产品图片生成
             for (int i = 1; i <= images.Count; i++)//遍历系列商品文件夹
             {
                 DirectoryInfo item = images[i - 1];
-                aab.SubItems[3].Text = "正在处理数据第" + i.ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + FKlA2.Count.ToString() + "个";
+                row.SubItems[3].Text = "正在处理数据第" + i.ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + tasks.Count.ToString() + "个";
                 foreach (var dd in item.GetDirectories())//商品目录
                 {
                     foreach (var imgitem in dd.GetFiles())//列出所有图片
@@ -449,7 +448,7 @@ namespace 产品图片生成
                             Tainfo tainfo = new Tainfo(imgitem, cs.khname, item.Name, dd.Name);
                             // The key is the file name without its extension text; it is already
                             // present when listed in the ledger or met earlier in this scan.
-                            if (dyArh2.Add(imgitem.Name.Replace(imgitem.Extension, "")) == false)
+                            if (ledgerNames.Add(imgitem.Name.Replace(imgitem.Extension, "")) == false)
                             {
                                 scjs++;
                                 tainfo.sfsc = true;
@@ -459,24 +458,24 @@ namespace 产品图片生成
                                 tainfo.sfsc = false;
                             }
                             //商品
-                            if (B0b92.Add(imgitem.Name))//非重复的加入
+                            if (imageNames.Add(imgitem.Name))//非重复的加入
                             {
-                                FKlA2.Add(tainfo);
+                                tasks.Add(tainfo);
                             }
                             else//存在相同名称的数据
                             {
-                                XXwR9.Add(cs.khname + "-" + item.Name + "-" + dd.Name + "-" + imgitem.Name);
+                                duplicateNames.Add(cs.khname + "-" + item.Name + "-" + dd.Name + "-" + imgitem.Name);
                             }
                         }
                     }
                 }
-                aab.SubItems[3].Text = "正在处理数据第" + (i).ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + FKlA2.Count.ToString() + "个,缺失" + scjs.ToString() + "个";
+                row.SubItems[3].Text = "正在处理数据第" + (i).ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + tasks.Count.ToString() + "个,缺失" + scjs.ToString() + "个";
                 Thread.Sleep(500);
             }
-            ShowTasks(FKlA2, aac);
+            ShowTasks(tasks, pageCount);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ScanFoldersGrouped(ProcessContext cs, ListViewItem aab, int aac, out int nopicjs)
+        private void ScanFoldersGrouped(ProcessContext cs, ListViewItem row, int pageCount, out int nopicjs)
         {
             nopicjs = 0;
             HashSet<string> BaseHset = new HashSet<string>(); // 商品图片名去重：先读
@@ -490,7 +489,7 @@ namespace 产品图片生成
                 MessageBox.Show("客户【" + cs.khname + "】无此客户图片目录");
                 return;
             }
-            HashSet<string> dyArh2 = new HashSet<string>(); // 源数据去重：先读
+            HashSet<string> ledgerNames = new HashSet<string>(); // 源数据去重：先读
             string pz = WELNEREXSemantic.Plname(cs.plcm.plname, cs.plcm.ProductName);
             // The ledger is looked up under the combined name first, then under the product name
             // alone.
@@ -503,7 +502,7 @@ namespace 产品图片生成
                     // Lines of 2 characters or fewer are ignored.
                     if (img.Length > 2)
                     {
-                        dyArh2.Add(img);
+                        ledgerNames.Add(img);
                     }
                 }
             }
@@ -514,7 +513,7 @@ namespace 产品图片生成
             for (int i = 1; i <= images.Count; i++)//遍历系列商品文件夹
             {
                 DirectoryInfo item = images[i - 1];
-                aab.SubItems[3].Text = "正在处理数据第" + i.ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + tainfolist.Count.ToString() + "个";
+                row.SubItems[3].Text = "正在处理数据第" + i.ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + tainfolist.Count.ToString() + "个";
                 foreach (var dd in item.GetDirectories())//商品目录
                 {
                     Dictionary<string, List<FileInfo>> Skey = new Dictionary<string, List<FileInfo>>();
@@ -568,7 +567,7 @@ namespace 产品图片生成
                         // Add returns false when the key is already in the ledger or was seen
                         // earlier in this scan; either way the group gets sfsc set and is counted
                         // in scjs.
-                        if (dyArh2.Add(key) == false)
+                        if (ledgerNames.Add(key) == false)
                         {
                             scjs++;
                             tainfo.sfsc = true;
@@ -589,11 +588,11 @@ namespace 产品图片生成
                     }
 
                 }
-                aab.SubItems[3].Text = "正在处理数据第" + (i).ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + tainfolist.Count.ToString() + "个,缺失" + scjs.ToString() + "个";
+                row.SubItems[3].Text = "正在处理数据第" + (i).ToString() + "个,共计" + images.Count.ToString() + "个，需要生成" + tainfolist.Count.ToString() + "个,缺失" + scjs.ToString() + "个";
                 // A 500 ms pause per series folder: 20 series add 10 seconds to the scan.
                 Thread.Sleep(500);
             }
-            ShowTasks(tainfolist, aac);
+            ShowTasks(tainfolist, pageCount);
         }
     }
 }

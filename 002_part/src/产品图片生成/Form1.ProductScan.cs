@@ -23,7 +23,7 @@ namespace 产品图片生成
     {
 #if FORM1_ALT_PIPELINE // the Form1.Generate.cs copy of GenerateImages is the one built
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void GenerateImages(object ac)
+        private void GenerateImages(object state)
         {
             PipelineRunnerAlt runner = new PipelineRunnerAlt();
             runner.Owner = this;
