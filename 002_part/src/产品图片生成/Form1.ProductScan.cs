@@ -394,20 +394,20 @@ namespace 产品图片生成
 
                                 foreach (FileInfo fifile in tphf)
                                 {
-                                    String s2z2 = fifile.Name.Replace(fifile.Extension, Localization.Strings.e());
-                                    String JU2 = httpHelper.JieQu(s2z2, Localization.Strings.aU(), Localization.Strings.hT());
+                                    String stem = fifile.Name.Replace(fifile.Extension, Localization.Strings.e());
+                                    String skuPart = httpHelper.JieQu(stem, Localization.Strings.aU(), Localization.Strings.hT());
                                     // The extracted fragment is split on '-'. For "12-3", the SKC
                                     // becomes ProductCode+"12", the SKU name becomes
                                     // ProductCode+"12-3", and the SKU ProductCode becomes "3".
                                     // Without a '-', the SKU ProductCode is the fallback value.
-                                    String[] s2pz = JU2.Split('-');
-                                    String skuName = sp.ProductCode + JU2;
-                                    String skc = sp.ProductCode + s2pz[0];
-                                    SkuEntry t2c2 = new SkuEntry();
-                                    t2c2.SkuName = WELNEREXSemantic.SkuClean(skuName);
-                                    t2c2.PictureName = fifile.Name;
-                                    t2c2.ProductCode = s2pz.Length > 1 ? s2pz[1] : Localization.Strings.e();
-                                    skuList.Add(t2c2);
+                                    String[] skuParts = skuPart.Split('-');
+                                    String skuName = sp.ProductCode + skuPart;
+                                    String skc = sp.ProductCode + skuParts[0];
+                                    SkuEntry skuEntry = new SkuEntry();
+                                    skuEntry.SkuName = WELNEREXSemantic.SkuClean(skuName);
+                                    skuEntry.PictureName = fifile.Name;
+                                    skuEntry.ProductCode = skuParts.Length > 1 ? skuParts[1] : Localization.Strings.e();
+                                    skuList.Add(skuEntry);
                                     // HashSet.Add returns false on a repeat, so each SKC is
                                     // created once, in order of first appearance.
                                     if (skz.Add(skc))
@@ -437,9 +437,9 @@ namespace 产品图片生成
 
                                 foreach (FileInfo f2 in ln2)
                                 {
-                                    String s2z2 = f2.Name.Replace(f2.Extension, Localization.Strings.e());
-                                    String JU2 = httpHelper.JieQu(s2z2, Localization.Strings.aU(), Localization.Strings.hT());
-                                    String skc = sp.ProductCode + JU2.Split('-')[0];
+                                    String stem = f2.Name.Replace(f2.Extension, Localization.Strings.e());
+                                    String skuPart = httpHelper.JieQu(stem, Localization.Strings.aU(), Localization.Strings.hT());
+                                    String skc = sp.ProductCode + skuPart.Split('-')[0];
 
                                     if (skz.Add(skc))
                                     {
