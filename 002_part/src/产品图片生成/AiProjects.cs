@@ -267,36 +267,7 @@ namespace 产品图片生成
                 {
                     foreach (JToken it in arr)
                     {
-                        Proj p = new Proj();
-                        p.ProjectId = (long?)it[Localization.Strings.bn()] ?? 0;
-                        p.Code = (string)it[Localization.Strings.bO()] ?? Localization.Strings.e();
-                        p.Name = (string)it[Localization.Strings.bo()] ?? Localization.Strings.e();
-                        p.Phase = (string)it[Localization.Strings.bP()] ?? Localization.Strings.bf();
-                        p.Points = (double?)it[Localization.Strings.bp()] ?? 1.0;
-                        p.Notice = (string)it[Localization.Strings.bQ()] ?? Localization.Strings.e();
-
-                        JArray funcs = it[Localization.Strings.bq()] as JArray;
-                        if (funcs != null)
-                        {
-                            foreach (JToken f in funcs)
-                                p.Funcs.Add((string)f);
-                        }
-
-                        JToken imgObj = it[Localization.Strings.bR()];
-                        if (imgObj != null)
-                        {
-                            p.Img.Mode = (string)imgObj[Localization.Strings.br()] ?? p.Img.Mode;
-                            p.Img.Width = (int?)imgObj[Localization.Strings.bS()] ?? p.Img.Width;
-                            p.Img.Dpi = (int?)imgObj[Localization.Strings.bs()] ?? p.Img.Dpi;
-                            p.Img.Quality = (int?)imgObj[Localization.Strings.bT()] ?? p.Img.Quality;
-                            p.Img.Format = (string)imgObj[Localization.Strings.bt()] ?? p.Img.Format;
-                            p.Img.MaxBytes = (int?)imgObj[Localization.Strings.bU()] ?? p.Img.MaxBytes;
-                            // Upscaling is enabled only for exactly 1; a missing value means no
-                            // upscaling.
-                            p.Img.Upscale = ((int?)imgObj[Localization.Strings.bu()] ?? 0) == 1;
-                            // A missing value resets to 1 rather than keeping the current field.
-                            p.Img.AllowRecompress = (int?)imgObj[Localization.Strings.bV()] ?? 1;
-                        }
+                        Proj p = ReadProj(it);
 
                         // Entries without a code are dropped. A repeated code, compared ignoring
                         // case, overwrites the earlier one, so the last entry wins.
@@ -341,6 +312,42 @@ namespace 产品图片生成
             catch { return false; }
         }
 
+        /// <summary>Reads one list entry, as the server reply and the cache both hold it.</summary>
+        private static Proj ReadProj(JToken it)
+        {
+            Proj p = new Proj();
+            p.ProjectId = (long?)it[Localization.Strings.bn()] ?? 0;
+            p.Code = (string)it[Localization.Strings.bO()] ?? Localization.Strings.e();
+            p.Name = (string)it[Localization.Strings.bo()] ?? Localization.Strings.e();
+            p.Phase = (string)it[Localization.Strings.bP()] ?? Localization.Strings.bf();
+            p.Points = (double?)it[Localization.Strings.bp()] ?? 1.0;
+            p.Notice = (string)it[Localization.Strings.bQ()] ?? Localization.Strings.e();
+
+            JArray funcs = it[Localization.Strings.bq()] as JArray;
+            if (funcs != null)
+            {
+                foreach (JToken f in funcs)
+                    p.Funcs.Add((string)f);
+            }
+
+            JToken imgObj = it[Localization.Strings.bR()];
+            if (imgObj != null)
+            {
+                p.Img.Mode = (string)imgObj[Localization.Strings.br()] ?? p.Img.Mode;
+                p.Img.Width = (int?)imgObj[Localization.Strings.bS()] ?? p.Img.Width;
+                p.Img.Dpi = (int?)imgObj[Localization.Strings.bs()] ?? p.Img.Dpi;
+                p.Img.Quality = (int?)imgObj[Localization.Strings.bT()] ?? p.Img.Quality;
+                p.Img.Format = (string)imgObj[Localization.Strings.bt()] ?? p.Img.Format;
+                p.Img.MaxBytes = (int?)imgObj[Localization.Strings.bU()] ?? p.Img.MaxBytes;
+                // Upscaling is enabled only for exactly 1; a missing value means no
+                // upscaling.
+                p.Img.Upscale = ((int?)imgObj[Localization.Strings.bu()] ?? 0) == 1;
+                // A missing value resets to 1 rather than keeping the current field.
+                p.Img.AllowRecompress = (int?)imgObj[Localization.Strings.bV()] ?? 1;
+            }
+            return p;
+        }
+
         /// <summary>
         /// 从已解析对象填充清单。
         /// </summary>
@@ -355,33 +362,7 @@ namespace 产品图片生成
             _items.Clear();
             foreach (JToken it in arr)
             {
-                Proj p = new Proj();
-                p.ProjectId = (long?)it[Localization.Strings.bn()] ?? 0;
-                p.Code = (string)it[Localization.Strings.bO()] ?? Localization.Strings.e();
-                p.Name = (string)it[Localization.Strings.bo()] ?? Localization.Strings.e();
-                p.Phase = (string)it[Localization.Strings.bP()] ?? Localization.Strings.bf();
-                p.Points = (double?)it[Localization.Strings.bp()] ?? 1.0;
-                p.Notice = (string)it[Localization.Strings.bQ()] ?? Localization.Strings.e();
-
-                JArray funcs = it[Localization.Strings.bq()] as JArray;
-                if (funcs != null)
-                {
-                    foreach (JToken f in funcs)
-                        p.Funcs.Add((string)f);
-                }
-
-                JToken imgObj = it[Localization.Strings.bR()];
-                if (imgObj != null)
-                {
-                    p.Img.Mode = (string)imgObj[Localization.Strings.br()] ?? p.Img.Mode;
-                    p.Img.Width = (int?)imgObj[Localization.Strings.bS()] ?? p.Img.Width;
-                    p.Img.Dpi = (int?)imgObj[Localization.Strings.bs()] ?? p.Img.Dpi;
-                    p.Img.Quality = (int?)imgObj[Localization.Strings.bT()] ?? p.Img.Quality;
-                    p.Img.Format = (string)imgObj[Localization.Strings.bt()] ?? p.Img.Format;
-                    p.Img.MaxBytes = (int?)imgObj[Localization.Strings.bU()] ?? p.Img.MaxBytes;
-                    p.Img.Upscale = ((int?)imgObj[Localization.Strings.bu()] ?? 0) == 1;
-                    p.Img.AllowRecompress = (int?)imgObj[Localization.Strings.bV()] ?? 1;
-                }
+                Proj p = ReadProj(it);
 
                 if (p.Code.Length > 0)
                     _items[p.Code] = p;
