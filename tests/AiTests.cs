@@ -360,9 +360,19 @@ namespace Tests
                 AIHistory.BeginTask(7, "f", "", null, "H", "", out long id);
                 Assert.Equal(top + 2, id);
                 AIHistory.AttachJobId(id, 99);
-                var today = JArray.Parse(File.ReadAllText(Path.Combine(AIHistory.Root, AIHistory.LedgerDir, DateTime.Now.ToString("yyyy-MM-dd") + ".json")));
+                string day = Path.Combine(AIHistory.Root, AIHistory.LedgerDir, DateTime.Now.ToString("yyyy-MM-dd") + ".json"), text = File.ReadAllText(day);
+                var today = JArray.Parse(text);
                 Assert.Equal(99, (long)today.Single(o => (long)o["draft_id"] == id)["job_id"]);
                 Assert.Equal(0, (long?)JArray.Parse(File.ReadAllText(old))[0]["job_id"] ?? 0);
+                // today's file half written: the next task is not recorded over it
+                File.WriteAllText(day, text.Substring(0, text.Length / 2));
+                try
+                {
+                    AIHistory.BeginTask(7, "f", "", null, "H2", "", out long lost);
+                    Assert.Equal(0, lost);
+                    Assert.Equal(text.Substring(0, text.Length / 2), File.ReadAllText(day));
+                }
+                finally { File.WriteAllText(day, text); }
             }
             finally { File.Delete(old); }
         }

@@ -204,7 +204,7 @@ namespace 产品图片生成
 
         /// <summary>
         /// Returns an empty list when the file is missing. On a read or parse error it logs and
-        /// returns the rows parsed so far, which may also be an empty list.
+        /// returns null, so that no caller saves a partial list over the file.
         /// </summary>
         private static List<AIHistoryRow> LoadLedger(DateTime d)
         {
@@ -222,7 +222,7 @@ namespace 产品图片生成
                     if (r != null) list.Add(r);
                 }
             }
-            catch (Exception ex) { try { AppGuard.Log("AIHistory.LoadLedger", ex); } catch { } }
+            catch (Exception ex) { try { AppGuard.Log("AIHistory.LoadLedger", ex); } catch { } return null; }
             return list;
         }
 
@@ -265,6 +265,7 @@ namespace 产品图片生成
                     // Only files named as a parseable date are ledgers.
                     if (!DateTime.TryParse(Path.GetFileNameWithoutExtension(f), out d)) continue;
                     var rows = LoadLedger(d);
+                    if (rows == null) continue;
                     for (int i = 0; i < rows.Count; i++)
                         if (rows[i].DraftId == draftId)
                             return new KeyValuePair<DateTime, List<AIHistoryRow>>(d, rows);
@@ -314,6 +315,7 @@ namespace 产品图片生成
                     EnsureLedgerDir();
                     DateTime now = DateTime.Now;
                     var list = LoadLedger(now);
+                    if (list == null) return "";
                     // Ids run on across every day file, since the edits look a row up in any day:
                     // ids 1, 2, 5 give 6; no readable row at all starts at 1.
                     long rowId = All().Select(r => r.DraftId).DefaultIfEmpty(0).Max() + 1;
@@ -438,7 +440,7 @@ namespace 产品图片生成
                     {
                         DateTime d;
                         if (!DateTime.TryParse(Path.GetFileNameWithoutExtension(f), out d)) continue;
-                        results.AddRange(LoadLedger(d));
+                        results.AddRange(LoadLedger(d) ?? new List<AIHistoryRow>());
                     }
                 }
             }
