@@ -114,9 +114,9 @@ namespace Tests
 
         Dictionary<string, WELNEREX> Server() => store.LoadBlobServer(uid, out _).ToDictionary(s => s.ProductCategory + "/" + s.Variant);
 
-        WELNEREXSchemeForm Open(long user)
+        WELNEREXSchemeForm Open(long user, WELNEREXStore with = null)
         {
-            var sf = new WELNEREXSchemeForm(tpl, user, user > 0 ? store : null);
+            var sf = new WELNEREXSchemeForm(tpl, user, user > 0 ? with ?? store : null);
             sf.Show();
             for (int i = 0; i < 20 && Status(sf).Length == 0; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
             return sf;
@@ -130,6 +130,14 @@ namespace Tests
             Call(sf, "OnGroupGridCellContentClick", grid, new DataGridViewCellEventArgs(grid.Columns[column].Index, row));
         }
         string ListFile(string rel) => Path.Combine(tpl, rel, Strings.Vt());
+        string Csv(params string[] rows)
+        {
+            string csv = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".csv");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(csv, string.Join(",", Strings.Cb(), Strings.jw(), Strings.aCM(), Strings.Jl(), Strings.Kh(), Strings.UR(), Strings.Ut())
+                + "\r\n" + string.Join("\r\n", rows) + "\r\n", Encoding.GetEncoding(936));
+            return csv;
+        }
 
         [Fact]
         public void Scheme_manager_builds_groups_from_server_records_then_uploads_an_edit()
@@ -155,6 +163,37 @@ namespace Tests
             Assert.Equal("1|2|5", srv["catA/v1"].Templates[0].Tathnrs);
             Assert.Equal(1, srv["catB/v1"].ServerVersion);                     // resent unchanged: no new version
             Assert.Contains("a1.psd,1|2|5,", File.ReadAllText(ListFile("catA/prodA/v1"), Encoding.GetEncoding(936)));
+        }
+
+        [Fact]
+        public void Scheme_switch_keeps_edits_a_failed_reload_keeps_them_dirty_and_a_failed_delete_is_reported()
+        {
+            Files("catA/prodA/v1/a1.psd", "catA/prodA/v2/a2.psd");
+            store.SaveBlobServer(uid, new[] { Rec("catA", "prodA", "v1", "a1.psd,1,"), Rec("catA", "prodA", "v2", "a2.psd,2,") }, out _, out _, out _, out _);
+            int fault = 0;                                                      // 1: the list read answers nothing, 2: every call throws
+            var sf = Open(uid, new WELNEREXStore((m, p, b) => fault == 2 ? throw new WebException("reset") : fault == 1 && m == "GET" ? null : ApiSession.Send(m, p, b), null));
+            ClickGroup(sf, "catA", Strings.abq());
+            var grid = (DataGridView)F(sf, "_templateGrid");
+            var buttons = ((Control)F(sf, "_schemeButtonPanel")).Controls;
+            grid.Rows[0].Cells[1].Value = "1|3";
+            ((Button)buttons[1]).PerformClick();                                // v1 edited, then v2 shown
+            ((Button)F(sf, "_uploadButton")).PerformClick();
+            Assert.Equal("1|3", Server()["catA/v1"].Templates[0].Tathnrs);
+
+            // a new scheme is saved but the list read after it fails: it stays dirty, and the next upload is refused
+            Ui(() => ((Button)F(sf, "_importButton")).PerformClick(), FileBox(Csv("catA,prodA,tpl/catA/prodA,v3,a3.psd,1,")));
+            fault = 1;
+            ((Button)F(sf, "_uploadButton")).PerformClick();
+            fault = 0;
+            Assert.Contains("catA/v3", Server().Keys);
+            grid.Rows[0].Cells[1].Value = "7";
+            Assert.Equal(0, Ui(() => ((Button)F(sf, "_uploadButton")).PerformClick(), Box(DialogResult.OK)));
+            Assert.Equal(new[] { "catA/v1", "catA/v2", "catA/v3" }, Server().Keys.OrderBy(k => k).ToArray());
+
+            fault = 2;
+            Assert.Equal(0, Ui(() => ClickGroup(sf, "catA", Strings.abS()), Box(DialogResult.Yes)));
+            Assert.StartsWith(Strings.aCX(), Status(sf));
+            Assert.Empty(Groups(sf, "_visibleGroups"));
         }
 
         [Fact]

@@ -1182,7 +1182,7 @@ namespace 产品图片生成
                 {
                     button.BackColor = Color.FromArgb(255, 242, 204);
                 }
-                button.Click += (sender, e) => ShowScheme(boundScheme);
+                button.Click += (sender, e) => { CommitTemplateGrid(); ShowScheme(boundScheme); };
                 _schemeButtonPanel.Controls.Add(button);
             }
         }
@@ -1324,39 +1324,57 @@ namespace 产品图片生成
             _groups.Remove(group);
 
             bool canSync = _store != null && _store.CanUpload && _uid > 0;
-            // With the server list loaded, the remaining groups' records are saved as one list,
-            // sent as last loaded and not rebuilt from unsaved edits. Only when nothing remains
-            // are the deleted schemes removed one by one with DeleteServer.
-            if (canSync && _serverLoaded)
+            try
             {
-                List<WELNEREX> remaining = new List<WELNEREX>();
-                foreach (ProductGroup other in _groups)
+                // With the server list loaded, the remaining groups' records are saved as one list,
+                // sent as last loaded and not rebuilt from unsaved edits. Only when nothing remains
+                // are the deleted schemes removed one by one with DeleteServer.
+                if (canSync && _serverLoaded)
                 {
-                    foreach (SchemeItem scheme in other.Schemes)
+                    List<WELNEREX> remaining = new List<WELNEREX>();
+                    foreach (ProductGroup other in _groups)
                     {
-                        if (scheme.ServerRecord != null)
+                        foreach (SchemeItem scheme in other.Schemes)
                         {
-                            remaining.Add(scheme.ServerRecord);
+                            if (scheme.ServerRecord != null)
+                            {
+                                remaining.Add(scheme.ServerRecord);
+                            }
+                        }
+                    }
+                    if (remaining.Count > 0)
+                    {
+                        string message;
+                        int added;
+                        int updated;
+                        int removed;
+                        if (!_store.SaveBlobServer(_uid, remaining, out message, out added, out updated, out removed))
+                        {
+                            errors.Add(Localization.Strings.aCW() + message);
+                        }
+                    }
+                    else
+                    {
+                        foreach (SchemeItem scheme in group.Schemes)
+                        {
+                            // Schemes with no server id were never stored on the server and are
+                            // skipped.
+                            if (scheme.SchemeId <= 0)
+                            {
+                                continue;
+                            }
+                            string message;
+                            if (!_store.DeleteServer(scheme.SchemeId, group.CategoryCode, group.ProductCode, scheme.Name, out message, _uid))
+                            {
+                                errors.Add(scheme.Name + Localization.Strings.de() + message);
+                            }
                         }
                     }
                 }
-                if (remaining.Count > 0)
-                {
-                    string message;
-                    int added;
-                    int updated;
-                    int removed;
-                    if (!_store.SaveBlobServer(_uid, remaining, out message, out added, out updated, out removed))
-                    {
-                        errors.Add(Localization.Strings.aCW() + message);
-                    }
-                }
-                else
+                else if (canSync)
                 {
                     foreach (SchemeItem scheme in group.Schemes)
                     {
-                        // Schemes with no server id were never stored on the server and are
-                        // skipped.
                         if (scheme.SchemeId <= 0)
                         {
                             continue;
@@ -1369,20 +1387,9 @@ namespace 产品图片生成
                     }
                 }
             }
-            else if (canSync)
+            catch (Exception ex)
             {
-                foreach (SchemeItem scheme in group.Schemes)
-                {
-                    if (scheme.SchemeId <= 0)
-                    {
-                        continue;
-                    }
-                    string message;
-                    if (!_store.DeleteServer(scheme.SchemeId, group.CategoryCode, group.ProductCode, scheme.Name, out message, _uid))
-                    {
-                        errors.Add(scheme.Name + Localization.Strings.de() + message);
-                    }
-                }
+                errors.Add(Localization.Strings.aCW() + ex.Message);
             }
 
             if (_currentGroup == group)
@@ -1425,8 +1432,8 @@ namespace 产品图片生成
 
         /// <summary>
         /// Rebuilds the shown scheme's templates from the grid, trimming cells and dropping rows
-        /// with a blank file name. Upload, import, export and row deletion call it first because
-        /// the template list lags behind cell edits.
+        /// with a blank file name. Upload, import, export, row deletion, a scheme switch and Back
+        /// call it first because the template list lags behind cell edits.
         /// </summary>
         private void CommitTemplateGrid()
         {
@@ -1581,6 +1588,9 @@ namespace 产品图片生成
                             }
                             catch
                             {
+                                // The records are stale now: the schemes stay dirty and the next
+                                // upload is refused until a reload.
+                                _serverLoaded = false;
                             }
                         }
                         else
@@ -2519,6 +2529,7 @@ namespace 产品图片生成
 
         private void OnBackClick(object sender, System.EventArgs e)
         {
+            CommitTemplateGrid();
             _detailPanel.Visible = false;
             _groupGrid.Visible = true;
             _currentGroup = null;
