@@ -197,6 +197,24 @@ namespace Tests
         }
 
         [Fact]
+        public void Demo_mode_is_left_by_its_button_and_by_an_import_without_dropping_server_schemes()
+        {
+            var sf = Open(uid);                                                 // the server holds nothing yet: offline
+            store.SaveBlobServer(uid, new[] { Rec("catA", "prodA", "v1", "a1.psd,1,") }, out _, out _, out _, out _);
+            Call(sf, "OnDemoClick", null, EventArgs.Empty);
+            Assert.True((bool)F(sf, "_demoMode"));
+            Call(sf, "OnDemoClick", null, EventArgs.Empty);
+            Assert.False((bool)F(sf, "_demoMode"));
+            Assert.True(((Button)F(sf, "_uploadButton")).Enabled);
+            Assert.Equal(new[] { "catA" }, Groups(sf).Select(g => (string)F(g, "CategoryCode")).ToArray());
+
+            Call(sf, "OnDemoClick", null, EventArgs.Empty);
+            Ui(() => ((Button)F(sf, "_importButton")).PerformClick(), FileBox(Csv("catD,prodD,tpl/catD/prodD,v1,d1.psd,1,")));
+            ((Button)F(sf, "_uploadButton")).PerformClick();
+            Assert.Equal(new[] { "catA/v1", "catD/v1" }, Server().Keys.OrderBy(k => k).ToArray());
+        }
+
+        [Fact]
         public void Csv_import_then_upload_without_a_server_keeps_the_lists_in_files()
         {
             string csv = Path.Combine(dir, "in.csv");

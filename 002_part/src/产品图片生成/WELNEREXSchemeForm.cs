@@ -628,6 +628,9 @@ namespace 产品图片生成
             _groupGrid.Visible = true;
             _groups.Clear();
             _uploadButton.Enabled = true;
+            // The real groups come back, so an upload sends the whole list and not only what
+            // follows.
+            ReloadGroups();
         }
 
         private static string Clean(string text)
@@ -2547,14 +2550,14 @@ namespace 产品图片生成
         }
 
         /// <summary>
-        /// In demo mode a click only reloads. Otherwise the real groups are loaded and then
-        /// replaced by the demo set.
+        /// In demo mode a click leaves it and reloads the real groups. Otherwise the real groups
+        /// are loaded and then replaced by the demo set.
         /// </summary>
         private void OnDemoClick(object sender, System.EventArgs e)
         {
             if (_demoMode)
             {
-                ReloadGroups();
+                LeaveDemoMode();
                 return;
             }
             ReloadGroups();
