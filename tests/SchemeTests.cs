@@ -225,6 +225,9 @@ namespace Tests
             Assert.Equal(0, Ui(() => ((Button)F(sf, "_importButton")).PerformClick(), FileBox(csv)));
             var g = Groups(sf).Single();
             Assert.Equal(new[] { "v1", "v2" }, ((IEnumerable)F(g, "Schemes")).Cast<object>().Select(s => (string)F(s, "Name")).ToArray());
+            using (new FileStream(csv, FileMode.Open, FileAccess.Read, FileShare.None))      // held by another program
+                Assert.Equal(0, Ui(() => ((Button)F(sf, "_importButton")).PerformClick(), FileBox(csv)));
+            Assert.StartsWith(Strings.acN(), Status(sf));
 
             ((Button)F(sf, "_uploadButton")).PerformClick();
             Assert.Contains("d2.psd,2,x", File.ReadAllText(ListFile("catD/prodD/v2"), Encoding.GetEncoding(936)));

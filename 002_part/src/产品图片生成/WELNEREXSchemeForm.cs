@@ -1813,7 +1813,17 @@ namespace 产品图片生成
                 else
                 {
                     rows = new List<string[]>();
-                    string[] lines = File.ReadAllText(dialog.FileName, Encoding.GetEncoding(936)).Replace(Localization.Strings.CA(), Localization.Strings.Bt()).Split('\n');
+                    string text;
+                    try
+                    {
+                        text = File.ReadAllText(dialog.FileName, Encoding.GetEncoding(936));
+                    }
+                    catch (Exception ex)
+                    {
+                        SetStatus(Localization.Strings.acN() + ex.Message);
+                        return;
+                    }
+                    string[] lines = text.Replace(Localization.Strings.CA(), Localization.Strings.Bt()).Split('\n');
                     foreach (string line in lines)
                     {
                         if (line.Trim().Length == 0)
