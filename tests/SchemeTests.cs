@@ -217,10 +217,7 @@ namespace Tests
         [Fact]
         public void Csv_import_then_upload_without_a_server_keeps_the_lists_in_files()
         {
-            string csv = Path.Combine(dir, "in.csv");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(csv, string.Join(",", Strings.Cb(), Strings.jw(), Strings.aCM(), Strings.Jl(), Strings.Kh(), Strings.UR(), Strings.Ut())
-                + "\r\ncatD,prodD,tpl/catD/prodD,v1,d1.psd,1,\r\ncatD,prodD,tpl/catD/prodD,v2,d2.psd,2,x\r\n", Encoding.GetEncoding(936));
+            string csv = Csv("catD,prodD,tpl/catD/prodD,v1,d1.psd,1,", "catD,prodD,tpl/catD/prodD,v2,d2.psd,2,x");
             var sf = Open(0);
             Assert.Equal(0, Ui(() => ((Button)F(sf, "_importButton")).PerformClick(), FileBox(csv)));
             var g = Groups(sf).Single();

@@ -628,8 +628,8 @@ namespace 产品图片生成
             _groupGrid.Visible = true;
             _groups.Clear();
             _uploadButton.Enabled = true;
-            // The real groups come back, so an upload sends the whole list and not only what
-            // follows.
+            // The real groups come back, so an upload after an import sends the whole list and
+            // not only the imported schemes.
             ReloadGroups();
         }
 
